@@ -1,0 +1,7 @@
+namespace HUMS.Configuration
+{
+    public enum InputSignalType
+    {
+        DC, SINEWAVE
+    }
+}

@@ -1,0 +1,9 @@
+namespace HUMS.ObcuDeviceDescription
+{
+    public class DeviceDescriptor
+    {
+        public BootRevisionInfo BootDescriptor;
+        public AppCodeDescriptor AppDescriptor;
+        public DeviceMfgInfo HwDescriptor;
+    }
+}
