@@ -46,22 +46,22 @@ namespace HUMS.ObcuCommand
         {
             switch (command)
             {
-                case MetaCommandCode.CommandSetIdentity:
+                case MetaCommandCode.SetOBCUIdentity:
                     DoSetIdentity(cmdparam);
                     break;
-                case MetaCommandCode.CommandSetSerialNumber:
+                case MetaCommandCode.SetSerialNumber:
                     DoSetSerialNumber(cmdparam);
                     break;
-                case MetaCommandCode.CommandRunScripts:
+                case MetaCommandCode.ForceOBCUScripts:
                     DoForceRunScripts();
                     break;
-                case MetaCommandCode.CommandRunScriptsCont:
+                case MetaCommandCode.ForceOBCUScriptsContinuous:
                     DoForceRunScriptsContinuous(cmdparam);
                     break;
-                case MetaCommandCode.CommandRunScriptsContTimed:
+                case MetaCommandCode.ForceOBCUScriptsContinuousTimed:
                     DoForceRunScriptsContinuousTimed(cmdparam);
                     break;
-                case MetaCommandCode.CommandProbeSensor:
+                case MetaCommandCode.ObcuProbeSensorId:
                     DoProbeSensorId();
                     break;
             }
@@ -287,7 +287,7 @@ namespace HUMS.ObcuCommand
             if (CommandProgress != null)
             {
                 CommandProgressEventArgs e = new CommandProgressEventArgs();
-                e.progressResult = CommandProgressType.pType_Progress;
+                e.progressResult = CommandProgressType.CommandInProgress;
                 e.Message = msg;
                 CommandProgress.ReportProgress(this, e);
             }
@@ -311,12 +311,12 @@ namespace HUMS.ObcuCommand
                 if (success)
                 {
                     logmsg = "{0} Command Completed for device on CAM ID {1}.";
-                    e.progressResult = CommandProgressType.pType_Result_Success;
+                    e.progressResult = CommandProgressType.CommandComplete;
                 }
                 else
                 {
                     logmsg = "{0} Command Failed for device on CAM ID {1}.";
-                    e.progressResult = CommandProgressType.pType_Result_Fail;
+                    e.progressResult = CommandProgressType.CommandFailed;
                 }
 
                 if (ex != null)

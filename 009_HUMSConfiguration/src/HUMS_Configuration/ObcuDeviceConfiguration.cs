@@ -18,7 +18,8 @@ namespace HUMS.Configuration
     public enum OBCU_DeviceType
     {
         HS_Accel, LS_Accel, Motor_Accel, Impact_Accel, Tach, State, Regime, Analog, Pressure, Current, 
-        Tracker, Arinc, Can_Bus, Flutter, Tach_From_Vibe, Dual_Tach, Unknown
+        Tracker, Arinc, Can_Bus, Flutter, Tach_From_Vibe, Dual_Tach, Unknown,
+        HsssParameter, HsssParameterAlternate, HsssRegime, HsssRegimeSpecific, SPU, NCU, BitBoard
     };
 
     public enum OBCU_ChannelType

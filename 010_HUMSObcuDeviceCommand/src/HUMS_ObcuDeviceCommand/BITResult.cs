@@ -207,8 +207,8 @@ namespace HUMS.ObcuCommand
 
             switch (devType)
             {
-                case OBCU_DeviceType.Accelerometer:
-                case OBCU_DeviceType.Velocimeter:
+                case OBCU_DeviceType.HS_Accel:
+                case OBCU_DeviceType.LS_Accel:
                     faultCode = Command.ExtractUInt16Integer(src, pos);      // fault code
                     overallTestResult &= faultCode == 0;
                     bitResString.Append("<filter-network fault='");   
@@ -253,7 +253,7 @@ namespace HUMS.ObcuCommand
                     pos += sizeof(float);
                     break;
 
-                case OBCU_DeviceType.Tachometer:
+                case OBCU_DeviceType.Tach:
                     faultCode = Command.ExtractUInt16Integer(src, pos);      // fault code
                     overallTestResult &= faultCode == 0;
                     bitResString.Append("<rpm fault='");             

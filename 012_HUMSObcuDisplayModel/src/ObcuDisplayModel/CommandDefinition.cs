@@ -169,7 +169,7 @@ namespace HUMS.ObcuDisplayModel
         public void PingCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_PING;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.Ping;
             newCommand.commandName = "Ping Device";
             newCommand.commandDescription = "Send a test command to the specified device.";
 
@@ -185,7 +185,7 @@ namespace HUMS.ObcuDisplayModel
         public void PingBusCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_ObcuPingBus;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.PingBus;
             newCommand.commandName = "Ping Entire Bus";
             newCommand.commandDescription = "Ping all sensors on a given bus.";
 
@@ -202,7 +202,7 @@ namespace HUMS.ObcuDisplayModel
         public void HiSpeedPrePottedTest(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_ObcuHiSpdNonPotTest;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.HiSpeedPrePottedTest;
             newCommand.commandName = "Test Non-Potted High Speed Sensor";
             newCommand.commandDescription = "Ensure device can take valid samples";
 
@@ -213,7 +213,7 @@ namespace HUMS.ObcuDisplayModel
         public void HiSpeedCalibration(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_ObcuHiSpdCalibrate;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.HiSpeedCalibration;
             newCommand.commandName = "Calibrate High Speed Sensor";
             newCommand.commandDescription = "Calibrate a High Speed Sensor's Tuning Factor";
 
@@ -227,7 +227,7 @@ namespace HUMS.ObcuDisplayModel
         public void ChangeSpeedCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_CHGSPEED;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.ChangeSpeed;
             newCommand.commandName = "Change Speed";
             newCommand.commandDescription = "Broadcast a speed change comand.";
 
@@ -243,7 +243,7 @@ namespace HUMS.ObcuDisplayModel
         public void SetSerialNumberCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_SET_SERIAL_NUMBER;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.SetSerialNumber;
             newCommand.commandName = "Set OBCU Serial Number";
             newCommand.commandDescription = "Set the serial number of the OBCU device";
 
@@ -260,7 +260,7 @@ namespace HUMS.ObcuDisplayModel
         public void SetAddressCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_SETADDR;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.SetAddress;
             newCommand.commandName = "Set CAM ID";
             newCommand.commandDescription = "Set the CAM ID, communication address, of the selected device";
 
@@ -276,7 +276,7 @@ namespace HUMS.ObcuDisplayModel
         public void SetDeviceId(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_SETADDR;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.SetAddress;
             newCommand.commandName = "Change Device ID";
             newCommand.commandDescription = "Change the ID, communication address, of the selected device";
 
@@ -296,7 +296,7 @@ namespace HUMS.ObcuDisplayModel
         public void SetDestructiveModeCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_START_DESTRUCTIVE_SESSION;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.SetDestructiveMode;
             newCommand.commandName = "Execute Destructive Commands: UNRECOVERABLE!";
             newCommand.commandDescription = "Send the Enable Destructive Command message with passcode + selected destructive command(s)\r\n" +
                                             "NOTE: These commands will clear data. This is permanent. This data cannot be recovered!";
@@ -327,7 +327,7 @@ namespace HUMS.ObcuDisplayModel
         public void SetInitialAddressCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_SETINITADDR;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.SetInitialAddress;
             newCommand.commandName = "Set Initial Address";
             newCommand.commandDescription = "Set the bus communication address of an unasigned device";
 
@@ -343,7 +343,7 @@ namespace HUMS.ObcuDisplayModel
         public void AddressZeroCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_SETADDR_ZERO;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.ForceZeroAddress;
             newCommand.commandName = "Set Device CAM ID to Zero";
             newCommand.commandDescription = "Set the bus communication CAM ID (address) of the connected device to the default address of 0.";
             newCommand.parameterList = null;
@@ -352,7 +352,7 @@ namespace HUMS.ObcuDisplayModel
         public void SetTimeCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_SETTIME;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.SetTime;
             newCommand.commandName = "Set Time";
             newCommand.commandDescription = "Send a time update of the current time to the selected device";
             newCommand.parameterList = null;
@@ -361,7 +361,7 @@ namespace HUMS.ObcuDisplayModel
         public void AddressAnyDeviceCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_SET_ADDR_ANY_DEVICE;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.ForceAddress;
             newCommand.commandName = "Set Any Device CAM ID";
             newCommand.commandDescription = "Set the bus communication CAM ID (address) of any connected device, ignoring the Device Type from the drop down list.";
 
@@ -383,7 +383,7 @@ namespace HUMS.ObcuDisplayModel
         public void HighSpeedAcquisitionCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_ACQUISITION_HS;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.DoSingleAcquisition;
             newCommand.commandName = "Perform High Speed Acquisition";
             newCommand.commandDescription = "Perform a complete data acquisition on the selected device";
 
@@ -411,7 +411,7 @@ namespace HUMS.ObcuDisplayModel
         public void FullAcquisitionCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_ACQUIRE_ANALYZE_DATA;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.DoFullAcquisition;
             newCommand.commandName = "Perform Full Acquisition And Analysis";
             newCommand.commandDescription = "Perform a complete data acquisition and analysis on the selected device";
 
@@ -440,7 +440,7 @@ namespace HUMS.ObcuDisplayModel
         public void DualTachAcquisitionCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_REGIME_AWARE_ACQ_ANALYZE_DATA;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.DoDualTachAcquisition;
             newCommand.commandName = "Flag Based Acquisition And Analysis";
             newCommand.commandDescription = "Perform a complete data acquisition and analysis on the selected device. Use regime flags to select the correct config.";
 
@@ -470,7 +470,7 @@ namespace HUMS.ObcuDisplayModel
         public void DualTachGetTachDataCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_REGIME_AWARE_GET_TACH_DATA;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.GetDualTachData;
             newCommand.commandName = "Flag Based Tach Data";
             newCommand.commandDescription = "Get Tachometer Meta Data and Zero Crossing Data, based on the regime flag. ";
 
@@ -494,7 +494,7 @@ namespace HUMS.ObcuDisplayModel
         public void TriaxAcquisitionCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_ACQUISITION_TRIAX;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.DoSingleAcquisitionTriax;
             newCommand.commandName = "Perform Triax Acquisition";
             newCommand.commandDescription = "Perform a complete data acquisition on the selected device";
 
@@ -516,7 +516,7 @@ namespace HUMS.ObcuDisplayModel
         public void SetupTachTriggerCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_SETUP_TACH_TRIGGER;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.SetupTachTrigger;
             newCommand.commandName = "Setup Tach Trigger";
             newCommand.commandDescription = "Setup the selected device to reply when a zero-crossing is found";
             newCommand.parameterList = null;
@@ -525,7 +525,7 @@ namespace HUMS.ObcuDisplayModel
         public void GetAcquisitionStatusCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_GET_DATA_ACQ_STATUS;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.GetAcquisitionStatus;
             newCommand.commandName = "Acquisition Status";
             newCommand.commandDescription = "Query the selected device to determine the acquisition status";
             newCommand.parameterList = null;
@@ -534,7 +534,7 @@ namespace HUMS.ObcuDisplayModel
         public void GetRawDataCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_GET_RAW_DATA;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.GetRawData;
             newCommand.commandName = "Read Raw Data";
             newCommand.commandDescription = "Read the raw acquisition data from the selected device";
             newCommand.parameterList = new CommandDisplayParameterList();
@@ -557,7 +557,7 @@ namespace HUMS.ObcuDisplayModel
         public void AnalysisCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_ANALYZE_DATA;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.DoSingleAnalysis;
             newCommand.commandName = "Perform Device Analysis";
             newCommand.commandDescription = "Perform a complete analysis on the selected device based on the last acquisition data.";
             newCommand.parameterList = null;
@@ -566,7 +566,7 @@ namespace HUMS.ObcuDisplayModel
         public void GetAnalysisStatusCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_GET_ANALYSIS_STATUS;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.GetAnalysisStatus;
             newCommand.commandName = "Analysis Status";
             newCommand.commandDescription = "Query the selected device to determine the analysis status";
             newCommand.parameterList = null;
@@ -575,7 +575,7 @@ namespace HUMS.ObcuDisplayModel
         public void GetAnalysisDataCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_GET_ANALYSIS_DATA;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.GetAnalysisData;
             newCommand.commandName = "Analysis Results";
             newCommand.commandDescription = "Query the selected device to read the analysis results";
             newCommand.parameterList = new CommandDisplayParameterList();
@@ -594,7 +594,7 @@ namespace HUMS.ObcuDisplayModel
         public void SetConfigurationCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_SET_CONFIGURATION;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.SetConfiguration;
             newCommand.commandName = "Load Device Configuration";
             newCommand.commandDescription = "Send the device configuration data to the device.";
             newCommand.parameterList = null;
@@ -607,7 +607,7 @@ namespace HUMS.ObcuDisplayModel
         public void SetMpConfigurationCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_SET_ACQ_CONFIG;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.SetMpConfiguration;
             newCommand.commandName = "Load Device Multi-Part Configuration";
             newCommand.commandDescription = "Send the device configuration data to the device.";
             newCommand.parameterList = null;
@@ -616,7 +616,7 @@ namespace HUMS.ObcuDisplayModel
         public void SetRawDataCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_SET_RAW_DATA;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.SetRawData;
             newCommand.commandName = "Write Raw Data";
             newCommand.commandDescription = "Write Floating Point raw data to the selected device for performing algorithm test.";
             newCommand.parameterList = new CommandDisplayParameterList();
@@ -638,7 +638,7 @@ namespace HUMS.ObcuDisplayModel
         public void GetTachDataCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_GET_RAW_TACH_DATA;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.GetTachometerData;
             newCommand.commandName = "Read Tach Data";
             newCommand.commandDescription = "Read the Tachometer sensor data and store it into a data file.";
             newCommand.parameterList = new CommandDisplayParameterList();
@@ -654,7 +654,7 @@ namespace HUMS.ObcuDisplayModel
         public void SetTachDataCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_SET_RAW_TACH_DATA;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.SetTachometerData;
             newCommand.commandName = "Write Tach Data";
             newCommand.commandDescription = "Write Floating Point zero-crossing data to the selected device for performing algorithm test.";
             newCommand.parameterList = new CommandDisplayParameterList();
@@ -673,7 +673,7 @@ namespace HUMS.ObcuDisplayModel
         public void GetConfigurationCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_GET_CONFIGURATION;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.GetConfiguration;
             newCommand.commandName = "Get Loaded Configuration Data";
             newCommand.commandDescription = "Get the configuration data loaded to a device.";
             newCommand.parameterList = new CommandDisplayParameterList();
@@ -693,7 +693,7 @@ namespace HUMS.ObcuDisplayModel
         public void ProgramDeviceCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_PROGRAM_DEVICE;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.ReprogramDevice;
             newCommand.commandName = "Program Device";
             newCommand.commandDescription = "Write a new Firmware Image to the connected device.";
             newCommand.parameterList = new CommandDisplayParameterList();
@@ -712,7 +712,7 @@ namespace HUMS.ObcuDisplayModel
         public void EndBootReprogramCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_PROGRAM_SESSION_END;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.EndBootReprogram;
             newCommand.commandName = "End Reprogram Session";
             newCommand.commandDescription = "End the reprogram session and allow the connected device to restart.";
             newCommand.parameterList = null;
@@ -725,7 +725,7 @@ namespace HUMS.ObcuDisplayModel
         public void ForceBootReprogramCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_PROGRAM_SESSION_START;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.ForceBootReprogram;
             newCommand.commandName = "Start Reprogram Session";
             newCommand.commandDescription = "Start a reprogram session. force the connected device to restart in reprogram mode.";
             newCommand.parameterList = null;
@@ -738,7 +738,7 @@ namespace HUMS.ObcuDisplayModel
         public void SetDeviceIdCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_SET_DEVICE_ID;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.SetDeviceIdentity;
             newCommand.commandName = "Set Device Identity";
             newCommand.commandDescription = "Write the device identity information to the connected device.";
             newCommand.parameterList = new CommandDisplayParameterList();
@@ -775,7 +775,7 @@ namespace HUMS.ObcuDisplayModel
         public void SetIndicatorCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MDC_SET_INDICATOR_SPOOF;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.SetIndicator;
             newCommand.commandName = "Set Indicator Output";
             newCommand.commandDescription = "Control the Indicator display on the analog sensor.";
             newCommand.parameterList = new CommandDisplayParameterList();
@@ -805,7 +805,7 @@ namespace HUMS.ObcuDisplayModel
         public void AnalogCalibration(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MDC_ANALOG_CALIBRATE;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.AnalogCalibration;
 
             newCommand.commandName = "Analog Calibration";
             newCommand.commandDescription = "Begin Multi-Step Calibration Process";
@@ -814,7 +814,7 @@ namespace HUMS.ObcuDisplayModel
         public void SetCalDataCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_ANALOG_CALIBRATION_RESULT;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.SetCalibrationData;
             newCommand.commandName = "Set Analog Calibration Data";
             newCommand.commandDescription = "Set calibration for a certain channel";
             newCommand.parameterList = new CommandDisplayParameterList();
@@ -844,7 +844,7 @@ namespace HUMS.ObcuDisplayModel
         public void GetCalDataCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_GET_ANALOG_CALIBRATION_DATA;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.GetCalibrationData;
             newCommand.commandName = "Get Analog Calibration Data";
             newCommand.commandDescription = "Read the Analog Calibration Data.";
             newCommand.parameterList = null;
@@ -853,7 +853,7 @@ namespace HUMS.ObcuDisplayModel
         public void GetOldCalDataCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_GET_ANALOG_CALIBRATION_DATA_OLD;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.GetOldCalibrationData;
             newCommand.commandName = "Get Analog Calibration Data (V1.1.15 and earlier)";
             newCommand.commandDescription = "Read the Analog Calibration Data for analog devices running version 1.1.15 or earlier.";
             newCommand.parameterList = null;
@@ -862,7 +862,7 @@ namespace HUMS.ObcuDisplayModel
         public void ResetAnalogCalibration(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_RESET_ANALOG_CALIBRATION_DATA;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.ResetAnalogCalibration;
             newCommand.commandName = "Reset Analog Calibration Data";
             newCommand.commandDescription = "Command will reset scale to 1 and offset to 0 for all channels.";
             newCommand.parameterList = null;
@@ -871,7 +871,7 @@ namespace HUMS.ObcuDisplayModel
         public void AnalogInit(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_ANALOG_INIT;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.AnalogInit;
 
             newCommand.commandName = "Analog Init";
             newCommand.commandDescription = "Send Set Time and Set Configuration to Analog to Initialize it.";
@@ -884,7 +884,7 @@ namespace HUMS.ObcuDisplayModel
         public void GetDeviceIdCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_GET_DEVICE_ID;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.GetDeviceIdentity;
             newCommand.commandName = "Get Device Identity";
             newCommand.commandDescription = "Read the device identity information from the specified device.";
             newCommand.parameterList = null;
@@ -897,7 +897,7 @@ namespace HUMS.ObcuDisplayModel
         public void GetEventsCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_GET_EVENT_DATA;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.GetEventData;
             newCommand.commandName = "Get Event Data";
             newCommand.commandDescription = "Read the recorded Events from from the specified device.";
             newCommand.parameterList = null;
@@ -910,7 +910,7 @@ namespace HUMS.ObcuDisplayModel
         public void SetOBCUIdentCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_SET_IDENTITY;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.SetOBCUIdentity;
             newCommand.commandName = "Set OBCU Identity";
             newCommand.commandDescription = "Update the Site and Location names for this OBCU.";
             newCommand.parameterList = new CommandDisplayParameterList();
@@ -935,7 +935,7 @@ namespace HUMS.ObcuDisplayModel
         public void ForceRunOBCUScriptsCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_RUN_SCRIPT_ONE_TIME;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.ForceOBCUScripts;
             newCommand.commandName = "Run each OBCU script once.";
             newCommand.commandDescription = "Read the scripts from the OBCU configuration and run each one time without conditions.";
             newCommand.parameterList = null;
@@ -948,7 +948,7 @@ namespace HUMS.ObcuDisplayModel
         public void ForceRunOBCUScriptsContCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_RUN_SCRIPT_CONTINUOUS;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.ForceOBCUScriptsContinuous;
             newCommand.commandName = "Run each OBCU script continuously, as fast as possible.";
             newCommand.commandDescription = "Read the scripts from the OBCU configuration and run each without conditions. ";
             newCommand.commandDescription += "Run them continuously as rapidly as possible.";
@@ -968,7 +968,7 @@ namespace HUMS.ObcuDisplayModel
         public void ForceRunOBCUScriptsTimedCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_RUN_SCRIPT_TIMED;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.ForceOBCUScriptsContinuousTimed;
             newCommand.commandName = "Run OBCU scripts continuously at the configured Script Timing.";
             newCommand.commandDescription = "Read the scripts from the OBCU configuration and run each if the conditions are met. ";
             newCommand.commandDescription += "Run them continuously at the configured script timing.";
@@ -984,7 +984,7 @@ namespace HUMS.ObcuDisplayModel
         public void ContinuousPingCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_CONTINUOUS_DEVICE_PING;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.ContinuousDevicePing;
             newCommand.commandName = "Continuous Device Ping";
             newCommand.commandDescription = "Ping each configured device continuously.";
             newCommand.parameterList = null;
@@ -997,7 +997,7 @@ namespace HUMS.ObcuDisplayModel
         public void ObcuProbeCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_OBCU_PROBE;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.ObcuProbe;
             newCommand.commandName = "OBCU Probe";
             newCommand.commandDescription = "Send a command continuously to the OBCU to force it into RE-Program mode.";
             newCommand.parameterList = null;
@@ -1010,7 +1010,7 @@ namespace HUMS.ObcuDisplayModel
         public void PerformBitCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_DO_BIT;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.DoBit;
             newCommand.commandName = "Run BIT Tests";
             newCommand.commandDescription = "Run Built-In-Tests to verify the sensor is functioning properly.";
             newCommand.parameterList = new CommandDisplayParameterList();
@@ -1041,7 +1041,7 @@ namespace HUMS.ObcuDisplayModel
         public void GetDebugDataCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_GET_DEBUG_DATA;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.GetDebugData;
             newCommand.commandName = "Read Debug Data";
             newCommand.commandDescription = "Read the debug data from the selected device";
             newCommand.parameterList = null;
@@ -1054,7 +1054,7 @@ namespace HUMS.ObcuDisplayModel
         public void ProgrammingWithIdCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_PROGRAM_SENSOR_WITH_ID;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.ProgramSensorSetId;
             newCommand.commandName = "Program Sensor Set Device Type";
             newCommand.commandDescription = "Identify and Program a Sensor.";
             newCommand.parameterList = new CommandDisplayParameterList();
@@ -1103,7 +1103,7 @@ namespace HUMS.ObcuDisplayModel
         public void ProgrammingKnownIdCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_PROGRAM_SENSOR_KNOWN_ID;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.ProgramSensorKnownId;
             newCommand.commandName = "Program Sensor Known Device Type";
             newCommand.commandDescription = "Program a Sensor.";
 
@@ -1124,7 +1124,7 @@ namespace HUMS.ObcuDisplayModel
         public void ProgrammingDeviceKnownIdCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_PROGRAM_SENSOR_KNOWN_ID;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.ProgramSensorKnownId;
             newCommand.commandName = "Program Device (Known Device Type)";
             newCommand.commandDescription = "Program a Device.";
 
@@ -1145,7 +1145,7 @@ namespace HUMS.ObcuDisplayModel
         public void ProgramSensorFullAuto(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_PROGRAM_SENSOR_FULLAUTO;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.ProgramSensorAuto;
             newCommand.commandName = "Program Sensor";
             newCommand.commandDescription = "Identify and Program a Sensor.";
             newCommand.parameterList = new CommandDisplayParameterList();
@@ -1182,7 +1182,7 @@ namespace HUMS.ObcuDisplayModel
         public void ProgramSensorFullAutoWithProtection(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_PROGRAM_SENSOR;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.ProgramSensorAutoProtected;
             newCommand.commandName = "Program Sensor";
             newCommand.commandDescription = "Identify and Program a Sensor.";
             newCommand.parameterList = new CommandDisplayParameterList();
@@ -1215,7 +1215,7 @@ namespace HUMS.ObcuDisplayModel
         public void SensorIdProbeCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_SENSOR_PROBE;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.ObcuProbeSensorId;
             newCommand.commandName = "Probe Sensor ID";
             newCommand.commandDescription = "Request the OBCU to probe a sensor to determine the Sensor ID.";
             newCommand.parameterList = new CommandDisplayParameterList();
@@ -1240,7 +1240,7 @@ namespace HUMS.ObcuDisplayModel
         public void DeviceIdProbeCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_SENSOR_PROBE;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.ObcuProbeSensorId;
             newCommand.commandName = "Probe Device ID";
             newCommand.commandDescription = "Request the OBCU to probe a device to determine the Device ID.";
             newCommand.parameterList = new CommandDisplayParameterList();
@@ -1261,7 +1261,7 @@ namespace HUMS.ObcuDisplayModel
         public void ResetCamIdToZeroCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_FORCE_ADDR_ZERO;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.ResetCamIdToZero;
             newCommand.commandName = "Force Reset CAM ID to Zero";
             newCommand.commandDescription = "Force the Device hooked up to have their ID reset to 0, even when we don't know their current ID.";
             newCommand.parameterList = new CommandDisplayParameterList();
@@ -1277,7 +1277,7 @@ namespace HUMS.ObcuDisplayModel
         public void GetTempDataCommand(ref CommandDisplayList cl)
         {
             CommandDisplayItem newCommand = new CommandDisplayItem();
-            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.MCC_GET_TEMP_DATA;
+            newCommand.commandCode = HUMS.ObcuCommand.MetaCommandCode.GetTempData;
             newCommand.commandName = "Get Temperature Data";
             newCommand.commandDescription = "Read the temperature data from a High-Speed Sensor";
             cl.Add(newCommand);
@@ -1323,43 +1323,43 @@ namespace HUMS.ObcuDisplayModel
                 }
 
             }
-            if ((theCommand.commandCode == HUMS.ObcuCommand.MetaCommandCode.MCC_SET_IDENTITY) ||
-                (theCommand.commandCode == HUMS.ObcuCommand.MetaCommandCode.MCC_SET_SERIAL_NUMBER) ||
-                (theCommand.commandCode == HUMS.ObcuCommand.MetaCommandCode.MCC_RUN_SCRIPT_ONE_TIME) ||
-                (theCommand.commandCode == HUMS.ObcuCommand.MetaCommandCode.MCC_RUN_SCRIPT_CONTINUOUS) ||
-                (theCommand.commandCode == HUMS.ObcuCommand.MetaCommandCode.MCC_RUN_SCRIPT_TIMED))
+            if ((theCommand.commandCode == HUMS.ObcuCommand.MetaCommandCode.SetOBCUIdentity) ||
+                (theCommand.commandCode == HUMS.ObcuCommand.MetaCommandCode.SetSerialNumber) ||
+                (theCommand.commandCode == HUMS.ObcuCommand.MetaCommandCode.ForceOBCUScripts) ||
+                (theCommand.commandCode == HUMS.ObcuCommand.MetaCommandCode.ForceOBCUScriptsContinuous) ||
+                (theCommand.commandCode == HUMS.ObcuCommand.MetaCommandCode.ForceOBCUScriptsContinuousTimed))
             {
                 ObcuCmdProcessor.SetComPort(this.selectedComPort);
                     ObcuCmdProcessor.DoCommand(theCommand.commandCode, paramList);
             }
-            else if (theCommand.commandCode == HUMS.ObcuCommand.MetaCommandCode.MCC_CONTINUOUS_DEVICE_PING)
+            else if (theCommand.commandCode == HUMS.ObcuCommand.MetaCommandCode.ContinuousDevicePing)
             {
                 CmdProcessor.SetComPort(this.selectedComPort);
                 CmdProcessor.RunContinuousPingTest();
             }
-            else if (theCommand.commandCode == HUMS.ObcuCommand.MetaCommandCode.MCC_ObcuPingBus)
+            else if (theCommand.commandCode == HUMS.ObcuCommand.MetaCommandCode.PingBus)
             {
                 CmdProcessor.SetComPort(this.selectedComPort);
                 CmdProcessor.RunBusPingTest(paramList);
             }
-            else if (theCommand.commandCode == HUMS.ObcuCommand.MetaCommandCode.MCC_OBCU_PROBE)
+            else if (theCommand.commandCode == HUMS.ObcuCommand.MetaCommandCode.ObcuProbe)
             {
                 CmdProcessor.SetComPort(this.selectedComPort);
                 CmdProcessor.ProbeForObcu(0xFF00);
             }
-            else if (theCommand.commandCode == HUMS.ObcuCommand.MetaCommandCode.MCC_SENSOR_PROBE)
+            else if (theCommand.commandCode == HUMS.ObcuCommand.MetaCommandCode.ObcuProbeSensorId)
             {
                 CmdProcessor.SetComPort(this.selectedComPort);
                 bool resetIdVal = (bool)paramList[1].paramValue;
                 bool probeAll = (bool)paramList[2].paramValue;
                 CmdProcessor.ProbeForSensorId(resetIdVal, probeAll);
             }
-            else if (theCommand.commandCode == HUMS.ObcuCommand.MetaCommandCode.MDC_ANALOG_CALIBRATE)
+            else if (theCommand.commandCode == HUMS.ObcuCommand.MetaCommandCode.AnalogCalibration)
             {
                 CmdProcessor.SetComPort(this.selectedComPort);
                 CmdProcessor.AnalogCalibrationProcess(devId);
             }
-            else if (theCommand.commandCode == HUMS.ObcuCommand.MetaCommandCode.MCC_PROGRAM_SENSOR_FULLAUTO)
+            else if (theCommand.commandCode == HUMS.ObcuCommand.MetaCommandCode.ProgramSensorAuto)
             {
                 CmdProcessor.SetComPort(this.selectedComPort);
                 String devType = (String)paramList[1].paramValue;
@@ -1368,7 +1368,7 @@ namespace HUMS.ObcuDisplayModel
                 Boolean setSlewRateSlow = (Boolean)paramList[4].paramValue;
                 CmdProcessor.AutoProgramSensorProcess(devId, devType, setToDefaultTuning, terminateSensor, setSlewRateSlow);
             }
-            else if (theCommand.commandCode == HUMS.ObcuCommand.MetaCommandCode.MCC_PROGRAM_SENSOR)
+            else if (theCommand.commandCode == HUMS.ObcuCommand.MetaCommandCode.ProgramSensorAutoProtected)
             {
                 CmdProcessor.SetComPort(this.selectedComPort);
                 String devType = (String)paramList[1].paramValue;
@@ -1377,7 +1377,7 @@ namespace HUMS.ObcuDisplayModel
                 Boolean setSlewRateSlow = false;
                 CmdProcessor.AutoProgramSensorProcess(devId, devType, setToDefaultTuning, terminateSensor, setSlewRateSlow);
             }
-            else if (theCommand.commandCode == HUMS.ObcuCommand.MetaCommandCode.MCC_FORCE_ADDR_ZERO)
+            else if (theCommand.commandCode == HUMS.ObcuCommand.MetaCommandCode.ResetCamIdToZero)
             {
                 if (paramList[1].paramValue != null && (paramList[1].paramValue).ToString() == "1111")
                 {
@@ -1389,12 +1389,12 @@ namespace HUMS.ObcuDisplayModel
                     throw new ApplicationException("Confirmation code incorrect.");
                 }
             }
-            else if (theCommand.commandCode == HUMS.ObcuCommand.MetaCommandCode.MCC_ObcuHiSpdCalibrate)
+            else if (theCommand.commandCode == HUMS.ObcuCommand.MetaCommandCode.HiSpeedCalibration)
             {
                 CmdProcessor.SetComPort(this.selectedComPort);
                 CmdProcessor.HiSpeedCalibrationProcess(devId);
             }
-            else if (theCommand.commandCode == HUMS.ObcuCommand.MetaCommandCode.MCC_ObcuHiSpdNonPotTest)
+            else if (theCommand.commandCode == HUMS.ObcuCommand.MetaCommandCode.HiSpeedPrePottedTest)
             {
                 CmdProcessor.SetComPort(this.selectedComPort);
                 CmdProcessor.HiSpeedPrePotTestProcess(devId);

@@ -115,7 +115,7 @@ namespace HUMS.SignalGeneratorConnect
                 p = (SerialCommLink)sender;
             }
            
-            if (e.receiveResult == ReceiveResponseType.Success)
+            if (e.receiveResult == ReceiveResponseType.Ok)
             {
                 string msg = Encoding.ASCII.GetString(e.receiveMessage);
                 if (msg.Contains(":ok"))

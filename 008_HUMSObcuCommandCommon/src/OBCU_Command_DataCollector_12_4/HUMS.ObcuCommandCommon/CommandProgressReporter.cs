@@ -8,7 +8,8 @@ namespace HUMS.ObcuCommand
 	    CommandFailed,
 	    CommandTerminated,
 	    CommandComplete,
-        CommandProgressClear
+        CommandProgressClear,
+        CommandInvalid
     }
 
     public class CommandProgressEventArgs

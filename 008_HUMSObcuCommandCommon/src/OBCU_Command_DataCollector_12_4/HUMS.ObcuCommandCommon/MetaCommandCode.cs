@@ -63,6 +63,7 @@ namespace HUMS.ObcuCommand
         PingBus,
         ProgramSensorAuto,
         DoDualTachAcquisition,
-        GetDualTachData
+        GetDualTachData,
+        ProgramSensorAutoProtected
     };
 }

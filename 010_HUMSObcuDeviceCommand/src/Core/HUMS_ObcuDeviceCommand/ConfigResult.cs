@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Text;
 using HUMS.ErrorLog;
-using HUMS.Communication;
+using HUMS.ObcuCommunication;
 using HUMS.Configuration;
 using HUMS.ObcuDeviceDescription;
 

@@ -3,9 +3,8 @@ using System.IO;
 using System.Xml;
 using HUMS.Configuration;
 using HUMS.AppConfiguration;
-using HUMS.ObcuData;
 using HUMS.ErrorLog;
-using HUMS.Events;
+using HUMS.ObcuEvents;
 using HUMS.Common;
 
 namespace HUMS.ObcuCommand

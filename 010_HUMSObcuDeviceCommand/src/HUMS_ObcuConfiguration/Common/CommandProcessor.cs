@@ -110,7 +110,7 @@ namespace HUMS.ObcuCommand
                 ActiveCommandThread.Start(CmdContext);
 
                 // if last command was a SET BAUDRATE, toggle the baud rate for the next command
-                if (command == MetaCommandCode.MetaCmdChangeSpeed)
+                if (command == MetaCommandCode.ChangeSpeed)
                 {
                     if (SelectedBaudRate == 0)
                     {
@@ -392,15 +392,15 @@ namespace HUMS.ObcuCommand
 
             try
             {
-                if (script.scriptAction == ScriptActionTypes.scriptAcqTypeAcqAndAnal)
+                if (script.scriptAction == ScriptActionTypes.ACQ)
                 {
                     cmdStatus = RunAcqScript(script, timestamp, true);
                 }
-                else if (script.scriptAction == ScriptActionTypes.scriptAcqTypeAcqOnly)
+                else if (script.scriptAction == ScriptActionTypes.ACQ_NONSYNC)
                 {
                     cmdStatus = RunAcqScript(script, timestamp, false);
                 }
-                else if (script.scriptAction == ScriptActionTypes.scriptTypeRAW)
+                else if (script.scriptAction == ScriptActionTypes.RAW)
                 {
                     cmdStatus = RunRawScript(script, timestamp);
                 }
@@ -768,7 +768,7 @@ namespace HUMS.ObcuCommand
             foreach (AcquisitionDevice device in script.devices)
             {
                 // check sample rate fields to see if all are allowable sample rates
-                if (ObcuDeviceConfiguration.DeviceType(device.deviceId) == OBCU_DeviceType.HSSS)
+                if (ObcuDeviceConfiguration.DeviceType(device.deviceId) == OBCU_DeviceType.HS_Accel)
                 {
                     // only these sample rates are valid for high speed devices
                     if (device.sampleCount != 366 && device.sampleCount != 732 && device.sampleCount != 1465 && device.sampleCount != 2344 && device.sampleCount != 2930 && device.sampleCount != 5859 && device.sampleCount != 11719 && device.sampleCount != 23438 && device.sampleCount != 46875 && device.sampleCount != 93750)
@@ -844,80 +844,80 @@ namespace HUMS.ObcuCommand
 
             switch (command)
             {
-                case MetaCommandCode.MetaCmdPing:
+                case MetaCommandCode.Ping:
                     BuildPingCommand(devid, name, cmdparam, ref commands, ref cmdCount);
                     break;
-                case MetaCommandCode.MetaCmdChangeSpeed:
+                case MetaCommandCode.ChangeSpeed:
                     BuildChangeSpeedCommand(devid, name, cmdparam, ref commands, ref cmdCount);
                     break;
-                case MetaCommandCode.MetaCmdSetAddress:
+                case MetaCommandCode.SetAddress:
                     BuildSetAddressCommand(devid, name, cmdparam, ref commands, ref cmdCount);
                     break;
-                case MetaCommandCode.MetaCmdSetDestructive:
+                case MetaCommandCode.SetDestructiveMode:
                     BuildSetDestructiveCommand(devid, name, cmdparam, ref commands, ref cmdCount);
                     break;
-                case MetaCommandCode.MetaCmdSetTime:
+                case MetaCommandCode.SetTime:
                     BuildSetTimeCommand(devid, ref commands, ref cmdCount);
                     break;
-                case MetaCommandCode.MetaCmdSetInitialAddress:
+                case MetaCommandCode.SetInitialAddress:
                     BuildInitialSetAddressCommand(devid, name, cmdparam, ref commands, ref cmdCount);
                     break;
-                case MetaCommandCode.MetaCmdZeroAddress:
+                case MetaCommandCode.ForceZeroAddress:
                     BuildZeroAddressCommand(devid, ref commands, ref cmdCount);
                     break;
-                case MetaCommandCode.MetaCmdForceAddress:
+                case MetaCommandCode.ForceAddress:
                     BuildForceAddressCommand(devid, name, cmdparam, ref commands, ref cmdCount);
                     break;
-                case MetaCommandCode.MetaCmdBIT:
+                case MetaCommandCode.DoBit:
                     BuildBitCommand(devid, name, cmdparam, ref commands, ref cmdCount);
                     break;
-                case MetaCommandCode.MetaCmdGetStatus:
+                case MetaCommandCode.GetBitStatus:
                     BuildGetStatusCommand(devid, name, cmdparam, ref commands, ref cmdCount);
                     break;
-                case MetaCommandCode.MetaCmdSingleAcquisition:
+                case MetaCommandCode.DoSingleAcquisition:
                     BuildSingleAcquisitionCommand(devid, name, cmdparam, ref commands, ref cmdCount);
                     break;
-                case MetaCommandCode.MetaCmdFullAcquisition:
+                case MetaCommandCode.DoSingleAcquisitionTriax:
                     BuildSingleAcquisitionCommand(devid, name, cmdparam, ref commands, ref cmdCount);
                     break;
-                case MetaCommandCode.MetaCmdGetAcquisitionStatus:
+                case MetaCommandCode.GetAcquisitionStatus:
                     BuildGetAcquisitionStatusCommand(devid, false, ref commands, ref cmdCount);
                     break;
-                case MetaCommandCode.MetaCmdSingleFullAcquisition:
+                case MetaCommandCode.DoFullAcquisition:
                     BuildFullAcquisitionCommand(devid, name, cmdparam, ref commands, ref cmdCount);
                     break;
-                case MetaCommandCode.MetaCmdSingleTachAndAcq:
+                case MetaCommandCode.DoDualTachAcquisition:
                     BuildDualTachAcquisitionCommand(devid, name, cmdparam, ref commands, ref cmdCount);
                     break;
-                case MetaCommandCode.MetaCmdGetTachAndAcqData:
+                case MetaCommandCode.GetDualTachData:
                     BuildGetDualTachDataCommand(devid, name, cmdparam, ref commands, ref cmdCount);
                     break;
-                case MetaCommandCode.MetaCmdStartAnalysis:
+                case MetaCommandCode.DoSingleAnalysis:
                     BuildAnalysisStartCommand(devid, ref commands, ref cmdCount);
                     break;
-                case MetaCommandCode.MetaCmdGetAnalysisStatus:
+                case MetaCommandCode.GetAnalysisStatus:
                     BuildGetAnalysisStatusCommand(devid, ref commands, ref cmdCount);
                     break;
-                case MetaCommandCode.MetaCmdGetAnalysisData:
+                case MetaCommandCode.GetAnalysisData:
                     cont = BuildGetAnalysisDataCommand(devid, name, cmdparam, ref commands, ref cmdCount);
                     if (cont)
                     {
                         AddDelayCommand(1000, ref commands, ref cmdCount);
                     }
                     break;
-                case MetaCommandCode.MetaCmdGetRawData:
+                case MetaCommandCode.GetRawData:
                     BuildGetRawDataCommand(devid, name, cmdparam, ref commands, ref cmdCount);
                     break;
-                case MetaCommandCode.MetaCmdSetRawData:
+                case MetaCommandCode.SetRawData:
                     BuildSetRawDataCommand(devid, name, cmdparam, ref commands, ref cmdCount);
                     break;
-                case MetaCommandCode.MetaCmdGetTach:
+                case MetaCommandCode.GetTachometerData:
                     BuildGetTachCommand(devid, true, false, name, cmdparam, ref commands, ref cmdCount);
                     break;
-                case MetaCommandCode.MetaCmdSetTach:
+                case MetaCommandCode.SetTachometerData:
                     BuildSetTachCommand(devid, name, cmdparam, ref commands, ref cmdCount);
                     break;
-                case MetaCommandCode.MetaCmdSetConfig:
+                case MetaCommandCode.SetConfiguration:
                     if (ObcuDeviceConfiguration.AssemblyConfig() != String.Empty)
                     {
                         BuildSetAssemblyConfigCommand(devid, ref commands, ref cmdCount);
@@ -929,61 +929,61 @@ namespace HUMS.ObcuCommand
                     AddDelayCommand(100, ref commands, ref cmdCount);
                     BuildSetDeviceConfigCommand(devid, ref commands, ref cmdCount);
                     break;
-                case MetaCommandCode.MetaCmdSetMpConfig:
+                case MetaCommandCode.SetMpConfiguration:
                     BuildSetDeviceConfigMpCommand(devid, ref commands, ref cmdCount);
                     break;
-                case MetaCommandCode.MetaCmdSetIndicator:
+                case MetaCommandCode.SetIndicator:
                     BuildSetIndicatorCommand(devid, name, cmdparam, ref commands, ref cmdCount);
                     break;
-                case MetaCommandCode.MetaCmdGetConfig:
+                case MetaCommandCode.GetConfiguration:
                     BuildGetConfigCommand(devid, name, cmdparam, ref commands, ref cmdCount);
                     break;
-                case MetaCommandCode.MetaCmdSetDeviceId:
+                case MetaCommandCode.SetDeviceIdentity:
                     BuildSetDeviceIdCommand(devid, name, cmdparam, ref commands, ref cmdCount);
                     break;
-                case MetaCommandCode.MetaCmdGetDeviceId:
+                case MetaCommandCode.GetDeviceIdentity:
                     BuildGetDeviceIdCommand(devid, ref commands, ref cmdCount);
                     break;
-                case MetaCommandCode.MetaCmdReprogram:
+                case MetaCommandCode.ReprogramDevice:
                     BuildReprogramCommand(devid, name, cmdparam, ref commands, ref cmdCount);
                     break;
-                case MetaCommandCode.MetaCmdReprogramEnd:
+                case MetaCommandCode.EndBootReprogram:
                     BuildEndReprogramCommand(devid, ref commands, ref cmdCount);
                     break;
-                case MetaCommandCode.MetaCmdForceReprogram:
+                case MetaCommandCode.ForceBootReprogram:
                     BuildForceReprogramCommand(devid, ref commands, ref cmdCount);
                     break;
-                case MetaCommandCode.MetaCmdGetEvents:
+                case MetaCommandCode.GetEventData:
                     BuildGetEventsCommand(devid, ref commands, ref cmdCount);
                     break;
-                case MetaCommandCode.MetaCmdProgramKnownSensor:
+                case MetaCommandCode.ProgramSensorKnownId:
                     BuildProgramKnownIdCommand(devid, name, cmdparam, ref commands, ref cmdCount);
                     break;
-                case MetaCommandCode.MetaCmdProgramStmSensor:
+                case MetaCommandCode.ProgramSensorSetId:
                     BuildProgramWithIdCommand(devid, name, cmdparam, ref commands, ref cmdCount);
                     break;
-                case MetaCommandCode.MetaCmdProgramRxSensor:
+                case MetaCommandCode.ProgramSensorSetIdWithCode:
                     BuildProgramWithIdCommand(devid, name, cmdparam, ref commands, ref cmdCount);
                     break;
-                case MetaCommandCode.MetaCmdSetupTachTrigger:
+                case MetaCommandCode.SetupTachTrigger:
                     BuildSetupTachTriggerCommand(devid, ref commands, ref cmdCount);
                     break;
-                case MetaCommandCode.MetaCmdResetVideoIdToZero:
+                case MetaCommandCode.ResetCamIdToZero:
                     BuildResetCamIdToZeroCommand(ref commands, ref cmdCount);
                     break;
-                case MetaCommandCode.MetaCmdSetCalData:
+                case MetaCommandCode.SetCalibrationData:
                     BuildSetCalDataCommand(devid, name, cmdparam, ref commands, ref cmdCount);
                     break;
-                case MetaCommandCode.MetaCmdGetCalData:
+                case MetaCommandCode.GetCalibrationData:
                     BuildGetCalDataCommand(devid, ref commands, ref cmdCount);
                     break;
-                case MetaCommandCode.MetaCmdGetOldCalData:
+                case MetaCommandCode.GetOldCalibrationData:
                     BuildGetOldCalDataCommand(devid, ref commands, ref cmdCount);
                     break;
-                case MetaCommandCode.MetaCmdResetCalData:
+                case MetaCommandCode.ResetAnalogCalibration:
                     BuildResetCalDataCommand(devid, ref commands, ref cmdCount);
                     break;
-                case MetaCommandCode.MetaCmdFoot:
+                case MetaCommandCode.AnalogInit:
                     BuildSetTimeCommand(devid, ref commands, ref cmdCount);
                     AddDelayCommand(100, ref commands, ref cmdCount);
                     if (ObcuDeviceConfiguration.AssemblyConfig() != String.Empty)
@@ -997,10 +997,10 @@ namespace HUMS.ObcuCommand
                     AddDelayCommand(100, ref commands, ref cmdCount);
                     BuildSetDeviceConfigCommand(devid, ref commands, ref cmdCount);
                     break;
-                case MetaCommandCode.MetaCmdProbeSensors:
+                case MetaCommandCode.GetDebugData:
                     BuildGetDebugDataCommand(devid, ref commands, ref cmdCount);
                     break;
-                case MetaCommandCode.MetaCmdGetTemp:
+                case MetaCommandCode.GetTempData:
                     BuildGetTempDataCommand(devid, ref commands, ref cmdCount);
                     break;
                 default:
@@ -1525,7 +1525,7 @@ namespace HUMS.ObcuCommand
 
             BuildSetTimeCommand(devid, ref commands, ref cmdCount);
 
-            if (ObcuDeviceConfiguration.DeviceType((uint)devid) == OBCU_DeviceType.DualTach)
+            if (ObcuDeviceConfiguration.DeviceType((uint)devid) == OBCU_DeviceType.Dual_Tach)
             {
                 List<ushort> regimeFlags = ObcuDeviceConfiguration.RegimeFlags((uint)devid);
 
@@ -1646,7 +1646,7 @@ namespace HUMS.ObcuCommand
             CmdProcParameterItem key3 = null;
             bool slave = false;
 
-            if (ObcuDeviceConfiguration.DeviceType((uint)devid) == OBCU_DeviceType.TrackerIf)
+            if (ObcuDeviceConfiguration.DeviceType((uint)devid) == OBCU_DeviceType.Tracker)
             {
                 slave = true;
             }
@@ -1783,7 +1783,7 @@ namespace HUMS.ObcuCommand
             {
                 cmd.responseProcessor = new ParameterResult();
             }
-            else if (devType == OBCU_DeviceType.LsssImpact)
+            else if (devType == OBCU_DeviceType.Impact_Accel)
             {
                 cmd.responseProcessor = new ImpactResult();
             }
@@ -3049,11 +3049,11 @@ namespace HUMS.ObcuCommand
 
             if (deviceName.Contains("High-Speed"))
             {
-                deviceType = OBCU_DeviceType.HSSS;
+                deviceType = OBCU_DeviceType.HS_Accel;
             }
             else if (deviceName.Contains("Low-Speed"))
             {
-                deviceType = OBCU_DeviceType.LsssAccelerometer;
+                deviceType = OBCU_DeviceType.LS_Accel;
             }
             else if (deviceName.Contains("Tach"))
             {
@@ -5286,7 +5286,7 @@ namespace HUMS.ObcuCommand
             if (CommandProgress != null)
             {
                 CommandProgressEventArgs args = new CommandProgressEventArgs();
-                args.progressResult = CommandProgressType.Restart;
+                args.progressResult = CommandProgressType.CommandTerminated;
                 args.Message = log.LogMessage(null, "Command processing aborted due to failure.");
                 CommandProgress.ReportProgress(this, args);
             }
@@ -5297,7 +5297,7 @@ namespace HUMS.ObcuCommand
             if (CommandProgress != null)
             {
                 CommandProgressEventArgs args = new CommandProgressEventArgs();
-                args.progressResult = CommandProgressType.Restart;
+                args.progressResult = CommandProgressType.CommandTerminated;
                 args.Message = log.LogMessage(null, msg);
                 CommandProgress.ReportProgress(this, args);
             }
@@ -5308,7 +5308,7 @@ namespace HUMS.ObcuCommand
             if (CommandProgress != null)
             {
                 CommandProgressEventArgs args = new CommandProgressEventArgs();
-                args.progressResult = CommandProgressType.Restart;
+                args.progressResult = CommandProgressType.CommandAborted;
                 args.Message = log.LogMessage(null, "Command processing aborted by user.");
                 CommandProgress.ReportProgress(this, args);
             }
@@ -5319,7 +5319,7 @@ namespace HUMS.ObcuCommand
             if (CommandProgress != null)
             {
                 CommandProgressEventArgs args = new CommandProgressEventArgs();
-                args.progressResult = CommandProgressType.Ok;
+                args.progressResult = CommandProgressType.CommandInProgress;
                 args.Message = msg;
                 CommandProgress.ReportProgress(this, args);
             }
@@ -5330,7 +5330,7 @@ namespace HUMS.ObcuCommand
             if (CommandProgress != null)
             {
                 CommandProgressEventArgs args = new CommandProgressEventArgs();
-                args.progressResult = CommandProgressType.ClearInformation;
+                args.progressResult = CommandProgressType.CommandProgressClear;
                 args.Message = String.Empty;
                 CommandProgress.ReportProgress(this, args);
             }
@@ -5347,11 +5347,11 @@ namespace HUMS.ObcuCommand
             {
                 if (ContinuousMode == false)
                 {
-                    args.progressResult = CommandProgressType.SuccessRestart;
+                    args.progressResult = CommandProgressType.CommandComplete;
                 }
                 else
                 {
-                    args.progressResult = CommandProgressType.Ok;
+                    args.progressResult = CommandProgressType.CommandInProgress;
                 }
 
                 if (cmd.command == HUMS_Command_Code.HUMSCMD_DELAY)
@@ -5379,11 +5379,11 @@ namespace HUMS.ObcuCommand
             {
                 if (ContinuousMode == false)
                 {
-                    args.progressResult = CommandProgressType.ErrorRestart;
+                    args.progressResult = CommandProgressType.CommandFailed;
                 }
                 else
                 {
-                    args.progressResult = CommandProgressType.Error;
+                    args.progressResult = CommandProgressType.CommandFailed;
                 }
 
                 if (cmd.status == Command.ResponseStatus.Timeout)
@@ -5440,7 +5440,7 @@ namespace HUMS.ObcuCommand
             {
                 cmd = state.currentCommand;
 
-                if (e.receiveResult == ReceiveResponseType.Received)
+                if (e.receiveResult == ReceiveResponseType.Ok)
                 {
                     if (state.threadReceiveCount + e.receiveCount >= state.threadReceiveBuffer.Length)
                     {
@@ -5463,7 +5463,7 @@ namespace HUMS.ObcuCommand
                         }
                     }
                 }
-                else if (e.receiveResult == ReceiveResponseType.Timeout)
+                else if (e.receiveResult == ReceiveResponseType.RequestTimedOut)
                 {
                     cmd.response = null;
                     cmd.status = Command.ResponseStatus.Timeout;

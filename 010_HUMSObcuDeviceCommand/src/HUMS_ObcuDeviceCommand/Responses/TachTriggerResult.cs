@@ -1,9 +1,9 @@
 using System;
 using HUMS.Common;
-using HUMS.Communication;
+using HUMS.ObcuCommunication;
 using HUMS.ErrorLog;
 using HUMS.ObcuCommand;
-using HUMS.Events;
+using HUMS.ObcuEvents;
 
 namespace HUMS.ObcuCommand
 {

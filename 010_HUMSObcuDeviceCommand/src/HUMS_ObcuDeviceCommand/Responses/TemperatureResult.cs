@@ -1,8 +1,8 @@
 using System;
 using HUMS.Common;
-using HUMS.Communication;
+using HUMS.ObcuCommunication;
 using HUMS.ObcuCommand;
-using HUMS.Events;
+using HUMS.ObcuEvents;
 
 namespace HUMS.ObcuCommand
 {

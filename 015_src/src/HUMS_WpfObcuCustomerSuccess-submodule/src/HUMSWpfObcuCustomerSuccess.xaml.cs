@@ -118,24 +118,27 @@ namespace HUMS.WpfDisplay
                 // color the line
                 tr.ApplyPropertyValue(TextElement.ForegroundProperty, (SolidColorBrush)Application.Current.Resources["HumsHighlightTextBrush"]);
 
-                if ((e.progressResult == CommandProgressType.COMMAND_FAIL) && (e.LastCommand == true))
+                if (((e.progressResult == CommandProgressType.CommandFailed) || (e.progressResult == CommandProgressType.CommandComplete)) && (e.LastCommand == true))
                 {
                     Send_Button.IsEnabled = true;
                     Abort_Button.Visibility = Visibility.Hidden;
                     cmdStatusBusy.Visibility = Visibility.Hidden;
                 }
-                if ((e.progressResult == CommandProgressType.SYSTEM_FAIL) || (e.progressResult == CommandProgressType.INVALID_COMMAND))
+                if ((e.progressResult == CommandProgressType.CommandTerminated) || (e.progressResult == CommandProgressType.CommandInvalid))
                 {
                     Send_Button.IsEnabled = true;
                     Abort_Button.Visibility = Visibility.Hidden;
                     cmdStatusBusy.Visibility = Visibility.Hidden;
                     tr.ApplyPropertyValue(System.Windows.Documents.TextElement.ForegroundProperty, System.Windows.Media.Brushes.Red);
                 }
-                if (e.progressResult == CommandProgressType.SYSTEM_ABORT)
+                if (e.progressResult == CommandProgressType.CommandAborted)
                 {
+                    Send_Button.IsEnabled = true;
+                    Abort_Button.Visibility = Visibility.Hidden;
+                    cmdStatusBusy.Visibility = Visibility.Hidden;
                     tr.ApplyPropertyValue(TextElement.ForegroundProperty, Brushes.Red);
                 }
-                if (e.progressResult == CommandProgressType.CLEAR)
+                if (e.progressResult == CommandProgressType.CommandProgressClear)
                 {
                     cmdResponseBox.Document.Blocks.Clear();
                 }
@@ -224,7 +227,7 @@ namespace HUMS.WpfDisplay
 
                         commandGrid.Children.Add(commandLabel);
 
-                        if (dpi.fieldCode == CommandDisplayParameterFieldCode.CheckBox)
+                        if (dpi.fieldCode == CommandDisplayParameterFieldCode.CDP_CheckBox)
                         {
                             CheckBox commandCheckBox = new CheckBox();
                             commandCheckBox.Tag = dpi;
@@ -245,7 +248,7 @@ namespace HUMS.WpfDisplay
                             commandCheckBox.SetValue(Grid.ColumnProperty, 1);
                             commandGrid.Children.Add(commandCheckBox);
                         }
-                        else if (dpi.fieldCode == CommandDisplayParameterFieldCode.TextBox)
+                        else if (dpi.fieldCode == CommandDisplayParameterFieldCode.CDP_Text)
                         {
                             TextBox commandTextBox = new TextBox();
                             commandTextBox.HorizontalAlignment = HorizontalAlignment.Left;
@@ -274,7 +277,7 @@ namespace HUMS.WpfDisplay
                             commandTextBox.SetValue(Grid.ColumnProperty, 1);
                             commandGrid.Children.Add(commandTextBox);
                         }
-                        else if (dpi.fieldCode == CommandDisplayParameterFieldCode.PasswordBox)
+                        else if (dpi.fieldCode == CommandDisplayParameterFieldCode.CDP_SecureText)
                         {
                             PasswordBox commandPasswordBox = new PasswordBox();
                             commandPasswordBox.HorizontalAlignment = HorizontalAlignment.Left;
@@ -297,7 +300,7 @@ namespace HUMS.WpfDisplay
                             commandPasswordBox.SetValue(Grid.ColumnProperty, 1);
                             commandGrid.Children.Add(commandPasswordBox);
                         }
-                        else if (dpi.fieldCode == CommandDisplayParameterFieldCode.ComboBox)
+                        else if (dpi.fieldCode == CommandDisplayParameterFieldCode.CDP_SampleRateCombo_HighSpeed)
                         {
                             SampleRateCombo sampleRateCombo = new SampleRateCombo();
                             sampleRateCombo.Tag = dpi;
@@ -307,7 +310,7 @@ namespace HUMS.WpfDisplay
                             sampleRateCombo.SetValue(Grid.ColumnProperty, 1);
                             commandGrid.Children.Add(sampleRateCombo);
                         }
-                        else if (dpi.fieldCode == CommandDisplayParameterFieldCode.TriaxComboBox)
+                        else if (dpi.fieldCode == CommandDisplayParameterFieldCode.CDP_SampleRateCombo_Triax)
                         {
                             SampleRateComboTriax sampleRateComboTriax = new SampleRateComboTriax();
                             sampleRateComboTriax.Tag = dpi;
@@ -317,14 +320,14 @@ namespace HUMS.WpfDisplay
                             sampleRateComboTriax.SetValue(Grid.ColumnProperty, 1);
                             commandGrid.Children.Add(sampleRateComboTriax);
                         }
-                        else if (dpi.fieldCode == CommandDisplayParameterFieldCode.FileDialog)
+                        else if (dpi.fieldCode == CommandDisplayParameterFieldCode.CDP_FileDlg)
                         {
                             Control fileDialog = GetFileDialog(dpi);
                             fileDialog.SetValue(Grid.RowProperty, gridIdx);
                             fileDialog.SetValue(Grid.ColumnProperty, 1);
                             commandGrid.Children.Add(fileDialog);
                         }
-                        else if (dpi.fieldCode == CommandDisplayParameterFieldCode.OBCUNames)
+                        else if (dpi.fieldCode == CommandDisplayParameterFieldCode.CDP_DeviceTypeCombo)
                         {
                             string[] obcunames = HWConfiguration.HardwareNames();
 
@@ -354,7 +357,7 @@ namespace HUMS.WpfDisplay
                             }
                             commandGrid.Children.Add(devTypeCombo);
                         }
-                        else if (dpi.fieldCode == CommandDisplayParameterFieldCode.SensorNames)
+                        else if (dpi.fieldCode == CommandDisplayParameterFieldCode.CDP_DeviceTypeCombo_AutoSelectProcessor)
                         {
                             string[] sensornames = HWConfiguration.SensorNames();
 
@@ -457,7 +460,7 @@ namespace HUMS.WpfDisplay
             OpenFileDlg dlg = new OpenFileDlg();
 
             dlg.Tag = cpi;
-            dlg.FileNameChange += new OpenFileDlg.FileChangeEventHandler(dlg_FileNameChange);
+            dlg.FileNameChange += new OpenFileDlg_FileChangeEventHandler(dlg_FileNameChange);
             
             return dlg;
         }
@@ -615,17 +618,17 @@ namespace HUMS.WpfDisplay
                             item.ParameterValue = DateTime.Parse(((TextBox)item.parameterControl).Text);
                         }
 
-                        if (item.ParameterType == TypeCode.String && item.fieldCode == CommandDisplayParameterFieldCode.TextBox)
+                        if (item.ParameterType == TypeCode.String && item.fieldCode == CommandDisplayParameterFieldCode.CDP_Text)
                         {
                             item.ParameterValue = ((TextBox)item.parameterControl).Text;
                         }
 
-                        if (item.ParameterType == TypeCode.String && item.fieldCode == CommandDisplayParameterFieldCode.OBCUNames)
+                        if (item.ParameterType == TypeCode.String && item.fieldCode == CommandDisplayParameterFieldCode.CDP_DeviceTypeCombo)
                         {
                             item.ParameterValue = ((ComboBox)item.parameterControl).SelectedValue;
                         }
                         
-                        if(item.ParameterType == TypeCode.String && item.fieldCode == CommandDisplayParameterFieldCode.PasswordBox)
+                        if(item.ParameterType == TypeCode.String && item.fieldCode == CommandDisplayParameterFieldCode.CDP_SecureText)
                         {
                             item.ParameterValue = ((PasswordBox)item.parameterControl).Password;
                         }
@@ -633,7 +636,7 @@ namespace HUMS.WpfDisplay
                     }
                 }
 
-                if (currentCommand.commandCode == MetaCommandCode.METACMD_DISCOVER)
+                if (currentCommand.commandCode == MetaCommandCode.ProgramSensorAutoProtected)
                 {
                     CommandDisplayParameterItem pinItem = currentCommand.parameterList[3];
 

@@ -638,7 +638,7 @@ namespace HUMS.ObcuCommand
             command = c;
             cmdParam = p;
             devIsTach = false;
-            bitDevType = OBCU_DeviceType.OBCU_DEV_NORMAL;
+            bitDevType = OBCU_DeviceType.Unknown;
             retryCount = 3;	// default 3
             responseTimeout = 5;
             forceTotalFailure = false;
