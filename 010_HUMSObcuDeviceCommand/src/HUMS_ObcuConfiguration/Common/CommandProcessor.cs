@@ -191,7 +191,7 @@ namespace HUMS.ObcuCommand
                     }
 
                     CmdProcParameterItem param = new CmdProcParameterItem("Ping Count", TypeCode.Int32, 1024);
-                    cmdparam.Add(2, param);
+                    cmdparam[1] = param;
 
                     for (int i = 0; i < (int)devices.Count; i++ )
                     {
@@ -3513,7 +3513,7 @@ namespace HUMS.ObcuCommand
                             }
                             else
                             {
-                                ReportCommandResult(cmd, (cmdTraverse == CmdState.commands.Count), true);
+                                ReportCommandResult(cmd, false, true);
                             }
                         }
                         cmdTraverse++;
@@ -3637,7 +3637,7 @@ namespace HUMS.ObcuCommand
                     if (cmd.status == Command.ResponseStatus.Success)
                     {
                         keepProbing = false;
-                        ReportCommandResult(cmd, true, false);
+                        ReportCommandResult(cmd, !resetToZero, false);
                         respAddr = cmd.devId;
                     }
                     else if (traverseDevId == 0xFFFF)
@@ -3702,7 +3702,7 @@ namespace HUMS.ObcuCommand
                         // Process the results...
                         if (cmd.status == Command.ResponseStatus.Success)
                         {
-                            ReportCommandResult(cmd, true, false);
+                            ReportCommandResult(cmd, traverse == cmdCount - 1, false);
                         }
                         else
                         {
