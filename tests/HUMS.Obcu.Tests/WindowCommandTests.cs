@@ -164,6 +164,9 @@ namespace HUMS.Obcu.Tests
             job.CmdDef.AbortCommand();
             Assert.EndsWith("Command processing aborted by user.", job.WaitForEnd(start).TrimEnd());
             Assert.Equal(CommandProgressType.CommandAborted, Last.progressResult);
+            int sent = job.StandIn.RequestsWithCode(SimDevice.FORCE_REPROGRAM).Count;
+            Thread.Sleep(1500);
+            Assert.Equal(sent, job.StandIn.RequestsWithCode(SimDevice.FORCE_REPROGRAM).Count);
         }
     }
 }
