@@ -39,15 +39,22 @@ namespace HUMS.Stubs
             for (int i = 0; i < s.Length; i++)
                 s[i] = (float)(Amplitude * Math.Sin(2 * Math.PI * SignalHz * i / SampleRate));
             Samples = s;
-            Crossings = new List<float>();
-            for (int i = 1; i < s.Length; i++)
-            {
-                if (s[i - 1] < 0 && s[i] >= 0)
-                    Crossings.Add(i / SampleRate);
-            }
+            Crossings = ZeroCrossings();
             acqDone = DateTime.UtcNow.AddSeconds(AcqSeconds + 1.5);
             Record('i', 2, string.Format("Acquired {0} samples at {1} per second", s.Length, SampleRate));
             return null;
+        }
+
+        /// <summary>The times (seconds) at which the samples kept cross zero rising.</summary>
+        List<float> ZeroCrossings()
+        {
+            List<float> zc = new List<float>();
+            for (int i = 1; i < Samples.Length; i++)
+            {
+                if (Samples[i - 1] < 0 && Samples[i] >= 0)
+                    zc.Add(i / SampleRate);
+            }
+            return zc;
         }
 
         [Handles(GET_ACQ_STATE)]
@@ -72,7 +79,8 @@ namespace HUMS.Stubs
                 }
                 Analysis["RMS"] = (float)Math.Sqrt(sq / Samples.Length);
                 Analysis["PK"] = (float)peak;
-                Analysis["FREQ"] = Crossings.Count > 1 ? (Crossings.Count - 1) / (Crossings[Crossings.Count - 1] - Crossings[0]) : 0;
+                List<float> zc = ZeroCrossings();
+                Analysis["FREQ"] = zc.Count > 1 ? (zc.Count - 1) / (zc[zc.Count - 1] - zc[0]) : 0;
             }
             anaDone = DateTime.UtcNow.AddSeconds(0.5);
             return null;

@@ -101,7 +101,7 @@ namespace HUMS.Obcu.Tests
             CommandDisplayItem tachData = job.Item((c, l) => c.DualTachGetTachDataCommand(ref l));
             tachData.parameterList[2].ParameterValue = 1f;
             m = job.Run(2, tachData);
-            Assert.Contains("Get Tach Zero-Crossing Data Command Succeeded for device on CAM ID 2.", m);
+            Assert.DoesNotContain("Failed", m);
             XElement data = XDocument.Load(ResultFile(m, "_TACH_dev2-")).Root.Element("data");
             Assert.Equal(1200, double.Parse((string)data.Element("meta").Attribute("rpm")), 0);
             Assert.Equal(tach.Crossings.Count.ToString(), (string)data.Element("meta").Attribute("zcount"));

@@ -136,6 +136,7 @@ namespace HUMS.ObcuCommand
         private void Open(ref CommandThreadState cts)
         {
             StringBuilder fileName = new StringBuilder(1024);
+            anrString.Clear();
 
             fileName.Append(dataFilePath);
             fileName.Append(ObcuIdentityConfiguration.FileFriendlyName);
