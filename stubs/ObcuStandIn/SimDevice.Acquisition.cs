@@ -82,7 +82,7 @@ namespace HUMS.Stubs
                 List<float> zc = ZeroCrossings();
                 Analysis["FREQ"] = zc.Count > 1 ? (zc.Count - 1) / (zc[zc.Count - 1] - zc[0]) : 0;
             }
-            anaDone = DateTime.UtcNow.AddSeconds(0.5);
+            anaDone = DateTime.UtcNow.AddSeconds(analysisError == 0 ? 0.5 : 0);   // without samples it fails at once
             return null;
         }
 

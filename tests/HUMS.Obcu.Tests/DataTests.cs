@@ -61,9 +61,15 @@ namespace HUMS.Obcu.Tests
         [Fact]
         public void AnalysisOfTheHeldSamplesStatusAndResultsOnceAndContinuous()
         {
+            CommandDisplayItem analyse = job.Item((c, l) => c.AnalysisCommand(ref l)), status = job.Item((c, l) => c.GetAnalysisStatusCommand(ref l));
+            Assert.Contains("Perform Analysis Command Sent.", job.Run(1, analyse));
+            string m = job.Run(1, status);
+            Assert.Contains("Analysis failed with Error: '1'.", m);     // nothing acquired yet
+            Assert.Contains("Get Analysis Status Command Failed for device on CAM ID 1.", m);
+
             WriteRaw();
-            Assert.Contains("Perform Analysis Command Sent.", job.Run(1, job.Item((c, l) => c.AnalysisCommand(ref l))));
-            string m = job.Run(1, job.Item((c, l) => c.GetAnalysisStatusCommand(ref l)));
+            job.Run(1, analyse);
+            m = job.Run(1, status);
             Assert.Contains("Analysis is Complete.", m);
             Assert.Contains("Get Analysis Status Command Succeeded for device on CAM ID 1.", m);
 
@@ -89,6 +95,10 @@ namespace HUMS.Obcu.Tests
         [Fact]
         public void WrittenTachDataIsReadBackAsText()
         {
+            CommandDisplayItem read = job.Item((c, l) => c.GetTachDataCommand(ref l));
+            read.parameterList[1].ParameterValue = true;
+            Assert.Contains("The Tachometer Data is not valid.", job.Run(2, read));     // nothing measured yet
+
             float[] zc = Enumerable.Range(1, 1100).Select(i => i * 0.05f).ToArray();
             string file = Path.GetFullPath("tach-in.txt");
             File.WriteAllLines(file, new[] { "0", "1300", "5859", "1100" }.Concat(zc.Select(v => v.ToString("R"))));
@@ -99,8 +109,7 @@ namespace HUMS.Obcu.Tests
             Assert.Contains("Set Tach Zero-Crossing Data Command Sent.", m);
             Assert.Equal(zc, job.StandIn.Device(2).Crossings);
 
-            CommandDisplayItem read = job.Item((c, l) => c.GetTachDataCommand(ref l));
-            read.parameterList[1].ParameterValue = true;
+            Thread.Sleep(1000);     // result files are named by the second
             m = job.Run(2, read);
             Assert.Contains("Get Tach Zero-Crossing Data Command Succeeded for device on CAM ID 2.", m);
             XElement data = XDocument.Load(AcquisitionTests.ResultFile(m, "_TACH_dev2-")).Root.Element("data");
