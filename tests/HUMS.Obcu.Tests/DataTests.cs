@@ -55,7 +55,7 @@ namespace HUMS.Obcu.Tests
             m = job.Run(1, read);
             byte[] data = Convert.FromBase64String(XDocument.Load(AcquisitionTests.ResultFile(m, "_RAW_dev1-")).Root.Element("data").Value);
             Assert.Equal(values, Enumerable.Range(0, data.Length / 4).Select(i => SimDevice.GetF32(data, i * 4)));
-            Assert.Equal(2 * 2, job.StandIn.RequestsWithCode(SimDevice.GET_RAWDATA).Count);
+            Assert.Equal(4, job.StandIn.RequestsWithCode(SimDevice.GET_RAWDATA).Count);    // two packets per read
         }
 
         [Fact]
@@ -83,7 +83,7 @@ namespace HUMS.Obcu.Tests
             results.parameterList[1].ParameterValue = true;
             int start = job.Events.Count;
             job.CmdDef.SendCommand(1, results);
-            while (!job.Messages(start).Contains("Pass Count: 3"))
+            for (int i = 0; i < 100 && !job.Messages(start).Contains("Pass Count: 3"); i++)
                 Thread.Sleep(100);
             job.CmdDef.AbortCommand();
             m = job.WaitForEnd(start);
