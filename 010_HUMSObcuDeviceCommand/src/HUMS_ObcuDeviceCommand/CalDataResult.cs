@@ -98,6 +98,7 @@ namespace HUMS.ObcuCommand
                         string.Format("AnalogCalibration_{0}", StringUtilities.MakeUTCTimeString(DateTime.Now));
 
             String outputFile = dataFilePath + fileName + ".txt";
+            Directory.CreateDirectory(dataFilePath);
 
             textFile = new StreamWriter(
                           File.Open(outputFile, FileMode.OpenOrCreate, FileAccess.Write) );

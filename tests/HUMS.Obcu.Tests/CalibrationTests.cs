@@ -1,0 +1,94 @@
+using System;
+using System.IO;
+using System.Linq;
+using HUMS.AppConfiguration;
+using HUMS.ObcuDisplayModel;
+using HUMS.Stubs;
+using Xunit;
+
+namespace HUMS.Obcu.Tests
+{
+    /// <summary>L16 analog calibration, L17 high-speed sensor test and calibration.</summary>
+    public class CalibrationTests : IDisposable
+    {
+        readonly JobRunner job = new JobRunner();
+
+        public void Dispose()
+        {
+            job.Dispose();
+        }
+
+        string Start(ushort devId, Action<CommandDefinition, CommandDisplayList> builder, params string[] popups)
+        {
+            int start = job.Events.Count;
+            job.CmdDef.SendCommand(devId, job.Item(builder));
+            foreach (string caption in popups) Person.Click(caption);
+            return job.WaitForEnd(start);
+        }
+
+        static string NewestCalibrationFile()
+        {
+            return File.ReadAllText(new DirectoryInfo(Config.DataFilePath).GetFiles("AnalogCalibration_*.txt").OrderBy(f => f.LastWriteTimeUtc).Last().FullName);
+        }
+
+        [Fact]
+        public void AnalogCalibrationCollectsZeroThenStopsAtTheSignalGenerator()
+        {
+            SimDevice analog = job.StandIn.Device(3);
+            string messages = Start(3, (c, l) => c.AnalogCalibration(ref l), "Calibration 0 Collect", "Signal Generator On");
+
+            Assert.Contains("Sending Collect 0 Data Command on CAM ID: 3", messages);
+            Assert.Contains("ERROR - Analog Calibration Process Failed on CAM ID: 3.", messages);
+            Assert.Equal(new[] { -0.05f, 0.03f }, analog.CalOffset);
+            Assert.Contains("<asmcnfg", analog.Configs[0]);
+            Assert.Contains("<acqcfg", analog.Configs[1]);
+            Assert.Empty(job.StandIn.RequestsWithCode(SimDevice.START_ANACAL_S2));
+        }
+
+        [Fact]
+        public void CalibrationDataIsSetReadBackAndReset()
+        {
+            SimDevice analog = job.StandIn.Device(3);
+            CommandDisplayItem set = job.Item((c, l) => c.SetCalDataCommand(ref l));
+            set.parameterList[1].ParameterValue = 1f;
+            set.parameterList[2].ParameterValue = 1.5f;
+            set.parameterList[3].ParameterValue = 0.25f;
+            Assert.Contains("Set Analog Calibration Data Command Succeeded for device on CAM ID 3.", job.Run(3, set));
+            Assert.Equal(1.5f, analog.CalScale[1]);
+
+            string messages = Start(3, (c, l) => c.GetCalDataCommand(ref l), "Calibration Value Warnings");
+            Assert.Contains("Channel 2 Scale:    1.5   [WARNING] : Scale value exceeds normal range", messages);
+            string file = NewestCalibrationFile();
+            Assert.Contains("CAM ID Programmed: 3", file);
+            Assert.Contains("Channel 1 Scale:    1\n", file);
+            Assert.Contains("Offset:    0.25\n", file);
+
+            Assert.Contains(" Command Succeeded for device on CAM ID 3.", job.Run(3, job.Item((c, l) => c.ResetAnalogCalibration(ref l))));
+            Assert.Equal(new[] { 1f, 1f }, analog.CalScale);
+            Assert.Equal(new[] { 0f, 0f }, analog.CalOffset);
+        }
+
+        [Fact]
+        public void OldAnalogFirmwareNeedsTheOldCommand()
+        {
+            job.StandIn.Device(3).OldCalFormat = true;
+            Start(3, (c, l) => c.GetCalDataCommand(ref l), "Use Other Command");
+            Assert.DoesNotContain("Channel 1 Scale", NewestCalibrationFile());
+
+            string messages = job.Run(3, job.Item((c, l) => c.GetOldCalDataCommand(ref l)));
+            Assert.Contains("Channel 8 Scale  , 1\n", messages);
+            Assert.Contains("Channel 2 Scale  , 1\n                 Offset , 0\n", NewestCalibrationFile());
+        }
+
+        [Fact]
+        public void AnalogInitSendsTimeAndConfiguration()
+        {
+            string messages = job.Run(3, job.Item((c, l) => c.AnalogInit(ref l)));
+            Assert.Contains("Set Device Time Command Sent.", messages);
+            Assert.Contains("Set Configuration Command Succeeded for device on CAM ID 3.", messages);
+            Assert.Single(job.StandIn.RequestsWithCode(0x0002));
+            Assert.Contains("<inputs>2</inputs>", job.StandIn.Device(3).Configs[0]);
+            Assert.Contains("<gain>1</gain>", job.StandIn.Device(3).Configs[1]);
+        }
+    }
+}
