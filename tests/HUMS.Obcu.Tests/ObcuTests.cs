@@ -1,0 +1,106 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using HUMS.AppConfiguration;
+using HUMS.Configuration;
+using HUMS.ObcuCommand;
+using HUMS.ObcuDisplayModel;
+using HUMS.Stubs;
+using Xunit;
+
+namespace HUMS.Obcu.Tests
+{
+    /// <summary>L18 OBCU commands: identity, serial number, location name, scripts, sensor ID probe, continuous ping.</summary>
+    public class ObcuTests : IDisposable
+    {
+        readonly JobRunner job = new JobRunner();
+
+        public void Dispose()
+        {
+            job.Dispose();
+        }
+
+        string WaitFor(string text, int seconds = 60)
+        {
+            DateTime limit = DateTime.Now.AddSeconds(seconds);
+            while (!job.Messages().Contains(text))
+            {
+                if (DateTime.Now > limit) throw new TimeoutException(text + " not seen: " + job.Messages());
+                Thread.Sleep(100);
+            }
+            return job.Messages();
+        }
+
+        [Fact]
+        public void ObcuIdentityAndLocationNameAreStoredAndNameTheResultFiles()
+        {
+            try
+            {
+                CommandDisplayItem item = job.Item((c, l) => c.SetOBCUIdentCommand(ref l));
+                Assert.Equal("Site", item.parameterList[1].ParameterValue);
+                item.parameterList[1].ParameterValue = "Fleet A";
+                item.parameterList[2].ParameterValue = "Tail 7";
+                Assert.Contains("Set OBCU Identity Command Completed for device on CAM ID OBCU.", job.Run(0xFF00, item));
+                Assert.Contains("site=\"Fleet A\" location=\"Tail 7\"", File.ReadAllText(ObcuIdentityConfiguration.FileName));
+                Assert.Equal("fleeta_tail7", ObcuIdentityConfiguration.FileFriendlyName);
+
+                item.parameterList[2].ParameterValue = null;
+                Assert.Contains("Set OBCU Identity Command Failed for device on CAM ID OBCU.", job.Run(0xFF00, item));
+
+                job.CmdDef.SetLocationName("Fleet B", "Tail 9");
+                string site = null, location = null;
+                job.CmdDef.GetLocationName(ref site, ref location);
+                Assert.Equal("Fleet B/Tail 9", site + "/" + location);
+                Assert.Equal("Fleet B : Tail 9", job.CmdDef.GetLocationDisplayName());
+                Assert.Contains("location=\"Tail 9\"", File.ReadAllText(ObcuIdentityConfiguration.FileName));
+            }
+            finally
+            {
+                job.CmdDef.SetLocationName("Site", "Rig");
+            }
+        }
+
+        [Fact]
+        public void ObcuSerialNumberIsStored()
+        {
+            CommandDisplayItem item = job.Item((c, l) => c.SetSerialNumberCommand(ref l));
+            try
+            {
+                item.parameterList[1].ParameterValue = "SN-4711";
+                Assert.Contains("Set OBCU Serial Number Command Completed for device on CAM ID OBCU.", job.Run(0xFF00, item));
+                Assert.Contains("serialNumber=\"SN-4711\"", File.ReadAllText(ObcuSerialNumberConfiguration.FileName));
+            }
+            finally
+            {
+                item.parameterList[1].ParameterValue = "0001";
+                job.Run(0xFF00, item);
+            }
+        }
+
+        [Fact]
+        public void ProbeSensorIdTriesEveryCamIdInTurn()
+        {
+            CommandDisplayItem probe = job.Item((c, l) => c.SensorIdProbeCommand(ref l));
+            probe.parameterList[2].ParameterValue = true;
+            string messages = job.Run(0, probe);
+            Assert.Contains("Ping Command Timed Out for device on CAM ID 0.", messages);
+            Assert.EndsWith("Ping Command Succeeded for device on CAM ID 1.", messages.TrimEnd());
+            Assert.Equal(new ushort[] { 0, 1 }, job.StandIn.RequestsWithCode(SimDevice.PING).Select(r => r.Destination));
+        }
+
+        [Fact]
+        public void ContinuousDevicePingRunsUntilAborted()
+        {
+            job.CmdDef.SendCommand(0, job.Item((c, l) => c.ContinuousPingCommand(ref l)));
+            WaitFor("Pass Count: 2");
+            job.CmdDef.AbortCommand();
+            string messages = WaitFor("Command processing aborted by user.");
+            foreach (ushort id in new ushort[] { 1, 2, 3, 0xFF00 })
+                Assert.Contains(string.Format("Ping Command Succeeded for device on CAM ID {0}.", id), messages);
+            int sent = job.StandIn.RequestsWithCode(SimDevice.PING).Count;
+            Thread.Sleep(1500);
+            Assert.Equal(sent, job.StandIn.RequestsWithCode(SimDevice.PING).Count);
+        }
+    }
+}
