@@ -37,7 +37,7 @@ namespace HUMS.Stubs
                 return null;
             float[] s = new float[(int)(SampleRate * AcqSeconds)];
             for (int i = 0; i < s.Length; i++)
-                s[i] = (float)(Amplitude * Math.Sin(2 * Math.PI * SignalHz * i / SampleRate));
+                s[i] = (float)(Gravity + Amplitude * Math.Sin(2 * Math.PI * SignalHz * i / SampleRate));
             Samples = s;
             Crossings = new List<float>();
             for (int i = 1; i < s.Length; i++)

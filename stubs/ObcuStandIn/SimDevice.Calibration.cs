@@ -1,32 +1,19 @@
 // Stand-in for an analog sensor's calibration (hardware), not product code.
 // Each input channel has its own gain and offset error; collect 0 (signal off) measures the offset, collect 100
 // (calibration signal on) the gain, and the device keeps scale = 1 / gain and offset = -offset per channel.
-// Also the device configuration it is sent (SET_CONFIG).
-using System.Collections.Generic;
-using System.Text;
 
 namespace HUMS.Stubs
 {
     public partial class SimDevice
     {
-        public const ushort SET_CONFIG = 0x0005, SET_CAL_DATA = 0x0023, GET_CAL_DATA = 0x0024, START_ANACAL_S1 = 0x0027,
+        public const ushort SET_CAL_DATA = 0x0023, GET_CAL_DATA = 0x0024, START_ANACAL_S1 = 0x0027,
             START_ANACAL_S2 = 0x0028, RESET_ANACAL_VALUES = 0x0029;
-
-        /// <summary>The configurations received, by kind (0 assembly, 1 device).</summary>
-        public readonly Dictionary<short, string> Configs = new Dictionary<short, string>();
 
         /// <summary>The input channels' gain and offset errors; their calibration (scale, offset).</summary>
         public float[] InputGain = { 1.02f, 0.98f }, InputOffset = { 0.05f, -0.03f };
         public float[] CalScale = { 1f, 1f }, CalOffset = { 0f, 0f };
         /// <summary>Firmware 1.1.15 and earlier answers GET_CAL_DATA with exactly 8 channels and no count.</summary>
         public bool OldCalFormat;
-
-        [Handles(SET_CONFIG)]
-        Reply SetConfig(Request req)
-        {
-            Configs[(short)GetU16(req.Payload, 0)] = Encoding.ASCII.GetString(req.Payload, 2, req.Payload.Length - 2);
-            return Reply.Ok();
-        }
 
         [Handles(SET_CAL_DATA)]
         Reply SetCalData(Request req)

@@ -90,5 +90,59 @@ namespace HUMS.Obcu.Tests
             Assert.Contains("<inputs>2</inputs>", job.StandIn.Device(3).Configs[0]);
             Assert.Contains("<gain>1</gain>", job.StandIn.Device(3).Configs[1]);
         }
+
+        // The person places the sensor axis up, answers the UP pop-up, turns it over at the DOWN pop-up.
+        void TurnSensorAndCollect(SimDevice sensor, int up = 1)
+        {
+            int read = job.StandIn.RequestsWithCode(SimDevice.GET_RAWDATA).Count;
+            sensor.Orientation = up;
+            Person.Click("Calibration UP Collect");
+            while (job.StandIn.RequestsWithCode(SimDevice.GET_RAWDATA).Count == read) System.Threading.Thread.Sleep(100);
+            sensor.Orientation = -up;
+            Person.Click("Calibration UP Collect");
+        }
+
+        [Fact]
+        public void NonPottedHighSpeedSensorPassesWithItsTuningFactor()
+        {
+            SimDevice sensor = job.StandIn.Device(1);
+            int start = job.Events.Count;
+            job.CmdDef.SendCommand(1, job.Item((c, l) => c.HiSpeedPrePottedTest(ref l)));
+            TurnSensorAndCollect(sensor);
+            Person.Click("Test Passed");
+            string messages = job.WaitForEnd(start, 120);
+            Assert.Contains("Hi Speed Pre-Pot Test Process Succeeded on CAM ID: 1.", messages);
+            Assert.Contains("Result file: 'data/hssu_CAL_Pos_DOWN_", messages);
+            Assert.Equal(5859f, SimDevice.GetF32(job.StandIn.RequestsWithCode(SimDevice.SET_ACQUISITION).Last().Payload, 0));
+
+            SimDevice.PutF32(sensor.MfgDescriptor, 13, 0.5f);
+            Assert.Contains("ERROR - Hi Speed Pre-Pot Test Process Failed on CAM ID: 1.",
+                Start(1, (c, l) => c.HiSpeedPrePottedTest(ref l), "Tuning Factor != 1"));
+        }
+
+        [Fact]
+        public void HighSpeedCalibrationWritesTheAcceptedTuningFactor()
+        {
+            SimDevice sensor = job.StandIn.Device(1);
+            int start = job.Events.Count;
+            job.CmdDef.SendCommand(1, job.Item((c, l) => c.HiSpeedCalibration(ref l)));
+            TurnSensorAndCollect(sensor);
+            Person.Click("High Speed Calibration Process PASSED.", "Yes");
+            Person.Click("High Speed Calibration Process PASSED.", "Submit");
+            Person.Click("Tuning Factor Set");
+            Assert.Contains("High Speed Calibration Process Complete", job.WaitForEnd(start, 120));
+            Assert.InRange(sensor.TuningFactor, 299.9f, 300.1f);
+            Assert.Equal(2, sensor.HwTarget);
+            Assert.False(sensor.Bootloader);
+
+            // calibrated upside down: refused, the identity stays
+            SimDevice.PutF32(sensor.MfgDescriptor, 13, 1f);
+            start = job.Events.Count;
+            job.CmdDef.SendCommand(1, job.Item((c, l) => c.HiSpeedCalibration(ref l)));
+            TurnSensorAndCollect(sensor, -1);
+            Person.Click("Incorrect Orientation");
+            Assert.Contains("ERROR - Hi Speed Calibration Process Failed on CAM ID: 1.", job.WaitForEnd(start, 120));
+            Assert.Equal(1f, sensor.TuningFactor);
+        }
     }
 }
