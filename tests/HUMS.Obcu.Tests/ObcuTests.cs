@@ -43,7 +43,7 @@ namespace HUMS.Obcu.Tests
                 item.parameterList[2].ParameterValue = "Tail 7";
                 Assert.Contains("Set OBCU Identity Command Completed for device on CAM ID OBCU.", job.Run(0xFF00, item));
                 Assert.Contains("site=\"Fleet A\" location=\"Tail 7\"", File.ReadAllText(ObcuIdentityConfiguration.FileName));
-                Assert.Equal("fleeta_tail7", ObcuIdentityConfiguration.FileFriendlyName);
+                Assert.Contains("Result file: 'data/fleeta_tail7_RAW_dev1-", job.Run(1, job.Item((c, l) => c.GetRawDataCommand(ref l))));
 
                 item.parameterList[2].ParameterValue = null;
                 Assert.Contains("Set OBCU Identity Command Failed for device on CAM ID OBCU.", job.Run(0xFF00, item));
@@ -101,6 +101,50 @@ namespace HUMS.Obcu.Tests
             int sent = job.StandIn.RequestsWithCode(SimDevice.PING).Count;
             Thread.Sleep(1500);
             Assert.Equal(sent, job.StandIn.RequestsWithCode(SimDevice.PING).Count);
+        }
+
+        [Fact]
+        public void ObcuScriptsRunOnceAndLeaveTheirFiles()
+        {
+            DateTime start = DateTime.Now.AddSeconds(-1);
+            job.CmdDef.SendCommand(0xFF00, job.Item((c, l) => c.ForceRunOBCUScriptsCommand(ref l)));
+            string messages = WaitFor("Run Command Scripts Command", 120);
+            Assert.Contains("Run Command Scripts Command Completed for device on CAM ID OBCU.", messages);
+            Assert.Contains("Get Analysis Data Command Succeeded for device on CAM ID 2.", messages);
+            string[] files = new DirectoryInfo(Config.DataFilePath).GetFiles("site_rig_*").Where(f => f.LastWriteTime >= start).Select(f => f.Name).ToArray();
+            Assert.Contains(files, f => f.StartsWith("site_rig_RAW_dev1-"));
+            Assert.Contains(files, f => f.StartsWith("site_rig_CI_ch1-"));
+            Assert.Contains(files, f => f.StartsWith("site_rig_EVNT_dev2-"));
+            Assert.Contains("<sr>5859</sr>", File.ReadAllText(Path.Combine(Config.DataFilePath, files.First(f => f.Contains("_RAW_dev1-")))));
+        }
+
+        int RunScriptsUntilStopped(Action<CommandDefinition, CommandDisplayList> builder, string mode)
+        {
+            CommandDisplayItem item = job.Item(builder);
+            job.CmdDef.SendCommand(0xFF00, item);
+            WaitFor("Run Command Scripts Command Completed for device on CAM ID OBCU.", 120);
+            Assert.Contains("Starting Command Scripts - " + mode, job.Messages());
+            int acquisitions = job.StandIn.RequestsWithCode(SimDevice.DO_ACQUISITION).Count;
+            Assert.Equal(1, job.StandIn.RequestsWithCode(SimDevice.GET_RAWDATA).Select(r => r.Destination).Distinct().Count());
+            item.parameterList[1].ParameterValue = 0u;
+            job.CmdDef.SendCommand(0xFF00, item);
+            WaitFor("Wait for the last script to complete.");
+            return acquisitions;
+        }
+
+        [Fact]
+        public void ObcuScriptsRunContinuouslyUntilStopped()
+        {
+            int acquisitions = RunScriptsUntilStopped((c, l) => c.ForceRunOBCUScriptsContCommand(ref l), "Continuous Mode");
+            Thread.Sleep(6000);
+            Assert.Equal(acquisitions, job.StandIn.RequestsWithCode(SimDevice.DO_ACQUISITION).Count);
+        }
+
+        [Fact]
+        public void ObcuScriptsRunAtTheirTimingUntilStopped()
+        {
+            RunScriptsUntilStopped((c, l) => c.ForceRunOBCUScriptsTimedCommand(ref l), "Timed Continuous Mode");
+            Assert.Equal(3, job.Messages().Split(new[] { "Run Command Scripts Command Completed" }, StringSplitOptions.None).Length);
         }
     }
 }
