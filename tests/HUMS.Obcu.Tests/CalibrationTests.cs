@@ -13,6 +13,13 @@ namespace HUMS.Obcu.Tests
     {
         readonly JobRunner job = new JobRunner();
 
+        public CalibrationTests()
+        {
+            // a calibration file read in the same second as an earlier one is written over it
+            foreach (string file in Directory.Exists(Config.DataFilePath) ? Directory.GetFiles(Config.DataFilePath, "AnalogCalibration_*.txt") : new string[0])
+                File.Delete(file);
+        }
+
         public void Dispose()
         {
             job.Dispose();
