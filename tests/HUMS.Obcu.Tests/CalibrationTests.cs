@@ -140,6 +140,7 @@ namespace HUMS.Obcu.Tests
             Assert.Contains("High Speed Calibration Process Complete", job.WaitForEnd(start, 120));
             Assert.InRange(sensor.TuningFactor, 299.9f, 300.1f);
             Assert.Equal(2, sensor.HwTarget);
+            Assert.False(sensor.Terminated || sensor.SlewRateSlow);
             Assert.False(sensor.Bootloader);
 
             // calibrated upside down: refused, the identity stays

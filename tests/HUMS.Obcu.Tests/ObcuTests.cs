@@ -125,7 +125,7 @@ namespace HUMS.Obcu.Tests
             WaitFor("Run Command Scripts Command Completed for device on CAM ID OBCU.", 120);
             Assert.Contains("Starting Command Scripts - " + mode, job.Messages());
             int acquisitions = job.StandIn.RequestsWithCode(SimDevice.DO_ACQUISITION).Count;
-            Assert.Equal(1, job.StandIn.RequestsWithCode(SimDevice.GET_RAWDATA).Select(r => r.Destination).Distinct().Count());
+            Assert.Single(job.StandIn.RequestsWithCode(SimDevice.GET_RAWDATA).Select(r => r.Destination).Distinct());
             item.parameterList[1].ParameterValue = 0u;
             job.CmdDef.SendCommand(0xFF00, item);
             WaitFor("Wait for the last script to complete.");

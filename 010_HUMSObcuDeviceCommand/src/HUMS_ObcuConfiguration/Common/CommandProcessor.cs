@@ -5195,6 +5195,8 @@ namespace HUMS.ObcuCommand
                                     Command.AddParameter(ref param, ref paramoffset, reserved);
                                     Command.AddParameter(ref param, ref paramoffset, sensorMfgInfo.ManufactureDate);
                                     Command.AddParameter(ref param, ref paramoffset, tuneBits);
+                                    Command.AddParameter(ref param, ref paramoffset, sensorMfgInfo.Terminated);
+                                    Command.AddParameter(ref param, ref paramoffset, sensorMfgInfo.SlewRateSlow);
 
                                     for (int rem = paramoffset; rem < hwDef.fixedSize; rem++)
                                     {
