@@ -118,6 +118,19 @@ namespace HUMS.Obcu.Tests
             Assert.Contains("<sr>5859</sr>", File.ReadAllText(Path.Combine(Config.DataFilePath, files.First(f => f.Contains("_RAW_dev1-")))));
         }
 
+        [Fact]
+        public void AScriptRateNotValidForAHighSpeedSensorIsRefused()
+        {
+            string badRate = "HUMS_ObcuDevConfig_BadRate.xml";
+            File.WriteAllText(Config.ConfigPath + badRate, File.ReadAllText(Config.ConfigPath + JobRunner.ConfigName).Replace("sampcode=\"5859\"", "sampcode=\"5000\""));
+            Assert.True(ObcuDeviceConfiguration.ReadConfig(badRate, true));
+            int logged = File.ReadAllText("log/OBCU_SIM.log").Length;
+            job.CmdDef.SendCommand(0xFF00, job.Item((c, l) => c.ForceRunOBCUScriptsCommand(ref l)));
+            WaitFor("Run Command Scripts Command", 120);
+            Assert.Empty(job.StandIn.RequestsWithCode(SimDevice.SET_ACQUISITION));
+            Assert.Contains("Sample Rate '5000' is invalid for Device on CAM ID '1'.", File.ReadAllText("log/OBCU_SIM.log").Substring(logged));
+        }
+
         int RunScriptsUntilStopped(Action<CommandDefinition, CommandDisplayList> builder, string mode)
         {
             CommandDisplayItem item = job.Item(builder);
