@@ -25,14 +25,6 @@ namespace HUMS.Obcu.Tests
             job.Dispose();
         }
 
-        string Start(ushort devId, Action<CommandDefinition, CommandDisplayList> builder, params string[] popups)
-        {
-            int start = job.Events.Count;
-            job.CmdDef.SendCommand(devId, job.Item(builder));
-            foreach (string caption in popups) Person.Click(caption);
-            return job.WaitForEnd(start);
-        }
-
         static string NewestCalibrationFile()
         {
             return File.ReadAllText(new DirectoryInfo(Config.DataFilePath).GetFiles("AnalogCalibration_*.txt").OrderBy(f => f.LastWriteTimeUtc).Last().FullName);
@@ -42,7 +34,7 @@ namespace HUMS.Obcu.Tests
         public void AnalogCalibrationCollectsZeroThenStopsAtTheSignalGenerator()
         {
             SimDevice analog = job.StandIn.Device(3);
-            string messages = Start(3, (c, l) => c.AnalogCalibration(ref l), "Calibration 0 Collect", "Signal Generator On");
+            string messages = job.Run(3, job.Item((c, l) => c.AnalogCalibration(ref l)), "Calibration 0 Collect", "Signal Generator On");
 
             Assert.Contains("Sending Collect 0 Data Command on CAM ID: 3", messages);
             Assert.Contains("ERROR - Analog Calibration Process Failed on CAM ID: 3.", messages);
@@ -63,7 +55,7 @@ namespace HUMS.Obcu.Tests
             Assert.Contains("Set Analog Calibration Data Command Succeeded for device on CAM ID 3.", job.Run(3, set));
             Assert.Equal(1.5f, analog.CalScale[1]);
 
-            string messages = Start(3, (c, l) => c.GetCalDataCommand(ref l), "Calibration Value Warnings");
+            string messages = job.Run(3, job.Item((c, l) => c.GetCalDataCommand(ref l)), "Calibration Value Warnings");
             Assert.Contains("Channel 2 Scale:    1.5   [WARNING] : Scale value exceeds normal range", messages);
             string file = NewestCalibrationFile();
             Assert.Contains("CAM ID Programmed: 3", file);
@@ -79,7 +71,7 @@ namespace HUMS.Obcu.Tests
         public void OldAnalogFirmwareNeedsTheOldCommand()
         {
             job.StandIn.Device(3).OldCalFormat = true;
-            Start(3, (c, l) => c.GetCalDataCommand(ref l), "Use Other Command");
+            job.Run(3, job.Item((c, l) => c.GetCalDataCommand(ref l)), "Use Other Command");
             Assert.DoesNotContain("Channel 1 Scale", NewestCalibrationFile());
 
             string messages = job.Run(3, job.Item((c, l) => c.GetOldCalDataCommand(ref l)));
@@ -124,7 +116,7 @@ namespace HUMS.Obcu.Tests
 
             SimDevice.PutF32(sensor.MfgDescriptor, 13, 0.5f);
             Assert.Contains("ERROR - Hi Speed Pre-Pot Test Process Failed on CAM ID: 1.",
-                Start(1, (c, l) => c.HiSpeedPrePottedTest(ref l), "Tuning Factor != 1"));
+                job.Run(1, job.Item((c, l) => c.HiSpeedPrePottedTest(ref l)), "Tuning Factor != 1"));
         }
 
         [Fact]

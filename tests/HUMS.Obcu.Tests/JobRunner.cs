@@ -60,13 +60,17 @@ namespace HUMS.Obcu.Tests
                 || e.progressResult == CommandProgressType.CommandAborted;
         }
 
-        /// <summary>Sends the command and waits until the sequence ends; returns the messages it reported.</summary>
-        public string Run(ushort devId, CommandDisplayItem item, int timeoutSeconds = 60)
+        /// <summary>
+        /// Sends the command, answers the pop-ups named (by caption, in order) as a person would, and waits until
+        /// the sequence ends; returns the messages it reported.
+        /// </summary>
+        public string Run(ushort devId, CommandDisplayItem item, params string[] popups)
         {
             int start;
             lock (Events) start = Events.Count;
             CmdDef.SendCommand(devId, item);
-            return WaitForEnd(start, timeoutSeconds);
+            foreach (string caption in popups) Person.Click(caption);
+            return WaitForEnd(start);
         }
 
         public string WaitForEnd(int start, int timeoutSeconds = 60)

@@ -105,11 +105,11 @@ namespace HUMS.Obcu.Tests
                 program.parameterList[1].ParameterValue = "Analog Sensor";
                 program.parameterList[2].ParameterValue = true;
                 program.parameterList[3].ParameterValue = "4767";
-                Assert.EndsWith("Sensor Programming Process Complete", Program(program, "Programming Error", "FAIL").TrimEnd());
+                Assert.EndsWith("Sensor Programming Process Complete", job.Run(1, program, "Programming Error", "FAIL").TrimEnd());
                 Assert.Empty(job.StandIn.RequestsWithCode(SimDevice.FORCE_REPROGRAM));
 
                 program.parameterList[1].ParameterValue = "High Speed Sensor";
-                string messages = Program(program, "Success");
+                string messages = job.Run(1, program, "Success");
                 Assert.Equal(6, job.StandIn.RequestsWithCode(SimDevice.GET_DEVICEID).Count);
                 Assert.Equal(new[] { 4096, 4096, 1808 }, job.StandIn.RequestsWithCode(SimDevice.SET_PROGRAM).Select(r => r.Payload.Length - 12));
                 Assert.Equal(image, sensor.Firmware.ToArray());
@@ -122,14 +122,6 @@ namespace HUMS.Obcu.Tests
                 File.Delete(file);
                 Directory.Delete(folder);
             }
-        }
-
-        string Program(CommandDisplayItem program, params string[] popups)
-        {
-            int start = job.Events.Count;
-            job.CmdDef.SendCommand(1, program);
-            foreach (string caption in popups) Person.Click(caption);
-            return job.WaitForEnd(start);
         }
 
         [Fact]
