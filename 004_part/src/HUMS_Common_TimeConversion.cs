@@ -16,7 +16,7 @@ namespace HUMS.Common {
 		public static uint ConvertToUnixTimestamp(DateTime value) {
 			//create Timespan by subtracting the value provided from
 			//the Unix Epoch
-			TimeSpan span = (value - new DateTime(1970, 1, 1, 0, 0, 0, 0));
+			TimeSpan span = (value.ToUniversalTime() - new DateTime(1970, 1, 1, 0, 0, 0, 0));
 			//return the total seconds (which is a UNIX timestamp)
 			return (uint)(double)span.TotalSeconds;
 		}

@@ -99,8 +99,10 @@ namespace HUMS.Stubs
         [Handles(GET_ANADATA)]
         Reply GetAnalysisData(Request req)
         {
-            if (Analysis.Count == 0 || DateTime.UtcNow < anaDone)
+            if (Analysis.Count == 0)
                 return Reply.Failed();
+            if (DateTime.UtcNow < anaDone)
+                return Reply.Ok(new byte[] { 0x00 });   // not complete yet: no features so far
             List<object> result = new List<object> { (byte)1 };
             foreach (KeyValuePair<string, float> r in Analysis)
                 result.AddRange(new object[] { "<" + r.Key + ">", 1u, 1u, r.Value });

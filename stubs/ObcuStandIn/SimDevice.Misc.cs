@@ -22,11 +22,15 @@ namespace HUMS.Stubs
             EventRecords.Add(string.Format("<e t='{0}' ec='{1}' ts='{2:s}'>{3}</e>", type, code, Clock, text));
         }
 
+        /// <summary>At most this many records a reply, led by the count of records still to come after it.</summary>
+        public const int EventsPerReply = 2;
+
         [Handles(GET_EVENTS)]
         Reply GetEvents(Request req)
         {
-            byte[] events = Pack((byte)1, "<ev>" + string.Concat(EventRecords) + "</ev>");
-            EventRecords.Clear();
+            int n = Math.Min(EventsPerReply, EventRecords.Count);
+            byte[] events = Pack((byte)(EventRecords.Count - n), "<ev>" + string.Concat(EventRecords.GetRange(0, n)) + "</ev>");
+            EventRecords.RemoveRange(0, n);
             return Reply.Ok(events);
         }
 

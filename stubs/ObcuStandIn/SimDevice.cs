@@ -34,6 +34,8 @@ namespace HUMS.Stubs
         /// <summary>The firmware image received through SET_PROGRAM, and whether PROGRAM_FLASH came.</summary>
         public MemoryStream Firmware = new MemoryStream();
         public bool Flashed;
+        /// <summary>The bytes of program flash (a larger image is refused) and how long writing it takes.</summary>
+        public int FlashSize = int.MaxValue, FlashMilliseconds;
 
         public SimDevice(ObcuStandIn bus, ushort camId, string type, string desc)
         {
@@ -145,7 +147,7 @@ namespace HUMS.Stubs
                 return Reply.Failed();
             int offset = (int)GetU32(req.Payload, 4);
             int length = (int)GetU32(req.Payload, 8);
-            if (length != req.Payload.Length - 12)
+            if (length != req.Payload.Length - 12 || offset + length > FlashSize)
                 return Reply.Failed();
             Firmware.Position = offset;
             Firmware.Write(req.Payload, 12, length);
@@ -155,6 +157,7 @@ namespace HUMS.Stubs
         [Handles(PROGRAM_FLASH)]
         Reply ProgramFlash(Request req)
         {
+            System.Threading.Thread.Sleep(FlashMilliseconds);
             Flashed = Bootloader;
             return Bootloader ? Reply.Ok() : Reply.Failed();
         }

@@ -16,6 +16,9 @@ namespace HUMS.Obcu.Tests
             Assert.True(configMap.DeviceConfigMapInit());
             List<string> names = configMap.GetDisplayNames();
             Assert.Contains("Test Rig", names);
+            OBCUDeviceConfigSelect another = new OBCUDeviceConfigSelect();
+            Assert.True(another.DeviceConfigMapInit());
+            Assert.Equal(names, another.GetDisplayNames());
 
             Assert.True(ObcuDeviceConfiguration.ReadConfig(configMap.GetFileName("Test Rig"), true));
             CommandDefinition cmdDef = new CommandDefinition(new CommandProgressReporter(null), new SelectedDeviceHandler(null));

@@ -69,15 +69,14 @@ namespace HUMS.Obcu.Tests
 
             WriteRaw();
             job.Run(1, analyse);
-            m = job.Run(1, status);
-            Assert.Contains("Analysis is Complete.", m);
-            Assert.Contains("Get Analysis Status Command Succeeded for device on CAM ID 1.", m);
-
             CommandDisplayItem results = job.Item((c, l) => c.GetAnalysisDataCommand(ref l));
-            Assert.Contains("Get Analysis Data Command Succeeded for device on CAM ID 1.", job.Run(1, results));
+            Assert.Contains("Get Analysis Data Command Succeeded for device on CAM ID 1.", job.Run(1, results));    // asked again until complete
             SimDevice dev = job.StandIn.Device(1);
             XElement ci = XDocument.Load(AcquisitionTests.Newest("*_CI_ch1-*.xml")).Root;
             Assert.Equal(dev.Analysis["RMS"].ToString(), (string)ci.Descendants("comp").First(c => (string)c.Attribute("code") == "RMS").Element("ci").Attribute("v"));
+            m = job.Run(1, status);
+            Assert.Contains("Analysis is Complete.", m);
+            Assert.Contains("Get Analysis Status Command Succeeded for device on CAM ID 1.", m);
 
             Thread.Sleep(1000);
             results.parameterList[1].ParameterValue = true;

@@ -121,12 +121,14 @@ namespace HUMS.Obcu.Tests
             CommandDisplayItem events = job.Item((c, l) => c.GetEventsCommand(ref l));
             Assert.Contains("No events found.", job.Run(1, events));
 
-            job.Run(1, job.Item((c, l) => c.SetTimeCommand(ref l)));
-            string m = job.Run(1, events);
+            for (int i = 0; i < 3; i++)
+                job.Run(1, job.Item((c, l) => c.SetTimeCommand(ref l)));
+            string m = job.Run(1, events);  // two replies: two records, one still to come; then the last one
             Assert.Contains("Get Events Command Succeeded for device on CAM ID 1.", m);
-            XElement ev = XDocument.Load(AcquisitionTests.ResultFile(m, "_EVNT_dev1-")).Root.Element("events").Element("event");
-            Assert.Equal("InformationEvent", (string)ev.Attribute("type"));
-            Assert.Equal("Time set", ev.Value);
+            XElement[] ev = XDocument.Load(AcquisitionTests.ResultFile(m, "_EVNT_dev1-")).Root.Element("events").Elements("event").ToArray();
+            Assert.Equal(3, ev.Length);
+            Assert.Equal("InformationEvent", (string)ev[2].Attribute("type"));
+            Assert.Equal("Time set", ev[2].Value);
         }
 
         [Fact]

@@ -21,10 +21,10 @@ namespace HUMS.Obcu.Tests
             job.Dispose();
         }
 
-        string WaitFor(string text, int seconds = 60)
+        string WaitFor(string text, int seconds = 60, int start = 0)
         {
             DateTime limit = DateTime.Now.AddSeconds(seconds);
-            while (!job.Messages().Contains(text))
+            while (!job.Messages(start).Contains(text))
             {
                 if (DateTime.Now > limit) throw new TimeoutException(text + " not seen: " + job.Messages());
                 Thread.Sleep(100);
@@ -134,14 +134,15 @@ namespace HUMS.Obcu.Tests
         int RunScriptsUntilStopped(Action<CommandDefinition, CommandDisplayList> builder, string mode)
         {
             CommandDisplayItem item = job.Item(builder);
+            int start = job.Events.Count;
             job.CmdDef.SendCommand(0xFF00, item);
-            WaitFor("Run Command Scripts Command Completed for device on CAM ID OBCU.", 120);
+            WaitFor("Run Command Scripts Command Completed for device on CAM ID OBCU.", 120, start);
             Assert.Contains("Starting Command Scripts - " + mode, job.Messages());
             int acquisitions = job.StandIn.RequestsWithCode(SimDevice.DO_ACQUISITION).Count;
             Assert.Single(job.StandIn.RequestsWithCode(SimDevice.GET_RAWDATA).Select(r => r.Destination).Distinct());
             item.parameterList[1].ParameterValue = 0u;
             job.CmdDef.SendCommand(0xFF00, item);
-            WaitFor("Wait for the last script to complete.");
+            WaitFor("Wait for the last script to complete.", 60, start);
             return acquisitions;
         }
 
@@ -149,8 +150,10 @@ namespace HUMS.Obcu.Tests
         public void ObcuScriptsRunContinuouslyUntilStopped()
         {
             int acquisitions = RunScriptsUntilStopped((c, l) => c.ForceRunOBCUScriptsContCommand(ref l), "Continuous Mode");
+            // started again while the stopped worker pauses: that one ends, only the new one runs
+            Assert.Equal(2 * acquisitions, RunScriptsUntilStopped((c, l) => c.ForceRunOBCUScriptsContCommand(ref l), "Continuous Mode"));
             Thread.Sleep(6000);
-            Assert.Equal(acquisitions, job.StandIn.RequestsWithCode(SimDevice.DO_ACQUISITION).Count);
+            Assert.Equal(2 * acquisitions, job.StandIn.RequestsWithCode(SimDevice.DO_ACQUISITION).Count);
         }
 
         [Fact]

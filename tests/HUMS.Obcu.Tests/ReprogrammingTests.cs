@@ -54,9 +54,22 @@ namespace HUMS.Obcu.Tests
         [Fact]
         public void SetDeviceIdentityWritesTheHwConfigTarget()
         {
-            string messages = job.Run(2, Item((c, l) => c.SetDeviceIdCommand(ref l), "Tach Sensor", 0.75f, true, false));
+            string zone = Environment.GetEnvironmentVariable("TZ"), messages;
+            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");     // the manufacture date is UTC wherever the tool runs
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                messages = job.Run(2, Item((c, l) => c.SetDeviceIdCommand(ref l), "Tach Sensor", 0.75f, true, false));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
             Assert.Contains("Set Device Type Command Succeeded for device on CAM ID 2.", messages);
             SimDevice sensor = job.StandIn.Device(2);
+            long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            Assert.InRange(SimDevice.GetU32(sensor.MfgDescriptor, 9), now - 60, now);
             Assert.Equal(4, sensor.HwTarget);
             Assert.Equal(0.75f, sensor.TuningFactor);
             Assert.True(sensor.Terminated);
@@ -107,12 +120,13 @@ namespace HUMS.Obcu.Tests
             byte[] image = Image(file, 6000);
             SimDevice sensor = job.StandIn.Device(1);
             SimDevice.PutF32(sensor.MfgDescriptor, 13, 0.8f);
+            sensor.FlashMilliseconds = 31000;   // longer than three tries of the ordinary timeout
             try
             {
                 CommandDisplayItem item = Item((c, l) => c.ProgramSensorFullAuto(ref l), "High Speed Sensor", true, true, false);
                 int start = job.Events.Count;
                 job.CmdDef.SendCommand(1, item);
-                Person.Click("Success");
+                Person.Click("Success", "OK", 90);
                 string messages = job.WaitForEnd(start);
 
                 Assert.Contains("Sensor Programming Process Complete", messages);
@@ -129,6 +143,17 @@ namespace HUMS.Obcu.Tests
                 Person.Click("FAIL");
                 Assert.Contains("Sensor Programming Process Complete", job.WaitForEnd(start));
                 Assert.Single(job.StandIn.RequestsWithCode(SimDevice.FORCE_REPROGRAM));
+
+                // an image the sensor's flash cannot hold: the upload fails, though the flash step answers
+                item.parameterList[1].ParameterValue = "High Speed Sensor";
+                sensor.FlashMilliseconds = 0;
+                sensor.FlashSize = 4096;
+                start = job.Events.Count;
+                job.CmdDef.SendCommand(1, item);
+                Person.Click("FAIL");
+                messages = job.WaitForEnd(start);
+                Assert.Contains("Load Firmware Program Command Failed for device on CAM ID 1.", messages);
+                Assert.Contains("Write Firmware Program to Flash Command Succeeded for device on CAM ID 1.", messages);
             }
             finally
             {

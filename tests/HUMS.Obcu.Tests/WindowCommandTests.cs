@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using HUMS.Configuration;
 using HUMS.ObcuCommand;
+using HUMS.ObcuCommunication;
 using HUMS.ObcuDisplayModel;
 using HUMS.Stubs;
 using Xunit;
@@ -41,6 +42,36 @@ namespace HUMS.Obcu.Tests
             messages = job.Run(9, ping);
             Assert.Contains("Ping Command Timed Out for device on CAM ID 9.", messages);
             Assert.Equal(CommandProgressType.CommandFailed, Last.progressResult);
+        }
+
+        [Fact]
+        public void LineNoiseWithALengthNoReplyCanHaveIsDroppedAndTheNextReplyRead()
+        {
+            byte[] reply = ObcuStandIn.Frame(1, 0x0000, new byte[] { 7, 8 });
+            foreach (ushort length in new ushort[] { 0xFFF0, 0x0000 })
+            {
+                byte[] buffer = new byte[8192], dest = null, noise = { 0xA5, 0x5A, (byte)(length >> 8), (byte)length, 0x0C, 0x01 };
+                noise.CopyTo(buffer, 0);
+                int count = noise.Length;
+                Assert.Equal(Command.ResponseStatus.Fail, Command.ExtractResponse(0xF000, ref buffer, ref count, ref dest));
+                reply.CopyTo(buffer, count);
+                count += reply.Length;
+                Assert.Equal(Command.ResponseStatus.Success, Command.ExtractResponse(0xF000, ref buffer, ref count, ref dest));
+                Assert.Equal(new byte[] { 7, 8 }, dest);
+            }
+        }
+
+        [Fact]
+        public void AnUnpluggedAdapterIsReportedOnceASecondNotInAFlood()
+        {
+            PseudoTerminal adapter = new PseudoTerminal();
+            SerialCommLink link = new SerialCommLink(adapter.SlaveName, 500000);
+            int errors = 0;
+            link.ReceiveCompleted += (s, e) => { if (e.receiveResult == ReceiveResponseType.ConnectionError) Interlocked.Increment(ref errors); };
+            adapter.Dispose();
+            Thread.Sleep(2500);
+            link.Close();
+            Assert.InRange(errors, 1, 3);
         }
 
         [Fact]
@@ -104,7 +135,7 @@ namespace HUMS.Obcu.Tests
                 CommandDisplayItem program = job.Item((c, l) => c.ProgramSensorFullAutoWithProtection(ref l));
                 program.parameterList[1].ParameterValue = "Analog Sensor";
                 program.parameterList[2].ParameterValue = true;
-                program.parameterList[3].ParameterValue = "4767";
+                program.parameterList[3].ParameterValue = HUMS.AppConfiguration.Config.SecurityPin;
                 Assert.EndsWith("Sensor Programming Process Complete", job.Run(1, program, "Programming Error", "FAIL").TrimEnd());
                 Assert.Empty(job.StandIn.RequestsWithCode(SimDevice.FORCE_REPROGRAM));
 

@@ -44,6 +44,13 @@ namespace HUMS.AppConfiguration
                 return System.Environment.ExpandEnvironmentVariables(System.Configuration.ConfigurationManager.AppSettings["obcuconfigpath"]);
             }
         }
+        public static string SecurityPin
+        {
+            get
+            {
+                return System.Configuration.ConfigurationManager.AppSettings["securitypin"];
+            }
+        }
         public static string HwConfigPath
         {
             get

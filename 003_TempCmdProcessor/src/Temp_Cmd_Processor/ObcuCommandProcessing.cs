@@ -15,8 +15,8 @@ namespace HUMS.ObcuCommand
         /// <summary>
         /// Thread to track continuous script processing.
         /// </summary>
-        private Thread ContinuousScriptThread = null;
-        private bool AbortContinuousScriptThread = false;
+        private volatile Thread ContinuousScriptThread = null;
+        private volatile bool AbortContinuousScriptThread = false;
         private string selectedSerialChannel = string.Empty;
 
         /// <summary>
@@ -183,7 +183,7 @@ namespace HUMS.ObcuCommand
 
             try
             {
-                while (!AbortContinuousScriptThread)
+                while (!AbortContinuousScriptThread && ContinuousScriptThread == Thread.CurrentThread)
                 {
                     scriptCtrl.RunAllScripts();
                     ReportResult("Run Command Scripts", true, null);
@@ -240,7 +240,7 @@ namespace HUMS.ObcuCommand
 
             try
             {
-                while (!AbortContinuousScriptThread)
+                while (!AbortContinuousScriptThread && ContinuousScriptThread == Thread.CurrentThread)
                 {
                     scriptCtrl.RunAllScriptsTimed();
                     ReportResult("Run Command Scripts", true, null);

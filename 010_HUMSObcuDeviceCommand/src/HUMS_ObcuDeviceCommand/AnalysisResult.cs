@@ -113,6 +113,8 @@ namespace HUMS.ObcuCommand
 
             else
             {
+                anrString.Clear();
+                Close(ref cts);
                 log.LogMessage(null, "Analysis Result contained no data.");
             }
 

@@ -194,6 +194,7 @@ namespace HUMS.ObcuCommunication
 					ea.receiveResult  = ReceiveResponseType.ConnectionError;
 					ea.receiveMessage = null;
 					ea.errorMessage   = err.Message;
+					Thread.Sleep( 1000 );	// a failing port is read again after a second, not at once
 				}
 				if( run && ReceiveCompleted != null )
 					ReceiveCompleted( this, ea );

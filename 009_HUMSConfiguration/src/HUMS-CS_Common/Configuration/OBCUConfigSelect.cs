@@ -39,7 +39,7 @@ namespace HUMS.Configuration
         /// <summary>
         /// A flag variable indicating that the OBCU Device Configuration data has been loaded.
         /// </summary>
-        private static bool loaded = false;
+        private bool loaded = false;
 
         public bool DeviceConfigMapInit() //added as safeguard against possibility previous attempt where populating drop down failed.
         {

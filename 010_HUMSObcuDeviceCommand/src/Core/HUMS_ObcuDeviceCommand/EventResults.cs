@@ -64,7 +64,7 @@ namespace HUMS.ObcuCommand
                     AddEvent(evnt);
                 }
 
-                if (cmd.response[0] == 1)
+                if (cmd.response[0] == 0)
                 {
                     // indicate the last one... Close returns the file name of the completed file
                     finalFile = Close(true);
@@ -75,7 +75,7 @@ namespace HUMS.ObcuCommand
                 }
             }
 
-            if (cmd.response[0] == 1)
+            if (cmd.response[0] == 0)
             {
                 cmd.status = Command.ResponseStatus.Success;
                 if (evnts.Count > 0)

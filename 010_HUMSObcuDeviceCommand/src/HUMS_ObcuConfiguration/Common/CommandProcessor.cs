@@ -823,6 +823,7 @@ namespace HUMS.ObcuCommand
 
                 commandCompleteSync.WaitOne();
                 commandCompleteSync.Close();
+                cmdStatus = CmdContext.totalCommandStatus;
             }
             catch (System.Exception e)
             {
@@ -3155,6 +3156,7 @@ namespace HUMS.ObcuCommand
                             {
                                 ReportProgress(log.LogMessage(null, "Error Sending,  Command is being Aborted."));
                                 cmd.status = Command.ResponseStatus.Fail;
+                                CmdState.totalCommandStatus = false;
                                 cmdTraverse = CmdState.commands.Count;
                                 break;
                             }
@@ -3207,6 +3209,7 @@ namespace HUMS.ObcuCommand
             }
             catch (Exception e)
             {
+                CmdState.totalCommandStatus = false;
                 log.LogMessage(e, "Exception in Command Processing.");
             }
 
@@ -3746,13 +3749,14 @@ namespace HUMS.ObcuCommand
             CommandThreadState CmdState = (CommandThreadState)CmdContext;
             ushort sourceAddress = defaultSourceAddress;
             bool comError = false;
+            bool batchError = false;
             byte[] cmdBuffer = null;
 
             int cmdTraverse = 1;
             while (cmdTraverse < cmdCount)
             {
                 CmdProcCommand cmd = commands[cmdTraverse];
-                cmd.responseTimeout = timeout;
+                cmd.responseTimeout = Math.Max(cmd.responseTimeout, timeout);
                 cmd.status = Command.ResponseStatus.Busy;
                 CmdState.currentCommand = cmd;
 
@@ -3832,6 +3836,7 @@ namespace HUMS.ObcuCommand
                 {
                     ReportProgress(String.Format("{0} : {1} Command Failed for device on CAM ID {2}.\n", System.DateTime.Now.ToString(), Command.GetFriendlyName(cmd.command), cmd.devId));
                     comError = true;
+                    batchError = true;
                 }
 
                 if (cmd.responseProcessor != null)
@@ -3845,7 +3850,7 @@ namespace HUMS.ObcuCommand
             cmdCount = 1;
             commands.Clear();
 
-            return (comError);
+            return (comError || batchError);
         }
 
         private void CommandWorkerSensorProgram(object CmdContext)

@@ -640,7 +640,7 @@ namespace HUMS.WpfDisplay
                 {
                     CommandDisplayParameterItem pinItem = currentCommand.parameterList[3];
 
-                    if (pinItem.ParameterValue != null && pinItem.ParameterValue.ToString() == "4767")
+                    if (pinItem.ParameterValue != null && pinItem.ParameterValue.ToString() == Config.SecurityPin)
                     {
                         cmdDef.SendCommand(di.id, currentCommand);
                     }
@@ -687,7 +687,7 @@ namespace HUMS.WpfDisplay
 
         private void Com_PlugNPlay_Check(Object source, ElapsedEventArgs e)
         {
-            if (isProcessing || deviceConnected) return; // Skip if still processing or already connected
+            if (isProcessing) return; // Skip if still processing
             isProcessing = true;
             try
             {
@@ -696,7 +696,7 @@ namespace HUMS.WpfDisplay
                     // Search for FTDI serial adapters with PID_6001
                     ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_PnPEntity WHERE DeviceID LIKE 'FTDIBUS%PID_6001%'");
 
-                    if ((searcher.Get().Count > 0) && COM_Checkmark.Visibility == System.Windows.Visibility.Hidden)
+                    if ((searcher.Get().Count > 0) && !deviceConnected)
                     {
                         foreach (ManagementObject p in searcher.Get())
                         {
@@ -719,6 +719,7 @@ namespace HUMS.WpfDisplay
                         COM_Status_Text.Content = "Searching for Device...";
                         COM_Status_Text.Foreground = (SolidColorBrush)(Application.Current.Resources["HumsTextBrush"]);
                         Send_Button.IsEnabled = false;
+                        deviceConnected = false;
                     }
                 }));
             }

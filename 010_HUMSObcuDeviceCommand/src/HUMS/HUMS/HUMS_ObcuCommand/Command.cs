@@ -278,11 +278,12 @@ namespace HUMS.ObcuCommand
 
             packetSize = BitConverter.ToUInt16(src, 2);
             packetSize = (ushort)IPAddress.NetworkToHostOrder((short)packetSize);
-            if (srclen < packetSize)
+            if (srclen < packetSize && packetSize <= MaxDataBufferSize)
                 return ResponseStatus.Incomplete;
 
-            if (packetSize > MaxDataBufferSize)
+            if (packetSize > MaxDataBufferSize || packetSize < 14)
             {
+                srclen = 0;
                 return ResponseStatus.Fail;
             }
             else
