@@ -278,9 +278,6 @@ namespace HUMS.ObcuCommand
 
             packetSize = BitConverter.ToUInt16(src, 2);
             packetSize = (ushort)IPAddress.NetworkToHostOrder((short)packetSize);
-            if (srclen < packetSize && packetSize <= MaxDataBufferSize)
-                return ResponseStatus.Incomplete;
-
             if (packetSize > MaxDataBufferSize || packetSize < 14)
             {
                 srclen = 0;
@@ -288,6 +285,9 @@ namespace HUMS.ObcuCommand
             }
             else
             {
+                if (srclen < packetSize)
+                    return ResponseStatus.Incomplete;
+
                 uint crcOffset = (uint) (packetSize - 2);
 
                 ushort RcvdCrc = BitConverter.ToUInt16(src, packetSize - 2);
