@@ -901,8 +901,7 @@ namespace HUMS.Configuration
                     foreach (UInt16 devid in ObcuDeviceConfiguration.channel1_devices)
                     {
                         {
-                            UInt32 devId32 = (UInt32)devid;
-                            devices.Add((ushort)devId32);
+                            devices.Add(devid);
                         }
                     }
                 }
@@ -911,8 +910,7 @@ namespace HUMS.Configuration
                     foreach (UInt16 devid in ObcuDeviceConfiguration.channel2_devices)
                     {
                         {
-                            UInt32 devId32 = (UInt32)devid;
-                            devices.Add((ushort)devId32);
+                            devices.Add(devid);
                         }
                     }
                 }
@@ -921,8 +919,7 @@ namespace HUMS.Configuration
                     foreach (UInt16 devid in ObcuDeviceConfiguration.channel3_devices)
                     {
                         {
-                            UInt32 devId32 = (UInt32)devid;
-                            devices.Add((ushort)devId32);
+                            devices.Add(devid);
                         }
                     }
                 }
