@@ -159,7 +159,7 @@ namespace HUMS.Configuration
       /// <summary>
       /// number of samples assigned to the device
       /// </summary>
-      public float sampleCount;
+      public float sampleRate;
 
       /// <summary>
       /// number of seconds assigned to this device

@@ -506,7 +506,7 @@ namespace HUMS.Configuration
                     {
                         AcquisitionDevice scptdev = new AcquisitionDevice();
                         scptdev.deviceId = (UInt16)xmlTools.GetXmlNodeAttributeInt32(camnode, "id");
-                        scptdev.sampleCount = (float)xmlTools.GetXmlNodeAttributeDouble(camnode, "sampcode");
+                        scptdev.sampleRate = (float)xmlTools.GetXmlNodeAttributeDouble(camnode, "sampcode");
                         scptdev.sampleSeconds = (float)xmlTools.GetXmlNodeAttributeDouble(camnode, "secs");
 
                         scpt.devices.Add(scptdev);

@@ -482,7 +482,7 @@ namespace HUMS.ObcuCommand
 
                 CmdProcParameterList cmdparam = new CmdProcParameterList();
 
-                CmdProcParameterItem param1 = new CmdProcParameterItem("", TypeCode.Single, device.sampleCount);
+                CmdProcParameterItem param1 = new CmdProcParameterItem("", TypeCode.Single, device.sampleRate);
                 cmdparam.Add(1, param1);
 
                 CmdProcParameterItem param2 = new CmdProcParameterItem("", TypeCode.Single, device.sampleSeconds);
@@ -771,13 +771,13 @@ namespace HUMS.ObcuCommand
                 if (ObcuDeviceConfiguration.DeviceType(device.deviceId) == OBCU_DeviceType.HS_Accel)
                 {
                     // only these sample rates are valid for high speed devices
-                    if (device.sampleCount != 366 && device.sampleCount != 732 && device.sampleCount != 1465 && device.sampleCount != 2344 && device.sampleCount != 2930 && device.sampleCount != 5859 && device.sampleCount != 11719 && device.sampleCount != 23438 && device.sampleCount != 46875 && device.sampleCount != 93750)
+                    if (device.sampleRate != 366 && device.sampleRate != 732 && device.sampleRate != 1465 && device.sampleRate != 2344 && device.sampleRate != 2930 && device.sampleRate != 5859 && device.sampleRate != 11719 && device.sampleRate != 23438 && device.sampleRate != 46875 && device.sampleRate != 93750)
                     {
-                        throw (new ApplicationException(log.LogMessage(null, "Sample Rate '{0}' is invalid for Device on CAM ID '{1}'.", device.sampleCount, device.deviceId)));
+                        throw (new ApplicationException(log.LogMessage(null, "Sample Rate '{0}' is invalid for Device on CAM ID '{1}'.", device.sampleRate, device.deviceId)));
                     }
                 }
 
-                int totalSampleCount = (int)(device.sampleCount * (double)device.sampleSeconds);
+                int totalSampleCount = (int)(device.sampleRate * (double)device.sampleSeconds);
                 if (totalSampleCount > 2097152)
                 {
                     throw (new ApplicationException(log.LogMessage(null, "Sample Count '{0}' is over limit '{1}' for device on CAM ID '{2}'.", totalSampleCount, 2097152, device.deviceId)));
