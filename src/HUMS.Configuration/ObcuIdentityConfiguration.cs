@@ -129,8 +129,8 @@ namespace HUMS.Configuration
             try
             {
                 var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                XmlSerializer bf = new XmlSerializer(typeof(ObcuIdentity));
-                ident = (ObcuIdentity)bf.Deserialize(fs);
+                XmlSerializer ser = new XmlSerializer(typeof(ObcuIdentity));
+                ident = (ObcuIdentity)ser.Deserialize(fs);
                 fs.Close();
             }
             catch (Exception xx)

@@ -100,8 +100,8 @@ namespace HUMS.Configuration
             try
             {
                 var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                XmlSerializer bf = new XmlSerializer(typeof(ObcuSerialNumber));
-                sn = (ObcuSerialNumber)bf.Deserialize(fs);
+                XmlSerializer ser = new XmlSerializer(typeof(ObcuSerialNumber));
+                sn = (ObcuSerialNumber)ser.Deserialize(fs);
                 fs.Close();
             }
             catch (Exception xx)
