@@ -157,7 +157,7 @@ namespace HUMS.Configuration
       public uint deviceId;
 
       /// <summary>
-      /// number of samples assigned to the device
+      /// sample rate assigned to the device
       /// </summary>
       public float sampleRate;
 
