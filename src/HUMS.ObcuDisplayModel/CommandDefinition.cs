@@ -1345,7 +1345,7 @@ namespace HUMS.ObcuDisplayModel
             else if (theCommand.commandCode == HUMS.ObcuCommand.MetaCommandCode.ObcuProbe)
             {
                 CmdProcessor.SetComPort(this.selectedComPort);
-                CmdProcessor.ProbeForObcu(0xFF00);
+                CmdProcessor.ProbeForObcu(HUMS.ObcuCommand.Command.DefaultObcuAddress);
             }
             else if (theCommand.commandCode == HUMS.ObcuCommand.MetaCommandCode.ObcuProbeSensorId)
             {
