@@ -1290,8 +1290,7 @@ namespace HUMS.ObcuDisplayModel
         }
         public void SetLocationName(String siteName, String locationName)
         {
-            ObcuIdentity devicetoAdd = new ObcuIdentity(siteName, locationName);
-            ObcuIdentityConfiguration.Add(devicetoAdd);
+            ObcuIdentityConfiguration.Add(new ObcuIdentity(siteName, locationName));
         }
         public String GetLocationDisplayName()
         {
