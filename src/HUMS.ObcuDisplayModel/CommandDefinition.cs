@@ -1290,8 +1290,7 @@ namespace HUMS.ObcuDisplayModel
         }
         public void SetLocationName(String siteName, String locationName)
         {
-            ObcuIdentity devicetoAdd = new ObcuIdentity(siteName, locationName);
-            ObcuIdentityConfiguration.Add(devicetoAdd);
+            ObcuIdentityConfiguration.Add(new ObcuIdentity(siteName, locationName));
         }
         public String GetLocationDisplayName()
         {
@@ -1345,7 +1344,7 @@ namespace HUMS.ObcuDisplayModel
             else if (theCommand.commandCode == HUMS.ObcuCommand.MetaCommandCode.ObcuProbe)
             {
                 CmdProcessor.SetComPort(this.selectedComPort);
-                CmdProcessor.ProbeForObcu(0xFF00);
+                CmdProcessor.ProbeForObcu(HUMS.ObcuCommand.Command.DefaultObcuAddress);
             }
             else if (theCommand.commandCode == HUMS.ObcuCommand.MetaCommandCode.ObcuProbeSensorId)
             {
