@@ -104,10 +104,10 @@ namespace HUMS.ObcuCommand
             {
                 int p = 0,
                     valueStart = 0;
-                byte[] tempPidName = new byte[(int)16];
+                byte[] tempPidName = new byte[16];
                 string tempPidS = string.Empty,
                        paramName = string.Empty;
-                float tempPidF32 = (float)0;
+                float tempPidF32 = 0;
                 double tempPidF64 = 0;
                 int rawValue = 0,
                     pid = 0;
@@ -146,7 +146,7 @@ namespace HUMS.ObcuCommand
                         tempPidS = System.Text.Encoding.ASCII.GetString(tempPidName, 0, name_length);
                         p++;
 
-                        OBCU_DeviceType obcuDeviceType = ObcuDeviceConfiguration.DeviceType((uint)cmd.devId);
+                        OBCU_DeviceType obcuDeviceType = ObcuDeviceConfiguration.DeviceType(cmd.devId);
                         if (obcuDeviceType == OBCU_DeviceType.SPU || obcuDeviceType == OBCU_DeviceType.NCU)
                         {
                             tempPidF32 = Command.ExtractSingle(cmd.response, p);
@@ -206,7 +206,7 @@ namespace HUMS.ObcuCommand
         {
             int p = 0,
                 valueStart = 0;
-            byte[] tempPidName = new byte[(int)16];
+            byte[] tempPidName = new byte[16];
             string tempPidS = string.Empty,
                    paramName = string.Empty;
             int pid = 0;

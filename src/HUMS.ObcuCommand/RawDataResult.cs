@@ -133,7 +133,7 @@ namespace HUMS.ObcuCommand
                 s.Append("<time>");
                 s.Append(StringUtilities.MakeUTCTimeString(timestamp));
                 s.AppendLine("</time>");
-                s.AppendLine(ObcuDeviceConfiguration.DeviceConfig(deviceId, (ushort)0));
+                s.AppendLine(ObcuDeviceConfiguration.DeviceConfig(deviceId, 0));
 
 
                 s.Append("<sr>");

@@ -215,7 +215,7 @@ namespace HUMS.ObcuCommand
 					buf.Append("<time>");
 					buf.Append(StringUtilities.MakeUTCTimeString(timestamp));
 					buf.AppendLine("</time>");
-                    buf.AppendLine(ObcuDeviceConfiguration.DeviceConfig((uint)deviceId, _regimeFlags));
+                    buf.AppendLine(ObcuDeviceConfiguration.DeviceConfig(deviceId, _regimeFlags));
                     if (writeFormat == 0)
 						buf.AppendLine("<data fmt='base64' swap='1'>");
 					else
@@ -303,7 +303,7 @@ namespace HUMS.ObcuCommand
                     {
                         long needed = (long)rawPosition + rawValueSize;
                         long newSize = Math.Max((long)rawData.Length * 2, needed);
-                        Array.Resize(ref rawData, (int)Math.Min(newSize, (long)int.MaxValue));
+                        Array.Resize(ref rawData, (int)Math.Min(newSize, int.MaxValue));
                     }
                     Array.Copy(rawValue, 0, rawData, rawPosition, rawValueSize);
                     rawPosition = rawPosition + rawValueSize;
