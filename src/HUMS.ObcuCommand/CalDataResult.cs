@@ -84,7 +84,7 @@ namespace HUMS.ObcuCommand
                 return;
             }
 
-            string valueString, scaleString, offsetString;
+            string valueString, offsetString;
 
             int currentPos = 0;
 
@@ -148,15 +148,15 @@ namespace HUMS.ObcuCommand
                 // Get Offset
                 Conditioning = Command.ExtractSingle(cmd.response, currentPos);
 
-                scaleString = string.Format("                Offset:    {0}\n", Conditioning);
+                offsetString = string.Format("                Offset:    {0}\n", Conditioning);
 
                 if (Conditioning > 2 || Conditioning < -2)
                 {
-                    scaleString = string.Format("                Offset:   {0}   [WARNING : Offset value exceeds normal range of -2 to 2]\n", Conditioning);
-                    errorMessages += scaleString;
+                    offsetString = string.Format("                Offset:   {0}   [WARNING : Offset value exceeds normal range of -2 to 2]\n", Conditioning);
+                    errorMessages += offsetString;
                 }
-                ReportProgress(scaleString);
-                textFile.Write(scaleString);
+                ReportProgress(offsetString);
+                textFile.Write(offsetString);
                 currentPos += sizeof(Single);
             }
 

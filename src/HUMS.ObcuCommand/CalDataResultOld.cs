@@ -63,7 +63,7 @@ namespace HUMS.ObcuCommand
 
             string outputString;
             string valueString;
-            string scaleString;
+            string offsetString;
 
             StreamWriter textFile = null;
             string dataFilePath = System.Configuration.ConfigurationManager.AppSettings["datafilepath"];
@@ -104,14 +104,14 @@ namespace HUMS.ObcuCommand
    
                 Conditioning = Command.ExtractSingle(cmd.response, currentPos);
 
-                scaleString = string.Format("                 Offset , {0}\n", Conditioning);
+                offsetString = string.Format("                 Offset , {0}\n", Conditioning);
 
                 if (Conditioning > 2 || Conditioning < -2)
                 {
-                    scaleString = string.Format("                 Offset , {0}   [Note : Offset value exceeds normal range ]\n", Conditioning);
+                    offsetString = string.Format("                 Offset , {0}   [Note : Offset value exceeds normal range ]\n", Conditioning);
                 }
-                ReportProgress(scaleString);
-                textFile.Write(scaleString);
+                ReportProgress(offsetString);
+                textFile.Write(offsetString);
                 currentPos += sizeof(Single);
             }
 
