@@ -52,13 +52,13 @@ namespace HUMS.ObcuCommand
         {
             ushort moreFlag = 0;
             float sampleRate = 0.0f;
-            int trasferLength = 0;
+            int transferLength = 0;
 
             if (cmd.status == Command.ResponseStatus.Success)
             {
                 moreFlag = Command.ExtractUInt16Integer(cmd.response, 0);
                 sampleRate = Command.ExtractSingle(cmd.response, 2);
-                trasferLength = cmd.response.Length - 6;
+                transferLength = cmd.response.Length - 6;
                 Open(cmd.devId, cts.timestamp, cmd.writeFormat, sampleRate, cmd.calibrationMode);
                 if (cmd.writeFormat == 1)
                 {
@@ -72,12 +72,12 @@ namespace HUMS.ObcuCommand
                 else
                 {
                     // binary format
-                    byte[] binaryValue = new byte[trasferLength];
-                    Array.Copy(cmd.response, 6, binaryValue, 0, trasferLength);
+                    byte[] binaryValue = new byte[transferLength];
+                    Array.Copy(cmd.response, 6, binaryValue, 0, transferLength);
                     AddBinaryValue(binaryValue);
  
                 }
-                cmd.processedSizeBytes += trasferLength;
+                cmd.processedSizeBytes += transferLength;
                 if( moreFlag == 0)
                 {
                     // request the next block
