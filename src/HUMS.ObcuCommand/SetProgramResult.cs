@@ -59,7 +59,7 @@ namespace HUMS.ObcuCommand
 				{
 					newParams = new Byte[4096 + 12];
 
-					int lFlag = 0;
+					int lastBlockFlag = 0;
 					int loc = 1 * 12;
 
 					Int32 numBytesRead = cmd.datafile.Read(newParams, loc, 4096);
@@ -73,18 +73,18 @@ namespace HUMS.ObcuCommand
 					{
 						if ((cmd.datafile.Position == cmd.datafile.Length))
 						{
-							lFlag = 1;
+							lastBlockFlag = 1;
 						}
 						if (numBytesRead < 4096)
 						{
 							byte[] newParamsNoEmpties = new Byte[numBytesRead + 12];
 							Array.Copy(newParams, loc, newParamsNoEmpties, loc, numBytesRead);
 							newParams = newParamsNoEmpties;
-							lFlag = 1;
+							lastBlockFlag = 1;
 						}
 
 						loc = 0;
-						Command.AddParameter(ref newParams, ref loc, lFlag);
+						Command.AddParameter(ref newParams, ref loc, lastBlockFlag);
 						Command.AddParameter(ref newParams, ref loc, cmd.processedSizeBytes);
 						Command.AddParameter(ref newParams, ref loc, numBytesRead);
 						cmd.cmdParam = newParams;
