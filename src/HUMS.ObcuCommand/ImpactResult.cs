@@ -56,7 +56,7 @@ namespace HUMS.ObcuCommand
             if (cmd.status == Command.ResponseStatus.Success)
             {
                 // parse response, determining other parameters
-                int ciCount = 0;
+                int componentCount = 0;
 
                 int p = 1;
                 string devName = string.Empty;
@@ -71,7 +71,7 @@ namespace HUMS.ObcuCommand
                     }
                     else
                     {
-                        ciCount++;
+                        componentCount++;
                     }
                     dataValid = (uint)Command.ExtractInteger(cmd.response, p);
                     p += 4;
@@ -87,7 +87,7 @@ namespace HUMS.ObcuCommand
                     byte sec = cmd.response[p++];
                     DateTime fileTimestamp = new DateTime(year, month, day, hour, min, sec, 0);
                     dataBytes -= 6;
-                    if (ciCount == 1)
+                    if (componentCount == 1)
                     {
                         Open(ref cts);
                     }
@@ -104,7 +104,7 @@ namespace HUMS.ObcuCommand
                     CloseOneEntry();
 
                 }
-                if (ciCount > 0)
+                if (componentCount > 0)
                 {
                     Close(ref cts);
                 }
