@@ -123,7 +123,7 @@ namespace HUMS.ObcuCommand
                     WriteParameterHeaderLine(cmd.response);
                 }
 
-                short numCI = (short)Command.ExtractUInt16Integer(cmd.response, p);
+                short numPids = (short)Command.ExtractUInt16Integer(cmd.response, p);
                 p += 2; // skip past num pids
 
                 while (p < cmd.response.Length)
@@ -211,7 +211,7 @@ namespace HUMS.ObcuCommand
                    paramName = string.Empty;
             int pid = 0;
 
-            short numCI = (short)Command.ExtractUInt16Integer(response, p);
+            short numPids = (short)Command.ExtractUInt16Integer(response, p);
             p += 2; // skip past num PIDs in response
 
             while (p < response.Length)
