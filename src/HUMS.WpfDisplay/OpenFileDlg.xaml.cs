@@ -10,17 +10,17 @@ namespace HUMS.WpfDisplay
     public partial class OpenFileDlg : UserControl
     {
         private string fileExt = string.Empty;
-        private Button fbb = null;
-        private TextBox fnb = null;
+        private Button browseButton = null;
+        private TextBox nameTextBox = null;
 
         public event OpenFileDlg_FileChangeEventHandler FileNameChange;
 
         public OpenFileDlg()
         {
             InitializeComponent();
-            fbb = this.FileBrowseBtn;
-            fnb = this.FileNameBox;
-            fbb.Tag = fnb;
+            browseButton = this.FileBrowseBtn;
+            nameTextBox = this.FileNameBox;
+            browseButton.Tag = nameTextBox;
         }
 
         /// <summary>
@@ -41,7 +41,7 @@ namespace HUMS.WpfDisplay
         {
             get
             {
-                return fnb.Text;
+                return nameTextBox.Text;
             }
         }
 
