@@ -70,9 +70,8 @@ namespace HUMS.WpfDisplay
             if (dlg.ShowDialog() == true)
             {
                 TextBox tb = (TextBox)((Button)sender).Tag;
-                string filename = dlg.FileName;
 
-                tb.Text = filename;
+                tb.Text = dlg.FileName;
             }
         }
 
