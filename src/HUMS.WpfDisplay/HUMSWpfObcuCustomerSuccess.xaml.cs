@@ -81,7 +81,7 @@ namespace HUMS.WpfDisplay
 
             //Setup of command map and config list
             configMap.DeviceConfigMapInit();
-            configDisplayList = (List<string>)configMap.GetDisplayNames();
+            configDisplayList = configMap.GetDisplayNames();
             configCombo.Items.Clear();
             foreach (string s in configDisplayList)
             {
