@@ -6,9 +6,9 @@ namespace HUMS.Common {
 /// </summary>
 public class CRC16 {
     /// <summary>
-    /// CCUIT 16 bit crc polynomial value = x^16+x^12+x^5+1
+    /// CCITT 16 bit crc polynomial value = x^16+x^12+x^5+1
     /// </summary>
-    private const ushort CCUIT_16BIT_CRC_POLYNOMIAL = 0x1021;            // X^16+X^12+X^5+1
+    private const ushort CCITT_16BIT_CRC_POLYNOMIAL = 0x1021;            // X^16+X^12+X^5+1
 
     /// <summary>seed value used for 16 bit CRC check calculations.</summary>
     private static ushort crc16Seed;
@@ -27,7 +27,7 @@ public class CRC16 {
             crcValue ^= ((ushort)(Src[Count] << 8));
             for (byte ind = 0; ind < 8; ind++) {
                 if ((crcValue & 0x8000) > 0) {
-                    crcValue = (ushort)((crcValue << 1) ^ CCUIT_16BIT_CRC_POLYNOMIAL);
+                    crcValue = (ushort)((crcValue << 1) ^ CCITT_16BIT_CRC_POLYNOMIAL);
                 }
                 else {
                     crcValue <<= 1;
