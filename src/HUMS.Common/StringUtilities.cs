@@ -17,8 +17,8 @@ namespace HUMS.Common {
         /// <param name="expression">string to convert.</param>
         /// <returns>converted file name string</returns>
         public static string MakeValidFileName(string expression) {
-            string notWholeSpace = @"[\\/:*?""<>| ]";
-            return Regex.Replace(expression, notWholeSpace, "", RegexOptions.CultureInvariant);
+            string invalidFileNameChars = @"[\\/:*?""<>| ]";
+            return Regex.Replace(expression, invalidFileNameChars, "", RegexOptions.CultureInvariant);
         }
 
 	    /// <summary>
@@ -46,11 +46,11 @@ namespace HUMS.Common {
 		///<param name="inString">hexidecimal string to convert into byte array</param>
 		///<returns>byte array</returns>
 		public static byte[] HexStringToBinary(string inString) {
-			string s5 = Regex.Replace(inString, @"\s", "");		// eliminate any whitespace in the string...
-			byte[] bArray = new byte[s5.Length / 2];
+			string hexText = Regex.Replace(inString, @"\s", "");		// eliminate any whitespace in the string...
+			byte[] bArray = new byte[hexText.Length / 2];
 			try {
-				for (int i = 0, j=0; i < s5.Length; i+=2, ++j) {
-					bArray[j] = Byte.Parse(s5.Substring(i, 2), NumberStyles.HexNumber);
+				for (int i = 0, j=0; i < hexText.Length; i+=2, ++j) {
+					bArray[j] = Byte.Parse(hexText.Substring(i, 2), NumberStyles.HexNumber);
 				}
 			}
 			catch {
