@@ -110,8 +110,7 @@ namespace HUMS.Common {
 				A[a_count++] = ' ';
 			}
 
-			string s = new string(A);
-			return s;
+			return new string(A);
 		}
 
 
