@@ -18,7 +18,7 @@ namespace HUMS.Common {
 			//the Unix Epoch
 			TimeSpan span = (value.ToUniversalTime() - new DateTime(1970, 1, 1, 0, 0, 0, 0));
 			//return the total seconds (which is a UNIX timestamp)
-			return (uint)(double)span.TotalSeconds;
+			return (uint)span.TotalSeconds;
 		}
 
 		/// <summary>
