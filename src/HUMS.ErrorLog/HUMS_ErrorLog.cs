@@ -15,12 +15,12 @@ namespace HUMS.ErrorLog
         {
             get
             {
-                string text = ConfigurationManager.AppSettings["logpath"];
-                if (string.IsNullOrEmpty(text))
+                string path = ConfigurationManager.AppSettings["logpath"];
+                if (string.IsNullOrEmpty(path))
                 {
-                    text = ".\\log\\";
+                    path = ".\\log\\";
                 }
-                return text;
+                return path;
             }
         }
         private static string LogFilePrefix
@@ -57,8 +57,8 @@ namespace HUMS.ErrorLog
                 logFileName = stringBuilder.ToString();
                 if (File.Exists(logFileName))
                 {
-                    long num = new FileInfo(logFileName).Length;
-                    if (num >= 1048576L)
+                    long logFileLength = new FileInfo(logFileName).Length;
+                    if (logFileLength >= 1048576L)
                     {
                         File.Delete(logFileName);
                     }
@@ -71,20 +71,20 @@ namespace HUMS.ErrorLog
         }
         public string LogMessage(Exception e, string message, params object[] list)
         {
-            string text = string.Empty;
+            string formattedMessage = string.Empty;
             StringBuilder stringBuilder = new StringBuilder(1024);
             try
             {
-                text = string.Format(message, list);
-                stringBuilder.AppendFormat("{0} : {1}\r\n", DateTime.Now.ToString(), text);
+                formattedMessage = string.Format(message, list);
+                stringBuilder.AppendFormat("{0} : {1}\r\n", DateTime.Now.ToString(), formattedMessage);
                 if (e != null)
                 {
-                    string text2 = "None";
+                    string innerExceptionText = "None";
                     if (e.InnerException != null)
                     {
-                        text2 = e.InnerException.Source + ": " + e.InnerException.Message;
+                        innerExceptionText = e.InnerException.Source + ": " + e.InnerException.Message;
                     }
-                    stringBuilder.AppendFormat("Exception : {0}.\r\nSource: {1}.\r\nInner Exception: {2}\r\n", e.Message, e.Source, text2);
+                    stringBuilder.AppendFormat("Exception : {0}.\r\nSource: {1}.\r\nInner Exception: {2}\r\n", e.Message, e.Source, innerExceptionText);
                 }
                 logWriter.Write(stringBuilder.ToString());
                 logWriter.Flush();
