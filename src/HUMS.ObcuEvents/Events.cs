@@ -35,9 +35,9 @@ namespace HUMS.ObcuEvents
         List<Event> EventList = new List<Event>();
         XML_Utility xmlTools = new XML_Utility();
 
-        public void Extract(byte[] eventStr)
+        public void Extract(byte[] eventMsg)
         {
-            XmlDocument xDoc = xmlTools.XML_LoadDocumentFromString(EventMessageToString(eventStr));
+            XmlDocument xDoc = xmlTools.XML_LoadDocumentFromString(EventMessageToString(eventMsg));
 
             XmlNodeList eventNodes = xDoc.SelectNodes("//e");
 
