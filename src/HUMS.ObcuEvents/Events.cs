@@ -92,7 +92,7 @@ namespace HUMS.ObcuEvents
 
         public System.Collections.IEnumerator GetEnumerator()
         {
-            return (System.Collections.IEnumerator)EventList.GetEnumerator();
+            return EventList.GetEnumerator();
         }
 
         private string EventMessageToString(byte[] eventMsg)
