@@ -91,12 +91,12 @@ namespace HUMS.ObcuDeviceDescription
                 sw.Write(HUMS.Common.StringUtilities.MakeUTCTimeString(DateTime.UtcNow));
                 sw.WriteLine("</time>");
 
-                foreach (UInt16 infoKeys in devDescList.Keys)
+                foreach (UInt16 deviceId in devDescList.Keys)
                 {
-                    DeviceDescriptor entry = devDescList[infoKeys];
+                    DeviceDescriptor entry = devDescList[deviceId];
                     sw.WriteLine("<descriptor>");
                     sw.Write("<deviceid>");
-                    sw.Write((int)infoKeys);
+                    sw.Write((int)deviceId);
                     sw.WriteLine("</deviceid>");
                     if (entry.HwDescriptor != null)
                     {
