@@ -1585,7 +1585,7 @@ namespace HUMS.ObcuCommand
         {
             Byte[] param = null;
             short writeFormat = 0;
-            bool storeDataonly = false;
+            bool writeFloatData = false;
             CmdProcParameterItem key1 = null;
             ushort regimeFlags = 0;
             float ftemp = 0;
@@ -1596,9 +1596,9 @@ namespace HUMS.ObcuCommand
             regimeFlags = Convert.ToUInt16(ftemp);
 
             key1 = ValidateIncomingParameter(1, name, ref cmdparam);
-            storeDataonly = (bool)(key1.paramValue);
+            writeFloatData = (bool)(key1.paramValue);
 
-            if (storeDataonly == true)
+            if (writeFloatData == true)
             {
                 writeFormat = 1;
             }
@@ -1766,11 +1766,11 @@ namespace HUMS.ObcuCommand
 
         private bool BuildGetAnalysisDataCommand(ushort devid, string name, CmdProcParameterList cmdparam, ref CmdProcCommandList commands, ref int cmdCount)
         {
-            bool readonly_ = false;
+            bool continuous = false;
             CmdProcParameterItem key1 = null;
 
             key1 = ValidateIncomingParameter(1, name, ref cmdparam);
-            readonly_ = (bool)(key1.paramValue);
+            continuous = (bool)(key1.paramValue);
 
             CmdProcCommand cmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_GET_ANADATA, null);
             AddCommandChannel(devid, ref cmd);
@@ -1797,7 +1797,7 @@ namespace HUMS.ObcuCommand
             commands.Add(cmdCount, cmd);
             cmdCount++;
 
-            return (readonly_);
+            return (continuous);
         }
 
         private void BuildAnalysisStartCommand(ushort devid, ref CmdProcCommandList commands, ref int cmdCount)
@@ -2005,8 +2005,8 @@ namespace HUMS.ObcuCommand
             Byte[] param = null;
             bool readFormat = true;
             bool writeFormat = false;
-            int chNull = 0;
-            int readSample = 0;
+            int writeFormatCode = 0;
+            int readFormatCode = 0;
             CmdProcParameterItem key1 = null;
             CmdProcParameterItem key2 = null;
 
@@ -2014,26 +2014,26 @@ namespace HUMS.ObcuCommand
             readFormat = (bool)(key1.paramValue);
             if (readFormat == true)
             {
-                readSample = 1;
+                readFormatCode = 1;
             }
 
             key2 = ValidateIncomingParameter(2, name, ref cmdparam);
             writeFormat = (bool)(key2.paramValue);
             if (writeFormat == true)
             {
-                chNull = 1;
+                writeFormatCode = 1;
             }
 
             int paramoffset = 0;
             param = new Byte[10];
-            Command.AddParameter(ref param, ref paramoffset, (short)readSample);
+            Command.AddParameter(ref param, ref paramoffset, (short)readFormatCode);
             Command.AddParameter(ref param, ref paramoffset, (int)0);
             Command.AddParameter(ref param, ref paramoffset, (int)4092);
 
             CmdProcCommand cmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_GET_RAWDATA, param);
             AddCommandChannel(devid, ref cmd);
-            cmd.readFormat = (short)readSample;
-            cmd.writeFormat = (short)chNull;
+            cmd.readFormat = (short)readFormatCode;
+            cmd.writeFormat = (short)writeFormatCode;
             cmd.responseTimeout = 10;
             cmd.retryCount = 10;
             cmd.responseProcessor = new RawDataResult();
@@ -2045,7 +2045,7 @@ namespace HUMS.ObcuCommand
         private void BuildSetRawDataCommand(ushort devid, string name, CmdProcParameterList cmdparam, ref CmdProcCommandList commands, ref int cmdCount)
         {
             Byte[] param = null;
-            float metaTimestamp = 0;
+            float sampleRate = 0;
             string fileName1 = string.Empty;
             int metaDataSize = 0;
             CmdProcParameterItem key1 = null;
@@ -2053,7 +2053,7 @@ namespace HUMS.ObcuCommand
 
             key1 = ValidateIncomingParameter(1, name, ref cmdparam);
             key2 = ValidateIncomingParameter(2, name, ref cmdparam);
-            metaTimestamp = (float)(key1.paramValue);
+            sampleRate = (float)(key1.paramValue);
             fileName1 = (string)(key2.paramValue);
 
             FileStream fs1;
@@ -2099,7 +2099,7 @@ namespace HUMS.ObcuCommand
             }
 
             offset = 0;
-            Command.AddParameter(ref param, ref offset, metaTimestamp);
+            Command.AddParameter(ref param, ref offset, sampleRate);
             Command.AddParameter(ref param, ref offset, (int)0);
             Command.AddParameter(ref param, ref offset, (int)actualBytes);
 
@@ -2119,13 +2119,13 @@ namespace HUMS.ObcuCommand
         {
             Byte[] param = null;
             short writeFormat = 0;
-            bool storeDataonly;
+            bool writeFloatData;
             CmdProcParameterItem key1 = null;
 
             key1 = ValidateIncomingParameter(1, name, ref cmdparam);
-            storeDataonly = (bool)(key1.paramValue);
+            writeFloatData = (bool)(key1.paramValue);
 
-            if (storeDataonly == true)
+            if (writeFloatData == true)
             {
                 writeFormat = 1;
             }
@@ -2457,14 +2457,14 @@ namespace HUMS.ObcuCommand
             key2 = ValidateIncomingParameter(2, name, ref cmdparam);
             key3 = ValidateIncomingParameter(3, name, ref cmdparam);
 
-            uint red = (uint)(key1.paramValue);
-            uint green= (uint)(key2.paramValue);
-            uint blue= (uint)(key3.paramValue);
+            uint indicator = (uint)(key1.paramValue);
+            uint state= (uint)(key2.paramValue);
+            uint intensity= (uint)(key3.paramValue);
 
             param = new Byte[3];
-            param[0] = (byte)red;
-            param[1] = (byte)green;
-            param[2] = (byte)blue;
+            param[0] = (byte)indicator;
+            param[1] = (byte)state;
+            param[2] = (byte)intensity;
 
             CmdProcCommand cmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_SET_INDICATOR, param);
             AddCommandChannel(devid, ref cmd);
@@ -5229,14 +5229,14 @@ namespace HUMS.ObcuCommand
                                 {
                                     // rename raw files
                                     string fileUp = RawDataResult.GetCreatedHSSUpFileName();
-                                    string directoryUp = fileUp.Substring(0, fileUp.Length - 4);
-                                    directoryUp = directoryUp + "_" + acceptGui.SerialNumber + ".xml";
-                                    System.IO.File.Move(fileUp, directoryUp);
+                                    string newFileUp = fileUp.Substring(0, fileUp.Length - 4);
+                                    newFileUp = newFileUp + "_" + acceptGui.SerialNumber + ".xml";
+                                    System.IO.File.Move(fileUp, newFileUp);
 
                                     string fileDown = RawDataResult.GetCreatedHSSDownFileName();
-                                    string directoryDown = fileDown.Substring(0, fileDown.Length - 4);
-                                    directoryDown = directoryDown + "_" + acceptGui.SerialNumber + ".xml";
-                                    System.IO.File.Move(fileDown, directoryDown);
+                                    string newFileDown = fileDown.Substring(0, fileDown.Length - 4);
+                                    newFileDown = newFileDown + "_" + acceptGui.SerialNumber + ".xml";
+                                    System.IO.File.Move(fileDown, newFileDown);
                                 }
 
                                 if (comError == false)
