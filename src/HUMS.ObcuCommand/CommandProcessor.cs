@@ -785,7 +785,7 @@ namespace HUMS.ObcuCommand
             }
         }
 
-        public bool RunReporgramScript(ushort devid, string filepath)
+        public bool RunReprogramScript(ushort devid, string filepath)
         {
             bool cmdStatus = true;
             EventWaitHandle commandCompleteSync = new EventWaitHandle(false, EventResetMode.ManualReset);
