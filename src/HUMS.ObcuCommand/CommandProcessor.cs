@@ -1612,13 +1612,13 @@ namespace HUMS.ObcuCommand
             param = new Byte[2];
             Command.AddParameter(ref param, ref paramoffset, regimeFlags);
 
-            CmdProcCommand funcmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_GET_TACH_METADATA_WITH_FLAGS, param);
-            AddCommandChannel(devid, ref funcmd);
-            funcmd.writeFormat = writeFormat;
-            funcmd.forceTotalFailure = false;
-            funcmd.responseProcessor = tachresp;
+            CmdProcCommand cmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_GET_TACH_METADATA_WITH_FLAGS, param);
+            AddCommandChannel(devid, ref cmd);
+            cmd.writeFormat = writeFormat;
+            cmd.forceTotalFailure = false;
+            cmd.responseProcessor = tachresp;
 
-            commands.Add(cmdCount, funcmd);
+            commands.Add(cmdCount, cmd);
             cmdCount++;
 
             AddDelayCommand(100, ref commands, ref cmdCount);
@@ -1629,13 +1629,13 @@ namespace HUMS.ObcuCommand
             Command.AddParameter(ref param, ref paramoffset, 1200);
             Command.AddParameter(ref param, ref paramoffset, (short)regimeFlags);
 
-            funcmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_GET_TACH_ZC_WITH_FLAGS, param);
-            AddCommandChannel(devid, ref funcmd);
-            funcmd.writeFormat = writeFormat;
-            funcmd.forceTotalFailure = false;
-            funcmd.responseProcessor = tachresp;
+            cmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_GET_TACH_ZC_WITH_FLAGS, param);
+            AddCommandChannel(devid, ref cmd);
+            cmd.writeFormat = writeFormat;
+            cmd.forceTotalFailure = false;
+            cmd.responseProcessor = tachresp;
 
-            commands.Add(cmdCount, funcmd);
+            commands.Add(cmdCount, cmd);
             cmdCount++;
         }
 
@@ -2134,13 +2134,13 @@ namespace HUMS.ObcuCommand
             tachresp.Progress = this.CommandProgress;
             tachresp.StoreData = storeData;
 
-            CmdProcCommand funcmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_GET_TACH_METADATA, null);
-            AddCommandChannel(devid, ref funcmd);
-            funcmd.writeFormat = writeFormat;
-            funcmd.forceTotalFailure = forceTotalFailure;
-            funcmd.responseProcessor = tachresp;
+            CmdProcCommand cmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_GET_TACH_METADATA, null);
+            AddCommandChannel(devid, ref cmd);
+            cmd.writeFormat = writeFormat;
+            cmd.forceTotalFailure = forceTotalFailure;
+            cmd.responseProcessor = tachresp;
 
-            commands.Add(cmdCount, funcmd);
+            commands.Add(cmdCount, cmd);
             cmdCount++;
 
             AddDelayCommand(100, ref commands, ref cmdCount);
@@ -2150,13 +2150,13 @@ namespace HUMS.ObcuCommand
             Command.AddParameter(ref param, ref paramoffset, 0);
             Command.AddParameter(ref param, ref paramoffset, 1200);
 
-            funcmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_GET_TACH_ZCDATA, param);
-            AddCommandChannel(devid, ref funcmd);
-            funcmd.writeFormat = writeFormat;
-            funcmd.forceTotalFailure = forceTotalFailure;
-            funcmd.responseProcessor = tachresp;
+            cmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_GET_TACH_ZCDATA, param);
+            AddCommandChannel(devid, ref cmd);
+            cmd.writeFormat = writeFormat;
+            cmd.forceTotalFailure = forceTotalFailure;
+            cmd.responseProcessor = tachresp;
 
-            commands.Add(cmdCount, funcmd);
+            commands.Add(cmdCount, cmd);
             cmdCount++;
         }
 
