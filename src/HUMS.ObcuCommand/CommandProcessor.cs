@@ -2046,7 +2046,7 @@ namespace HUMS.ObcuCommand
         {
             Byte[] param = null;
             float sampleRate = 0;
-            string fileName1 = string.Empty;
+            string fileName = string.Empty;
             int metaDataSize = 0;
             CmdProcParameterItem key1 = null;
             CmdProcParameterItem key2 = null;
@@ -2054,11 +2054,11 @@ namespace HUMS.ObcuCommand
             key1 = ValidateIncomingParameter(1, name, ref cmdparam);
             key2 = ValidateIncomingParameter(2, name, ref cmdparam);
             sampleRate = (float)(key1.paramValue);
-            fileName1 = (string)(key2.paramValue);
+            fileName = (string)(key2.paramValue);
 
-            FileStream fs1;
-            fs1 = new System.IO.FileStream(fileName1, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.None);
-            StreamReader sr1 = new System.IO.StreamReader(fs1);
+            FileStream fs;
+            fs = new System.IO.FileStream(fileName, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.None);
+            StreamReader sr = new System.IO.StreamReader(fs);
 
             int dataCount = 0;
 
@@ -2066,7 +2066,7 @@ namespace HUMS.ObcuCommand
 
             param = new Byte[4108];
 
-            fs1.Position = 0;
+            fs.Position = 0;
 
             int offset = 12;
             int actualBytes = 0;
@@ -2076,7 +2076,7 @@ namespace HUMS.ObcuCommand
                 try
                 {
                     // read a text based float from each line
-                    string line = sr1.ReadLine();
+                    string line = sr.ReadLine();
                     float rawData = float.Parse(line);
                     Command.AddParameter(ref param, ref offset, rawData);
                     actualBytes = actualBytes + 4;
@@ -2107,9 +2107,9 @@ namespace HUMS.ObcuCommand
             AddCommandChannel(devid, ref cmd);
             cmd.responseProcessor = new SetRawDataResult();
             cmd.responseProcessor.Progress = this.CommandProgress;
-            cmd.filename = fileName1;
-            cmd.datafile = fs1;
-            cmd.inStream = sr1;
+            cmd.filename = fileName;
+            cmd.datafile = fs;
+            cmd.inStream = sr;
             cmd.processedSizeBytes = actualBytes;
             commands.Add(cmdCount, cmd);
             cmdCount++;
@@ -2163,13 +2163,13 @@ namespace HUMS.ObcuCommand
         private void BuildSetTachCommand(ushort devid, string name, CmdProcParameterList cmdparam, ref CmdProcCommandList commands, ref int cmdCount)
         {
             Byte[] param = null;
-            string fileName1 = string.Empty;
+            string fileName = string.Empty;
             CmdProcParameterItem key1 = null;
 
             key1 = ValidateIncomingParameter(1, name, ref cmdparam);
-            fileName1 = (string)(key1.paramValue);
+            fileName = (string)(key1.paramValue);
 
-            FileStream fs = new System.IO.FileStream(fileName1, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.None);
+            FileStream fs = new System.IO.FileStream(fileName, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.None);
             StreamReader sr = new System.IO.StreamReader(fs);
 
             float TachTimestamp = 0;
@@ -2215,7 +2215,7 @@ namespace HUMS.ObcuCommand
             }
             catch (Exception e1)
             {
-                throw (new ApplicationException(log.LogMessage(e1, "Error reading '{0}'.", fileName1)));
+                throw (new ApplicationException(log.LogMessage(e1, "Error reading '{0}'.", fileName)));
             }
 
             sr.Close();
@@ -2694,22 +2694,22 @@ namespace HUMS.ObcuCommand
         private void BuildReprogramCommand(ushort devid, string name, CmdProcParameterList cmdparam, ref CmdProcCommandList commands, ref int cmdCount)
         {
             Byte[] param = null;
-            string fileName1 = string.Empty;
+            string fileName = string.Empty;
             CmdProcParameterItem key1 = null;
             key1 = ValidateIncomingParameter(1, name, ref cmdparam);
-            fileName1 = (string)(key1.paramValue);
+            fileName = (string)(key1.paramValue);
 
-            FileStream fs1;
-            fs1 = new System.IO.FileStream(fileName1, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.None);
+            FileStream fs;
+            fs = new System.IO.FileStream(fileName, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.None);
 
             // 4096 bytes max file size
 
             param = new Byte[4108];
 
-            fs1.Position = 0;
+            fs.Position = 0;
 
             int offset = 12;
-            int actualBytes = fs1.Read(param, offset, 4096);
+            int actualBytes = fs.Read(param, offset, 4096);
             int lastPacket = 0;
 
             // now we might need to re-size the param buffer down
@@ -2723,7 +2723,7 @@ namespace HUMS.ObcuCommand
                 lastPacket = 1;
             }
 
-            if (fs1.Length == 4096)
+            if (fs.Length == 4096)
             {
                 lastPacket = 1;
             }
@@ -2738,8 +2738,8 @@ namespace HUMS.ObcuCommand
             AddCommandChannel(devid, ref cmd);
             cmd.responseProcessor = new SetProgramResult();
             cmd.responseProcessor.Progress = this.CommandProgress;
-            cmd.filename = fileName1;
-            cmd.datafile = fs1;
+            cmd.filename = fileName;
+            cmd.datafile = fs;
             cmd.processedSizeBytes = actualBytes;
             commands.Add(cmdCount, cmd);
             cmdCount++;
@@ -2765,22 +2765,22 @@ namespace HUMS.ObcuCommand
             DateTime date;
             uint iTimeTsensor = 0;
             uint iTuningFactor = 1;
-            string fileName1 = string.Empty;
+            string fileName = string.Empty;
             key1 = ValidateIncomingParameter(1, name, ref cmdparam);
             key2 = ValidateIncomingParameter(2, name, ref cmdparam);
             key3 = ValidateIncomingParameter(3, name, ref cmdparam);
             key4 = ValidateIncomingParameter(4, name, ref cmdparam);
             key5 = ValidateIncomingParameter(5, name, ref cmdparam);
             key6 = ValidateIncomingParameter(6, name, ref cmdparam);
-            fileName1 = (string)(key6.paramValue);
+            fileName = (string)(key6.paramValue);
 
-            if (fileName1.Equals(String.Empty) == true)
+            if (fileName.Equals(String.Empty) == true)
             {
                 throw (new ApplicationException(log.LogMessage(null, "Parameter 'Program File Name' for 'Program Sensor' Command not found.")));
             }
 
             deviceName = (string)(key1.paramValue);
-            string[] parameters = fileName1.Split('\\');
+            string[] parameters = fileName.Split('\\');
 
             int limit = parameters.GetLength(0) - 1;
             string currentPar = parameters[limit];
@@ -2850,7 +2850,7 @@ namespace HUMS.ObcuCommand
 
                 AddDelayCommand(100, ref commands, ref cmdCount);
 
-                FileStream fs = new System.IO.FileStream(fileName1, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.None);
+                FileStream fs = new System.IO.FileStream(fileName, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.None);
 
                 // 4096 bytes max file size
 
@@ -2886,7 +2886,7 @@ namespace HUMS.ObcuCommand
                 AddCommandChannel(devid, ref cmd);
                 cmd.responseProcessor = new SetProgramResult();
                 cmd.responseProcessor.Progress = this.CommandProgress;
-                cmd.filename = fileName1;
+                cmd.filename = fileName;
                 cmd.datafile = fs;
                 cmd.processedSizeBytes = actualBytes;
                 commands.Add(cmdCount, cmd);
@@ -2911,18 +2911,18 @@ namespace HUMS.ObcuCommand
         {
             Byte[] param = null;
             CmdProcParameterItem key1 = null;
-            string fileName1 = string.Empty;
+            string fileName = string.Empty;
             int offset = 0;
 
             key1 = ValidateIncomingParameter(1, name, ref cmdparam);
-            fileName1 = (string)(key1.paramValue);
+            fileName = (string)(key1.paramValue);
 
-            if (fileName1.Equals(String.Empty) == true)
+            if (fileName.Equals(String.Empty) == true)
             {
                 throw (new ApplicationException(log.LogMessage(null, "Parameter 'Program File Name' for 'Program Sensor' Command not found.")));
             }
 
-            string[] parameters = fileName1.Split('\\');
+            string[] parameters = fileName.Split('\\');
 
             int limit = parameters.GetLength(0) - 1;
             string currentPar = parameters[limit];
@@ -2968,7 +2968,7 @@ namespace HUMS.ObcuCommand
             cmd1.retryCount = 6;
             cmd1.status = Command.ResponseStatus.Busy;
 
-            FileStream fs = new System.IO.FileStream(fileName1, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.None);
+            FileStream fs = new System.IO.FileStream(fileName, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.None);
 
             // 4096 bytes max file size
 
@@ -3004,7 +3004,7 @@ namespace HUMS.ObcuCommand
             AddCommandChannel(devid, ref cmd1);
             cmd1.responseProcessor = new SetProgramResult();
             cmd1.responseProcessor.Progress = this.CommandProgress;
-            cmd1.filename = fileName1;
+            cmd1.filename = fileName;
             cmd1.datafile = fs;
             cmd1.processedSizeBytes = actualBytes;
             commands.Add(cmdCount, cmd1);
