@@ -2951,9 +2951,9 @@ namespace HUMS.ObcuCommand
             commands[cmdCount -1].forceTotalFailure = true;
             AddDelayCommand(100, ref commands, ref cmdCount);
 
-            CmdProcCommand cmd1 = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_FORCE_REPROGRAM, null);
-            AddCommandChannel(devid, ref cmd1);
-            commands.Add(cmdCount, cmd1);
+            CmdProcCommand cmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_FORCE_REPROGRAM, null);
+            AddCommandChannel(devid, ref cmd);
+            commands.Add(cmdCount, cmd);
             cmdCount++;
 
             AddDelayCommand(100, ref commands, ref cmdCount);
@@ -2963,10 +2963,10 @@ namespace HUMS.ObcuCommand
             cmdparam1.Add(1, param1);
 
             BuildPingCommand(devid, "Ping", cmdparam1, ref commands, ref cmdCount);
-            cmd1 = commands[cmdCount - 1];
-            cmd1.responseTimeout = 10;
-            cmd1.retryCount = 6;
-            cmd1.status = Command.ResponseStatus.Busy;
+            cmd = commands[cmdCount - 1];
+            cmd.responseTimeout = 10;
+            cmd.retryCount = 6;
+            cmd.status = Command.ResponseStatus.Busy;
 
             FileStream fs = new System.IO.FileStream(fileName, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.None);
 
@@ -2999,28 +2999,28 @@ namespace HUMS.ObcuCommand
             Command.AddParameter(ref param, ref offset, (int)0);
             Command.AddParameter(ref param, ref offset, (int)actualBytes);
 
-            cmd1 = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_SET_PROGRAM, param);
-            cmd1.responseTimeout = 20;
-            AddCommandChannel(devid, ref cmd1);
-            cmd1.responseProcessor = new SetProgramResult();
-            cmd1.responseProcessor.Progress = this.CommandProgress;
-            cmd1.filename = fileName;
-            cmd1.datafile = fs;
-            cmd1.processedSizeBytes = actualBytes;
-            commands.Add(cmdCount, cmd1);
+            cmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_SET_PROGRAM, param);
+            cmd.responseTimeout = 20;
+            AddCommandChannel(devid, ref cmd);
+            cmd.responseProcessor = new SetProgramResult();
+            cmd.responseProcessor.Progress = this.CommandProgress;
+            cmd.filename = fileName;
+            cmd.datafile = fs;
+            cmd.processedSizeBytes = actualBytes;
+            commands.Add(cmdCount, cmd);
             cmdCount++;
 
-            cmd1 = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_PROGRAM_FLASH, null);
-            cmd1.responseTimeout = 120;
-            AddCommandChannel(devid, ref cmd1);
-            commands.Add(cmdCount, cmd1);
+            cmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_PROGRAM_FLASH, null);
+            cmd.responseTimeout = 120;
+            AddCommandChannel(devid, ref cmd);
+            commands.Add(cmdCount, cmd);
             cmdCount++;
 
             AddDelayCommand(100, ref commands, ref cmdCount);
 
-            cmd1 = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_REPROGRAM_END, null);
-            AddCommandChannel(devid, ref cmd1);
-            commands.Add(cmdCount, cmd1);
+            cmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_REPROGRAM_END, null);
+            AddCommandChannel(devid, ref cmd);
+            commands.Add(cmdCount, cmd);
             cmdCount++;
         }
 
