@@ -2780,10 +2780,10 @@ namespace HUMS.ObcuCommand
             }
 
             deviceName = (string)(key1.paramValue);
-            string[] parameters = fileName.Split('\\');
+            string[] pathParts = fileName.Split('\\');
 
-            int limit = parameters.GetLength(0) - 1;
-            string currentPar = parameters[limit];
+            int limit = pathParts.GetLength(0) - 1;
+            string programFileName = pathParts[limit];
 
             date = (DateTime)(key2.paramValue);
             iTimestampSensor = TimeConversion.ConvertToUnixTimestamp(date);
@@ -2922,20 +2922,20 @@ namespace HUMS.ObcuCommand
                 throw (new ApplicationException(log.LogMessage(null, "Parameter 'Program File Name' for 'Program Sensor' Command not found.")));
             }
 
-            string[] parameters = fileName.Split('\\');
+            string[] pathParts = fileName.Split('\\');
 
-            int limit = parameters.GetLength(0) - 1;
-            string currentPar = parameters[limit];
+            int limit = pathParts.GetLength(0) - 1;
+            string programFileName = pathParts[limit];
 
-            if (currentPar.Contains("gps_imu_sensor"))
+            if (programFileName.Contains("gps_imu_sensor"))
             {
                 devid = 0x0064;
             }
-            else if (currentPar.Contains("kestral-control"))
+            else if (programFileName.Contains("kestral-control"))
             {
                 devid = 0xFF00;
             }
-            else if (currentPar.Contains("regime_sensor"))
+            else if (programFileName.Contains("regime_sensor"))
             {
                 devid = 0x0065;
             }
