@@ -2620,12 +2620,12 @@ namespace HUMS.ObcuCommand
             string deviceName = (string)(key1.paramValue);
             DateTime date = DateTime.Now;
             uint iTime = TimeConversion.ConvertToUnixTimestamp(date);
-            uint iTimeTsensor = 0;
-            uint iTuningFactor = 1;
-            byte[] time = BitConverter.GetBytes((float)(key2.paramValue));
-            iTimeTsensor = BitConverter.ToUInt32(time, 0);
-            byte[] blFlag = BitConverter.GetBytes((bool)(key3.paramValue));
-            byte[] wiFlag = BitConverter.GetBytes((bool)(key4.paramValue));
+            uint tuneBits = 0;
+            uint structRevision = 1;
+            byte[] tuneBytes = BitConverter.GetBytes((float)(key2.paramValue));
+            tuneBits = BitConverter.ToUInt32(tuneBytes, 0);
+            byte[] shutdownFlag = BitConverter.GetBytes((bool)(key3.paramValue));
+            byte[] rateFlag = BitConverter.GetBytes((bool)(key4.paramValue));
 
             HWDefinition hwDef = HWConfiguration.HwDefinitionForName(deviceName);
             if (hwDef != null)
@@ -2634,15 +2634,15 @@ namespace HUMS.ObcuCommand
                 param = new Byte[hwDef.fixedSize];
                 int paramoffset = 0;
 
-                byte fr = (byte)((iTuningFactor) & 0xFF);
+                byte fr = (byte)((structRevision) & 0xFF);
                 param[paramoffset++] = fr;
                 Command.AddParameter(ref param, ref paramoffset, hwDef.hwTargetIDNumber);
                 Command.AddParameter(ref param, ref paramoffset, hwDef.hwTargetVersionNumber);
                 Command.AddParameter(ref param, ref paramoffset, (uint)0);
                 Command.AddParameter(ref param, ref paramoffset, iTime);
-                Command.AddParameter(ref param, ref paramoffset, iTimeTsensor);
-                Command.AddParameter(ref param, ref paramoffset, blFlag[0]);
-                Command.AddParameter(ref param, ref paramoffset, wiFlag[0]);
+                Command.AddParameter(ref param, ref paramoffset, tuneBits);
+                Command.AddParameter(ref param, ref paramoffset, shutdownFlag[0]);
+                Command.AddParameter(ref param, ref paramoffset, rateFlag[0]);
 
                 for(int rem = paramoffset; rem < hwDef.fixedSize; rem++)
                 {
@@ -2763,8 +2763,8 @@ namespace HUMS.ObcuCommand
             string deviceName;
             uint iTimestampSensor = 0;
             DateTime date;
-            uint iTimeTsensor = 0;
-            uint iTuningFactor = 1;
+            uint tuneBits = 0;
+            uint structRevision = 1;
             string fileName = string.Empty;
             key1 = ValidateIncomingParameter(1, name, ref cmdparam);
             key2 = ValidateIncomingParameter(2, name, ref cmdparam);
@@ -2788,10 +2788,10 @@ namespace HUMS.ObcuCommand
             date = (DateTime)(key2.paramValue);
             iTimestampSensor = TimeConversion.ConvertToUnixTimestamp(date);
 
-            byte[] time = BitConverter.GetBytes((float)(key3.paramValue));
-            iTimeTsensor = BitConverter.ToUInt32(time, 0);
-            byte[] blFlag = BitConverter.GetBytes((bool)(key4.paramValue));
-            byte[] wiFlag = BitConverter.GetBytes((bool)(key5.paramValue));
+            byte[] tuneBytes = BitConverter.GetBytes((float)(key3.paramValue));
+            tuneBits = BitConverter.ToUInt32(tuneBytes, 0);
+            byte[] shutdownFlag = BitConverter.GetBytes((bool)(key4.paramValue));
+            byte[] rateFlag = BitConverter.GetBytes((bool)(key5.paramValue));
 
             HWDefinition hwDef = HWConfiguration.HwDefinitionForName(deviceName);
             if (hwDef != null)
@@ -2828,15 +2828,15 @@ namespace HUMS.ObcuCommand
                 param = new Byte[hwDef.fixedSize];
                 int paramoffset = 0;
 
-                byte fr = (byte)((iTuningFactor) & 0xFF);
+                byte fr = (byte)((structRevision) & 0xFF);
                 param[paramoffset++] = fr;
                 Command.AddParameter(ref param, ref paramoffset, hwDef.hwTargetIDNumber);
                 Command.AddParameter(ref param, ref paramoffset, hwDef.hwTargetVersionNumber);
                 Command.AddParameter(ref param, ref paramoffset, (uint)0);
                 Command.AddParameter(ref param, ref paramoffset, iTimestampSensor);
-                Command.AddParameter(ref param, ref paramoffset, iTimeTsensor);
-                Command.AddParameter(ref param, ref paramoffset, blFlag[0]);
-                Command.AddParameter(ref param, ref paramoffset, wiFlag[0]);
+                Command.AddParameter(ref param, ref paramoffset, tuneBits);
+                Command.AddParameter(ref param, ref paramoffset, shutdownFlag[0]);
+                Command.AddParameter(ref param, ref paramoffset, rateFlag[0]);
 
                 for (int traverse = paramoffset; traverse < hwDef.fixedSize; traverse++)
                 {
@@ -3953,13 +3953,13 @@ namespace HUMS.ObcuCommand
                     int paramoffset = 0;
 
                     const uint fr = 1;
-                    uint iTimeTsensor = 0;
+                    uint tuneBits = 0;
 
                     DateTime date = DateTime.Now;
                     uint iTime = TimeConversion.ConvertToUnixTimestamp(date);
 
-                    byte[] timeconvert = BitConverter.GetBytes((float)tuningFactor);
-                    iTimeTsensor = BitConverter.ToUInt32(timeconvert, 0);
+                    byte[] tuneBytes = BitConverter.GetBytes(tuningFactor);
+                    tuneBits = BitConverter.ToUInt32(tuneBytes, 0);
                     byte[] shutdownFlag = BitConverter.GetBytes(terminateSensor);
                     byte[] rateFlag = BitConverter.GetBytes(setSlewRateSlow);
 
@@ -3972,7 +3972,7 @@ namespace HUMS.ObcuCommand
                     Command.AddParameter(ref param, ref paramoffset, hwDef.hwTargetVersionNumber);
                     Command.AddParameter(ref param, ref paramoffset, (uint)0);
                     Command.AddParameter(ref param, ref paramoffset, iTime);
-                    Command.AddParameter(ref param, ref paramoffset, iTimeTsensor);
+                    Command.AddParameter(ref param, ref paramoffset, tuneBits);
                     Command.AddParameter(ref param, ref paramoffset, shutdownFlag[0]);
                     Command.AddParameter(ref param, ref paramoffset, rateFlag[0]);
 
