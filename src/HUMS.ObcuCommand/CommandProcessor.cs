@@ -1588,12 +1588,12 @@ namespace HUMS.ObcuCommand
             bool writeFloatData = false;
             CmdProcParameterItem key1 = null;
             ushort regimeFlags = 0;
-            float ftemp = 0;
+            float regimeFlagsValue = 0;
             CmdProcParameterItem key2 = null;
 
             key2 = ValidateIncomingParameter(2, name, ref cmdparam);
-            ftemp = (float)(key2.paramValue);
-            regimeFlags = Convert.ToUInt16(ftemp);
+            regimeFlagsValue = (float)(key2.paramValue);
+            regimeFlags = Convert.ToUInt16(regimeFlagsValue);
 
             key1 = ValidateIncomingParameter(1, name, ref cmdparam);
             writeFloatData = (bool)(key1.paramValue);
@@ -2308,13 +2308,13 @@ namespace HUMS.ObcuCommand
         private void BuildSetDeviceAssemblyConfigCommandWithFlags(ushort devid, string name, CmdProcParameterList cmdparam, ref CmdProcCommandList commands, ref int cmdCount)
         {
             Byte[] param = null;
-            float ftemp = 0;
+            float regimeFlagsValue = 0;
             ushort regimeFlags = 0;
             CmdProcParameterItem key1 = null;
 
             key1 = ValidateIncomingParameter(3, name, ref cmdparam);
-            ftemp = (float)(key1.paramValue);
-            regimeFlags = Convert.ToUInt16(ftemp);
+            regimeFlagsValue = (float)(key1.paramValue);
+            regimeFlags = Convert.ToUInt16(regimeFlagsValue);
 
             string cfg = ObcuDeviceConfiguration.DeviceAssemblyConfig((uint)devid, regimeFlags);
             param = new Byte[cfg.Length + 2];
@@ -2416,13 +2416,13 @@ namespace HUMS.ObcuCommand
         {
 
             Byte[] param = null;
-            float ftemp = 0;
+            float regimeFlagsValue = 0;
             ushort regimeFlags = 0;
             CmdProcParameterItem key1 = null;
 
             key1 = ValidateIncomingParameter(3, name, ref cmdparam);
-            ftemp = (float)(key1.paramValue);
-            regimeFlags = Convert.ToUInt16(ftemp);
+            regimeFlagsValue = (float)(key1.paramValue);
+            regimeFlags = Convert.ToUInt16(regimeFlagsValue);
 
             string val = ObcuDeviceConfiguration.DeviceConfig((uint)devid, regimeFlags);
 
