@@ -4710,11 +4710,11 @@ namespace HUMS.ObcuCommand
                     if (comError == false)
                     {
                         CmdProcParameterList raw1CmdParam = new CmdProcParameterList();
-                        CmdProcParameterItem key21 = new CmdProcParameterItem("", TypeCode.Boolean, true);
-                        raw1CmdParam.Add(1, key21);
+                        CmdProcParameterItem readFloatParam = new CmdProcParameterItem("", TypeCode.Boolean, true);
+                        raw1CmdParam.Add(1, readFloatParam);
 
-                        CmdProcParameterItem key22 = new CmdProcParameterItem("", TypeCode.Boolean, true);
-                        raw1CmdParam.Add(2, key22);
+                        CmdProcParameterItem writeFloatParam = new CmdProcParameterItem("", TypeCode.Boolean, true);
+                        raw1CmdParam.Add(2, writeFloatParam);
 
                         BuildGetRawDataCommand(devId, sampleCaptionUD, raw1CmdParam, ref commands, ref cmdCount);
 
@@ -4814,10 +4814,10 @@ namespace HUMS.ObcuCommand
                     if (comError == false)
                     {
                         CmdProcParameterList raw2CmdParam = new CmdProcParameterList();
-                        CmdProcParameterItem key23 = new CmdProcParameterItem("", TypeCode.Boolean, true);
-                        raw2CmdParam.Add(1, key23);
-                        CmdProcParameterItem key24 = new CmdProcParameterItem("", TypeCode.Boolean, true);
-                        raw2CmdParam.Add(2, key24);
+                        CmdProcParameterItem readFloatParam = new CmdProcParameterItem("", TypeCode.Boolean, true);
+                        raw2CmdParam.Add(1, readFloatParam);
+                        CmdProcParameterItem writeFloatParam = new CmdProcParameterItem("", TypeCode.Boolean, true);
+                        raw2CmdParam.Add(2, writeFloatParam);
 
                         BuildGetRawDataCommand(devId, sampleCaptionUD, raw2CmdParam, ref commands, ref cmdCount);
 
@@ -5007,11 +5007,11 @@ namespace HUMS.ObcuCommand
                     if (comError == false)
                     {
                         CmdProcParameterList raw1CmdParam = new CmdProcParameterList();
-                        CmdProcParameterItem key21 = new CmdProcParameterItem("", TypeCode.Boolean, true);
-                        raw1CmdParam.Add(1, key21);
+                        CmdProcParameterItem readFloatParam = new CmdProcParameterItem("", TypeCode.Boolean, true);
+                        raw1CmdParam.Add(1, readFloatParam);
 
-                        CmdProcParameterItem key22 = new CmdProcParameterItem("", TypeCode.Boolean, true);
-                        raw1CmdParam.Add(2, key22);
+                        CmdProcParameterItem writeFloatParam = new CmdProcParameterItem("", TypeCode.Boolean, true);
+                        raw1CmdParam.Add(2, writeFloatParam);
 
                         BuildGetRawDataCommand(devId, sampleCaptionUD, raw1CmdParam, ref commands, ref cmdCount);
 
@@ -5111,10 +5111,10 @@ namespace HUMS.ObcuCommand
                     if (comError == false)
                     {
                         CmdProcParameterList raw2CmdParam = new CmdProcParameterList();
-                        CmdProcParameterItem key23 = new CmdProcParameterItem("", TypeCode.Boolean, true);
-                        raw2CmdParam.Add(1, key23);
-                        CmdProcParameterItem key24 = new CmdProcParameterItem("", TypeCode.Boolean, true);
-                        raw2CmdParam.Add(2, key24);
+                        CmdProcParameterItem readFloatParam = new CmdProcParameterItem("", TypeCode.Boolean, true);
+                        raw2CmdParam.Add(1, readFloatParam);
+                        CmdProcParameterItem writeFloatParam = new CmdProcParameterItem("", TypeCode.Boolean, true);
+                        raw2CmdParam.Add(2, writeFloatParam);
 
                         BuildGetRawDataCommand(devId, sampleCaptionUD, raw2CmdParam, ref commands, ref cmdCount);
 
