@@ -4308,7 +4308,7 @@ namespace HUMS.ObcuCommand
             List<string> serialChannels = new List<string>();
             bool comError = false;
             ushort devId = (ushort)CmdState.devid;
-            string Popuppart2 = "";
+            string popupMessage = "";
             int trylimit = 5;
             bool generatorConnected = false;
 
@@ -4398,27 +4398,27 @@ namespace HUMS.ObcuCommand
                         generator.SetChannel1Frequency(channel1Freq);
                         generator.SetChannel2Frequency(channel2Freq);
 
-                        Popuppart2 = "Signal Generator has been Automatically Configured\n\n";
-                        Popuppart2 += "Please Check Generator Screen and Validate Settings are Correct";
+                        popupMessage = "Signal Generator has been Automatically Configured\n\n";
+                        popupMessage += "Please Check Generator Screen and Validate Settings are Correct";
                         generator.Disconnect();
                     }
                     else
                     {
-                        Popuppart2 = "Set up Signal Generator with the following Values\n\n";
+                        popupMessage = "Set up Signal Generator with the following Values\n\n";
                         foreach (AnalogCalibrationChannel ch in ObcuDeviceConfiguration.GetAnalogCalibrationConfig(devId))
                         {
                             if (ch.generatorChannel != 0)
-                                Popuppart2 += string.Format("Signal Generator Channel {0}:\n", ch.generatorChannel);
+                                popupMessage += string.Format("Signal Generator Channel {0}:\n", ch.generatorChannel);
 
-                            Popuppart2 = Popuppart2 + ch.description + "\n\n";
+                            popupMessage = popupMessage + ch.description + "\n\n";
                         }
                     }
 
-                    DisplayPopup(Popuppart2, "Calibration 100 Setup", MessageBoxIcon.Warning);
+                    DisplayPopup(popupMessage, "Calibration 100 Setup", MessageBoxIcon.Warning);
 
-                    Popuppart2 = "Please put the DC switch in the ON position.\n\n";
-                    Popuppart2 += "Press OK when done and the next command will send";
-                    DisplayPopup(Popuppart2, "Calibration 100 Collect", MessageBoxIcon.Warning);
+                    popupMessage = "Please put the DC switch in the ON position.\n\n";
+                    popupMessage += "Press OK when done and the next command will send";
+                    DisplayPopup(popupMessage, "Calibration 100 Collect", MessageBoxIcon.Warning);
 
                     ReportProgress(String.Format("{0} : Sending Collect Triggered (100) Data Command on CAM ID: {1}\n", System.DateTime.Now.ToString(), devId));
                     AddDelayCommand(3000, ref commands, ref cmdCount);
