@@ -3569,7 +3569,7 @@ namespace HUMS.ObcuCommand
             bool comError = false;
             byte[] cmdBuffer = null;
 
-            bool reply = false;
+            bool sendSuccess = false;
             bool keepProbing = true;
 
             try
@@ -3624,8 +3624,8 @@ namespace HUMS.ObcuCommand
                     // Send the message
                     cmd.serialPort.Tag = CmdState;
                     CmdState.commandResponseSync.Reset();
-                    reply = cmd.serialPort.Send(cmdBuffer, cmd.responseTimeout);
-                    if (reply == false)
+                    sendSuccess = cmd.serialPort.Send(cmdBuffer, cmd.responseTimeout);
+                    if (sendSuccess == false)
                     {
                         ReportProgress(log.LogMessage(null, "Error Sending,  Command is being Aborted."));
                         keepProbing = false;
@@ -3690,8 +3690,8 @@ namespace HUMS.ObcuCommand
                         // Send the message
                         cmd.serialPort.Tag = CmdState;
                         CmdState.commandResponseSync.Reset();
-                        reply = cmd.serialPort.Send(cmdBuffer, cmd.responseTimeout);
-                        if (reply == false)
+                        sendSuccess = cmd.serialPort.Send(cmdBuffer, cmd.responseTimeout);
+                        if (sendSuccess == false)
                         {
                             ReportProgress(log.LogMessage(null, "Error Sending,  Command is being Aborted."));
                             cmd.status = Command.ResponseStatus.Fail;
@@ -3820,13 +3820,13 @@ namespace HUMS.ObcuCommand
 
                 if (cmd.status == Command.ResponseStatus.Success)
                 {
-                    DeviceIdResult tempResp;
+                    DeviceIdResult deviceIdResult;
 
                     if (cmd.command == HUMS_Command_Code.HUMSCMD_GET_DEVICEID)
                     {
-                        tempResp = (DeviceIdResult)cmd.responseProcessor;
-                        sensorBL = tempResp.GetCurrentBootloader();
-                        tuningFactor = tempResp.GetCurrentTuningFactor();
+                        deviceIdResult = (DeviceIdResult)cmd.responseProcessor;
+                        sensorBL = deviceIdResult.GetCurrentBootloader();
+                        tuningFactor = deviceIdResult.GetCurrentTuningFactor();
                     }
 
                     ReportProgress(String.Format("{0} : {1} Command Succeeded for device on CAM ID {2}.\n", System.DateTime.Now.ToString(), Command.GetFriendlyName(cmd.command), cmd.devId));
@@ -3930,10 +3930,10 @@ namespace HUMS.ObcuCommand
                     CmdProcParameterItem param2 = new CmdProcParameterItem("Ping Count", TypeCode.Int32, 32);
                     cmdparam1.Add(1, param2);
                     BuildPingCommand(devId, "Ping", cmdparam1, ref commands, ref cmdCount);
-                    CmdProcCommand tempCmd = commands[cmdCount - 1];
+                    CmdProcCommand pingCmd = commands[cmdCount - 1];
                     trylimit = 10;
-                    tempCmd.retryCount = 6;
-                    tempCmd.status = Command.ResponseStatus.Busy;
+                    pingCmd.retryCount = 6;
+                    pingCmd.status = Command.ResponseStatus.Busy;
                     comError = SendProgrammingCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref sensorBL, ref tuningFactor);
                 }
 
