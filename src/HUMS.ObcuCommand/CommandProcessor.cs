@@ -193,7 +193,7 @@ namespace HUMS.ObcuCommand
                     CmdProcParameterItem param = new CmdProcParameterItem("Ping Count", TypeCode.Int32, 1024);
                     cmdparam[1] = param;
 
-                    for (int i = 0; i < (int)devices.Count; i++ )
+                    for (int i = 0; i < devices.Count; i++ )
                     {
                         if (devices[i] == 0)
                             continue;
@@ -1396,13 +1396,13 @@ namespace HUMS.ObcuCommand
                 // Create paramter list
                 param = new Byte[32];
                 int paramoffset = 0;
-                Command.AddParameter(ref param, ref paramoffset, (uint)controlFlags);
-                Command.AddParameter(ref param, ref paramoffset, (float)(sensorBitParams.filterNet_Tach_Threshold));
-                Command.AddParameter(ref param, ref paramoffset, (float)(sensorBitParams.accelDcOffsetThreshold));
-                Command.AddParameter(ref param, ref paramoffset, (float)(sensorBitParams.accelDcRmsThreshold));
-                Command.AddParameter(ref param, ref paramoffset, (float)(sensitivity));
-                Command.AddParameter(ref param, ref paramoffset, (float)(sensorBitParams.tempThreshold));
-                Command.AddParameter(ref param, ref paramoffset, (float)(sensorBitParams.tachRPM));
+                Command.AddParameter(ref param, ref paramoffset, controlFlags);
+                Command.AddParameter(ref param, ref paramoffset, sensorBitParams.filterNet_Tach_Threshold);
+                Command.AddParameter(ref param, ref paramoffset, sensorBitParams.accelDcOffsetThreshold);
+                Command.AddParameter(ref param, ref paramoffset, sensorBitParams.accelDcRmsThreshold);
+                Command.AddParameter(ref param, ref paramoffset, sensitivity);
+                Command.AddParameter(ref param, ref paramoffset, sensorBitParams.tempThreshold);
+                Command.AddParameter(ref param, ref paramoffset, sensorBitParams.tachRPM);
 
                 CmdProcCommand cmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_DO_BIT, param);
                 AddCommandChannel(devid, ref cmd);
@@ -2027,7 +2027,7 @@ namespace HUMS.ObcuCommand
             int paramoffset = 0;
             param = new Byte[10];
             Command.AddParameter(ref param, ref paramoffset, (short)readFormatCode);
-            Command.AddParameter(ref param, ref paramoffset, (int)0);
+            Command.AddParameter(ref param, ref paramoffset, 0);
             Command.AddParameter(ref param, ref paramoffset, (int)4092);
 
             CmdProcCommand cmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_GET_RAWDATA, param);
@@ -2100,8 +2100,8 @@ namespace HUMS.ObcuCommand
 
             offset = 0;
             Command.AddParameter(ref param, ref offset, sampleRate);
-            Command.AddParameter(ref param, ref offset, (int)0);
-            Command.AddParameter(ref param, ref offset, (int)actualBytes);
+            Command.AddParameter(ref param, ref offset, 0);
+            Command.AddParameter(ref param, ref offset, actualBytes);
 
             CmdProcCommand cmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_SET_RAWDATA, param);
             AddCommandChannel(devid, ref cmd);
@@ -2665,7 +2665,7 @@ namespace HUMS.ObcuCommand
 
             param = new Byte[4];
             int paramoffset = 0;
-            Command.AddParameter(ref param, ref paramoffset, (int)(0));
+            Command.AddParameter(ref param, ref paramoffset, 0);
             CmdProcCommand cmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_GET_DEVICEID, param);
             AddCommandChannel(devid, ref cmd);
             cmd.responseProcessor = id;
@@ -2674,7 +2674,7 @@ namespace HUMS.ObcuCommand
 
             param = new Byte[4];
             paramoffset = 0;
-            Command.AddParameter(ref param, ref paramoffset, (int)(1));
+            Command.AddParameter(ref param, ref paramoffset, 1);
             cmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_GET_DEVICEID, param);
             AddCommandChannel(devid, ref cmd);
             cmd.responseProcessor = id;
@@ -2683,7 +2683,7 @@ namespace HUMS.ObcuCommand
 
             param = new Byte[4];
             paramoffset = 0;
-            Command.AddParameter(ref param, ref paramoffset, (int)(2));
+            Command.AddParameter(ref param, ref paramoffset, 2);
             cmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_GET_DEVICEID, param);
             AddCommandChannel(devid, ref cmd);
             cmd.responseProcessor = id;
@@ -2729,9 +2729,9 @@ namespace HUMS.ObcuCommand
             }
 
             offset = 0;
-            Command.AddParameter(ref param, ref offset, (int)lastPacket);
-            Command.AddParameter(ref param, ref offset, (int)0);
-            Command.AddParameter(ref param, ref offset, (int)actualBytes);
+            Command.AddParameter(ref param, ref offset, lastPacket);
+            Command.AddParameter(ref param, ref offset, 0);
+            Command.AddParameter(ref param, ref offset, actualBytes);
 
             CmdProcCommand cmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_SET_PROGRAM, param);
             cmd.responseTimeout = 20;
@@ -2877,9 +2877,9 @@ namespace HUMS.ObcuCommand
                 }
 
                 offset = 0;
-                Command.AddParameter(ref param, ref offset, (int)lastPacket);
-                Command.AddParameter(ref param, ref offset, (int)0);
-                Command.AddParameter(ref param, ref offset, (int)actualBytes);
+                Command.AddParameter(ref param, ref offset, lastPacket);
+                Command.AddParameter(ref param, ref offset, 0);
+                Command.AddParameter(ref param, ref offset, actualBytes);
 
                 cmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_SET_PROGRAM, param);
                 cmd.responseTimeout = 20;
@@ -2995,9 +2995,9 @@ namespace HUMS.ObcuCommand
             }
 
             offset = 0;
-            Command.AddParameter(ref param, ref offset, (int)lastPacket);
-            Command.AddParameter(ref param, ref offset, (int)0);
-            Command.AddParameter(ref param, ref offset, (int)actualBytes);
+            Command.AddParameter(ref param, ref offset, lastPacket);
+            Command.AddParameter(ref param, ref offset, 0);
+            Command.AddParameter(ref param, ref offset, actualBytes);
 
             cmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_SET_PROGRAM, param);
             cmd.responseTimeout = 20;
@@ -4021,9 +4021,9 @@ namespace HUMS.ObcuCommand
                     }
 
                     paramoffset = 0;
-                    Command.AddParameter(ref param, ref paramoffset, (int)lastPacket);
-                    Command.AddParameter(ref param, ref paramoffset, (int)0);
-                    Command.AddParameter(ref param, ref paramoffset, (int)actualBytes);
+                    Command.AddParameter(ref param, ref paramoffset, lastPacket);
+                    Command.AddParameter(ref param, ref paramoffset, 0);
+                    Command.AddParameter(ref param, ref paramoffset, actualBytes);
 
                     CmdProcCommand cmd = new CmdProcCommand(devId, HUMS_Command_Code.HUMSCMD_SET_PROGRAM, param);
                     cmd.responseTimeout = 20;
