@@ -1091,7 +1091,7 @@ namespace HUMS.ObcuCommand
             int paramoffset = 0;
             Command.AddParameter(ref param, ref paramoffset, changespeed);
 
-            CmdProcCommand cmd = new CmdProcCommand(0xFFFF, HUMS_Command_Code.HUMSCMD_CHANGE_SPEED, param);
+            CmdProcCommand cmd = new CmdProcCommand(Command.BroadcastAddress, HUMS_Command_Code.HUMSCMD_CHANGE_SPEED, param);
             AddCommandChannel(devid, ref cmd);
             cmd.retryCount = 1;
             cmd.responseTimeout = 0;
@@ -1685,7 +1685,7 @@ namespace HUMS.ObcuCommand
 
         private void BuildAcquisitionStartCommand(ushort devid, ref CmdProcCommandList commands, ref int cmdCount)
         {
-            CmdProcCommand cmd = new CmdProcCommand(0xFFFF, HUMS_Command_Code.HUMSCMD_DO_ACQUISITION, null);
+            CmdProcCommand cmd = new CmdProcCommand(Command.BroadcastAddress, HUMS_Command_Code.HUMSCMD_DO_ACQUISITION, null);
             AddCommandChannel(devid, ref cmd);
             cmd.responseTimeout = 0;
             commands.Add(cmdCount, cmd);
@@ -1722,7 +1722,7 @@ namespace HUMS.ObcuCommand
             time[5] = (byte)currentTime.Minute;
             time[6] = (byte)currentTime.Second;
 
-            CmdProcCommand cmd = new CmdProcCommand(0xFFFF, HUMS_Command_Code.HUMSCMD_SET_TIME, time);
+            CmdProcCommand cmd = new CmdProcCommand(Command.BroadcastAddress, HUMS_Command_Code.HUMSCMD_SET_TIME, time);
             AddCommandChannel(devid, ref cmd);
             cmd.responseTimeout = 0;
             commands.Add(cmdCount, cmd);
@@ -1802,7 +1802,7 @@ namespace HUMS.ObcuCommand
 
         private void BuildAnalysisStartCommand(ushort devid, ref CmdProcCommandList commands, ref int cmdCount)
         {
-            CmdProcCommand cmd = new CmdProcCommand(65535, HUMS_Command_Code.HUMSCMD_DO_ANALYSIS, null);
+            CmdProcCommand cmd = new CmdProcCommand(Command.BroadcastAddress, HUMS_Command_Code.HUMSCMD_DO_ANALYSIS, null);
             AddCommandChannel(devid, ref cmd);
             cmd.responseTimeout = 0;
             commands.Add(cmdCount, cmd);
@@ -2235,7 +2235,7 @@ namespace HUMS.ObcuCommand
             Command.AddParameter(ref param, ref paramoffset, TachSampleRate);
             Command.AddParameter(ref param, ref paramoffset, TachZcCount);
 
-            CmdProcCommand cmd = new CmdProcCommand(0xFFFF, HUMS_Command_Code.HUMSCMD_SET_TACH_METADATA, param);
+            CmdProcCommand cmd = new CmdProcCommand(Command.BroadcastAddress, HUMS_Command_Code.HUMSCMD_SET_TACH_METADATA, param);
             AddCommandChannel(devid, ref cmd);
             cmd.responseTimeout = 0;
             commands.Add(cmdCount, cmd);
@@ -2279,7 +2279,7 @@ namespace HUMS.ObcuCommand
                 totalcounts = totalcounts + segmentSize;
                 remainingcounts = remainingcounts - segmentSize;
 
-                cmd = new CmdProcCommand(0xFFFF, HUMS_Command_Code.HUMSCMD_SET_TACH_ZCDATA, param);
+                cmd = new CmdProcCommand(Command.BroadcastAddress, HUMS_Command_Code.HUMSCMD_SET_TACH_ZCDATA, param);
                 AddCommandChannel(devid, ref cmd);
                 cmd.responseTimeout = 0;
                 commands.Add(cmdCount, cmd);
@@ -2355,7 +2355,7 @@ namespace HUMS.ObcuCommand
             Command.AddParameter(ref param, ref paramoffset, (short)0);
             Command.AddParameter(ref param, ref paramoffset, cfg);
 
-            CmdProcCommand cmd = new CmdProcCommand(0xFFFF, HUMS_Command_Code.HUMSCMD_SET_CONFIG, param);
+            CmdProcCommand cmd = new CmdProcCommand(Command.BroadcastAddress, HUMS_Command_Code.HUMSCMD_SET_CONFIG, param);
             AddCommandChannel(devid, ref cmd);
             cmd.responseTimeout = 0;
             commands.Add(cmdCount, cmd);
@@ -3162,7 +3162,7 @@ namespace HUMS.ObcuCommand
                             }
 
                             // Don't wait for 0xFFFF commands.  Set the status to success here.
-                            if (cmd.devId == 0xFFFF)
+                            if (cmd.devId == Command.BroadcastAddress)
                             {
                                 cmd.status = Command.ResponseStatus.Success;
                             }
@@ -3296,7 +3296,7 @@ namespace HUMS.ObcuCommand
                                 }
 
                                 // Don't wait for 0xFFFF commands.  Set the status to success here.
-                                if (cmd.devId == 0xFFFF)
+                                if (cmd.devId == Command.BroadcastAddress)
                                 {
                                     cmd.status = Command.ResponseStatus.Success;
                                 }
@@ -3403,7 +3403,7 @@ namespace HUMS.ObcuCommand
                             }
 
                             // Don't wait for 0xFFFF commands.  Set the status to success here.
-                            if (cmd.devId == 0xFFFF)
+                            if (cmd.devId == Command.BroadcastAddress)
                             {
                                 cmd.status = Command.ResponseStatus.Success;
                             }
@@ -3798,7 +3798,7 @@ namespace HUMS.ObcuCommand
                     }
 
                     // Don't wait for 0xFFFF commands.  Set the status to success here.
-                    if (cmd.devId == 0xFFFF)
+                    if (cmd.devId == Command.BroadcastAddress)
                     {
                         cmd.status = Command.ResponseStatus.Success;
                         ReportProgress(String.Format("{0} : {1} Command Sent.\n", System.DateTime.Now.ToString(), Command.GetFriendlyName(cmd.command)));
@@ -4259,7 +4259,7 @@ namespace HUMS.ObcuCommand
                 }
 
                 // Don't wait for 0xFFFF commands.  Set the status to success here.
-                if (cmd.devId == 0xFFFF)
+                if (cmd.devId == Command.BroadcastAddress)
                 {
                     cmd.status = Command.ResponseStatus.Success;
                     ReportProgress(String.Format("{0} : {1} Command Sent.\n", System.DateTime.Now.ToString(), Command.GetFriendlyName(cmd.command)));
@@ -4532,7 +4532,7 @@ namespace HUMS.ObcuCommand
                     }
 
                     // Don't wait for 0xFFFF commands.  Set the status to success here.
-                    if (cmd.devId == 0xFFFF)
+                    if (cmd.devId == Command.BroadcastAddress)
                     {
                         cmd.status = Command.ResponseStatus.Success;
                         ReportProgress(String.Format("{0} : {1} Command Sent.\n", System.DateTime.Now.ToString(), Command.GetFriendlyName(cmd.command)));
@@ -4552,7 +4552,7 @@ namespace HUMS.ObcuCommand
 
                 }
 
-                if (cmd.devId != 0xFFFF)
+                if (cmd.devId != Command.BroadcastAddress)
                 {
                     if (cmd.status == Command.ResponseStatus.Success)
                     {
@@ -5347,7 +5347,7 @@ namespace HUMS.ObcuCommand
         {
             CommandProgressEventArgs args = new CommandProgressEventArgs();
 
-            bool BroadcastCmd = (cmd.devId == 0xFFFF);
+            bool BroadcastCmd = (cmd.devId == Command.BroadcastAddress);
             args.LastCommand = lastCmd;
 
             if (cmd.status == Command.ResponseStatus.Success)
