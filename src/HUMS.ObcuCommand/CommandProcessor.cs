@@ -778,9 +778,9 @@ namespace HUMS.ObcuCommand
                 }
 
                 int totalSampleCount = (int)(device.sampleRate * (double)device.sampleSeconds);
-                if (totalSampleCount > 2097152)
+                if (totalSampleCount > Command.MaxAllowedSensorSamples)
                 {
-                    throw (new ApplicationException(log.LogMessage(null, "Sample Count '{0}' is over limit '{1}' for device on CAM ID '{2}'.", totalSampleCount, 2097152, device.deviceId)));
+                    throw (new ApplicationException(log.LogMessage(null, "Sample Count '{0}' is over limit '{1}' for device on CAM ID '{2}'.", totalSampleCount, Command.MaxAllowedSensorSamples, device.deviceId)));
                 }
             }
         }
@@ -1626,7 +1626,7 @@ namespace HUMS.ObcuCommand
             param = new Byte[10];
             paramoffset = 0;
             Command.AddParameter(ref param, ref paramoffset, 0);
-            Command.AddParameter(ref param, ref paramoffset, 1200);
+            Command.AddParameter(ref param, ref paramoffset, Command.MaxTachZCPacketSize);
             Command.AddParameter(ref param, ref paramoffset, (short)regimeFlags);
 
             cmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_GET_TACH_ZC_WITH_FLAGS, param);
@@ -2028,7 +2028,7 @@ namespace HUMS.ObcuCommand
             param = new Byte[10];
             Command.AddParameter(ref param, ref paramoffset, (short)readFormatCode);
             Command.AddParameter(ref param, ref paramoffset, 0);
-            Command.AddParameter(ref param, ref paramoffset, (int)4092);
+            Command.AddParameter(ref param, ref paramoffset, Command.MaxRawDataPacketSize);
 
             CmdProcCommand cmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_GET_RAWDATA, param);
             AddCommandChannel(devid, ref cmd);
@@ -2148,7 +2148,7 @@ namespace HUMS.ObcuCommand
             int paramoffset = 0;
             param = new Byte[8];
             Command.AddParameter(ref param, ref paramoffset, 0);
-            Command.AddParameter(ref param, ref paramoffset, 1200);
+            Command.AddParameter(ref param, ref paramoffset, Command.MaxTachZCPacketSize);
 
             cmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_GET_TACH_ZCDATA, param);
             AddCommandChannel(devid, ref cmd);
@@ -2933,7 +2933,7 @@ namespace HUMS.ObcuCommand
             }
             else if (programFileName.Contains("kestral-control"))
             {
-                devid = 0xFF00;
+                devid = Command.DefaultObcuAddress;
             }
             else if (programFileName.Contains("regime_sensor"))
             {
