@@ -3864,7 +3864,7 @@ namespace HUMS.ObcuCommand
 
             ushort devId = (ushort)CmdState.devid;
             string deviceName = "";
-            int trylimit = 5;
+            int responseTimeout = 5;
 
             int hwTarget = 0;
             string filepath = null;
@@ -3882,13 +3882,13 @@ namespace HUMS.ObcuCommand
                 cmdparam.Add(1, param1);
                 ReportProgress(String.Format("Sending Ping Command Dev: {0}", devId));
                 BuildPingCommand(devId, "Ping", cmdparam, ref commands, ref cmdCount);
-                comError = SendProgrammingCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref sensorBL, ref tuningFactor);
+                comError = SendProgrammingCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref sensorBL, ref tuningFactor);
 
                 if (comError == false)
                 {
                     ReportProgress(String.Format("Sending Get Device Identity Command Dev: {0}", devId));
                     BuildGetDeviceIdCommand(devId, ref commands, ref cmdCount);
-                    comError = SendProgrammingCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref sensorBL, ref tuningFactor);
+                    comError = SendProgrammingCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref sensorBL, ref tuningFactor);
                 }
 
                 // grabs appropriate firmware
@@ -3919,7 +3919,7 @@ namespace HUMS.ObcuCommand
                     AddCommandChannel(devId, ref cmd);
                     commands.Add(cmdCount++, cmd);
                     AddDelayCommand(100, ref commands, ref cmdCount);
-                    comError = SendProgrammingCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref sensorBL, ref tuningFactor);
+                    comError = SendProgrammingCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref sensorBL, ref tuningFactor);
                 }
 
                 // ping again until we get a response
@@ -3931,10 +3931,10 @@ namespace HUMS.ObcuCommand
                     cmdparam1.Add(1, param2);
                     BuildPingCommand(devId, "Ping", cmdparam1, ref commands, ref cmdCount);
                     CmdProcCommand pingCmd = commands[cmdCount - 1];
-                    trylimit = 10;
+                    responseTimeout = 10;
                     pingCmd.retryCount = 6;
                     pingCmd.status = Command.ResponseStatus.Busy;
-                    comError = SendProgrammingCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref sensorBL, ref tuningFactor);
+                    comError = SendProgrammingCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref sensorBL, ref tuningFactor);
                 }
 
                 //Get Tuning factor if needed
@@ -3985,7 +3985,7 @@ namespace HUMS.ObcuCommand
                     AddCommandChannel(devId, ref cmd);
                     commands.Add(cmdCount++, cmd);
                     AddDelayCommand(100, ref commands, ref cmdCount);
-                    comError = SendProgrammingCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref sensorBL, ref tuningFactor);
+                    comError = SendProgrammingCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref sensorBL, ref tuningFactor);
                 }
 
                 // Set up program sensor command
@@ -4044,7 +4044,7 @@ namespace HUMS.ObcuCommand
                     AddCommandChannel(devId, ref cmd);
                     commands.Add(cmdCount++, cmd);
                     AddDelayCommand(100, ref commands, ref cmdCount);
-                    comError = SendProgrammingCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref sensorBL, ref tuningFactor);
+                    comError = SendProgrammingCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref sensorBL, ref tuningFactor);
                 }
 
                 // Re-program end command
@@ -4053,7 +4053,7 @@ namespace HUMS.ObcuCommand
                     CmdProcCommand cmd = new CmdProcCommand(devId, HUMS_Command_Code.HUMSCMD_REPROGRAM_END, null);
                     AddCommandChannel(devId, ref cmd);
                     commands.Add(cmdCount++, cmd);
-                    SendProgrammingCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref sensorBL, ref tuningFactor);
+                    SendProgrammingCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref sensorBL, ref tuningFactor);
                 }
 
                 if (comError == false)
@@ -4309,7 +4309,7 @@ namespace HUMS.ObcuCommand
             bool comError = false;
             ushort devId = (ushort)CmdState.devid;
             string popupMessage = "";
-            int trylimit = 5;
+            int responseTimeout = 5;
             bool generatorConnected = false;
 
             try
@@ -4320,14 +4320,14 @@ namespace HUMS.ObcuCommand
                 // Reset old CAL data
                 ReportProgress(String.Format("{0} : Sending Reset Calibration Command Dev\n", System.DateTime.Now.ToString()));
                 BuildResetCalDataCommand(devId, ref commands, ref cmdCount);
-                comError = SendAnalogCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount);
+                comError = SendAnalogCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount);
 
                 // Set time
                 if (comError == false)
                 {
                     ReportProgress(String.Format("{0} : Sending Set Time Command Dev\n", System.DateTime.Now.ToString()));
                     BuildSetTimeCommand(devId, ref commands, ref cmdCount);
-                    comError = SendAnalogCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount);
+                    comError = SendAnalogCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount);
                 }
 
                 // config for sensor
@@ -4344,13 +4344,13 @@ namespace HUMS.ObcuCommand
                         BuildSetDeviceAssemblyConfigCommand(devId, ref commands, ref cmdCount);
                     }
                     AddDelayCommand(100, ref commands, ref cmdCount);
-                    comError = SendAnalogCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount);
+                    comError = SendAnalogCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount);
 
                     if (comError == false)
                     {
                         BuildSetDeviceConfigCommand(devId, ref commands, ref cmdCount);
                         AddDelayCommand(100, ref commands, ref cmdCount);
-                        comError = SendAnalogCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount);
+                        comError = SendAnalogCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount);
                     }
                 }
 
@@ -4358,12 +4358,12 @@ namespace HUMS.ObcuCommand
                 if (comError == false)
                 {
                     DisplayPopup("Turn OFF Signal Generator and Put DC Switch in OFF Position\n\nPress OK when done and the next calibration step will send.", "Calibration 0 Collect", MessageBoxIcon.Warning);
-                    trylimit = 60;
+                    responseTimeout = 60;
                     ReportProgress(String.Format("{0} : Sending Collect 0 Data Command on CAM ID: {1}\n", System.DateTime.Now.ToString(), devId));
 
                     AddDelayCommand(3000, ref commands, ref cmdCount);
                     BuildAnaCalStep1Command(devId, ref commands, ref cmdCount);
-                    comError = SendAnalogCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount);
+                    comError = SendAnalogCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount);
                 }
 
                 // Signal generator setup and Collect 100/Triggered
@@ -4423,16 +4423,16 @@ namespace HUMS.ObcuCommand
                     ReportProgress(String.Format("{0} : Sending Collect Triggered (100) Data Command on CAM ID: {1}\n", System.DateTime.Now.ToString(), devId));
                     AddDelayCommand(3000, ref commands, ref cmdCount);
                     BuildAnaCalStep2Command(devId, ref commands, ref cmdCount);
-                    comError = SendAnalogCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount);
+                    comError = SendAnalogCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount);
                 }
 
                 // Get Data
                 if (comError == false)
                 {
-                    trylimit = 5;
+                    responseTimeout = 5;
                     ReportProgress(String.Format("{0} : Sending Get Analog Calibration Values Command on CAM ID: {1}\n", System.DateTime.Now.ToString(), devId));
                     BuildGetCalDataCommand(devId, ref commands, ref cmdCount);
-                    comError = SendAnalogCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount);
+                    comError = SendAnalogCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount);
                     EndCommand("Analog Calibration Process Complete");
                 }
 
@@ -4602,7 +4602,7 @@ namespace HUMS.ObcuCommand
             HUMS.ObcuDeviceDescription.DeviceMfgInfo sensorMfgInfo = new HUMS.ObcuDeviceDescription.DeviceMfgInfo();
             bool comError = false;
             string finalMessage = "";
-            int trylimit = 5;
+            int responseTimeout = 5;
 
             double calcTune = 0;
             float tempUp = 0;
@@ -4619,13 +4619,13 @@ namespace HUMS.ObcuCommand
                 cmdparam.Add(1, param1);
                 ReportProgress(String.Format("Sending Ping Command Dev: {0}", devId));
                 BuildPingCommand(devId, "Ping", cmdparam, ref commands, ref cmdCount);
-                comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
 
                 if (comError == false)
                 {
                     ReportProgress(String.Format("Sending Get Device Identity Command Dev: {0}", devId));
                     BuildGetDeviceIdCommand(devId, ref commands, ref cmdCount);
-                    comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                    comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
 
                     if (sensorMfgInfo.TuningData != 1)
                     {
@@ -4649,7 +4649,7 @@ namespace HUMS.ObcuCommand
                     cmd.retryCount = 3;
                     commands.Add(cmdCount++, cmd);
 
-                    comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                    comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     if (comError == false)
                     {
                         cmdparam = new CmdProcParameterList();
@@ -4663,7 +4663,7 @@ namespace HUMS.ObcuCommand
                         cmdparam.Add(3, param4);
 
                         BuildSetTimeCommand(devId, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     if (comError == false)
@@ -4677,34 +4677,34 @@ namespace HUMS.ObcuCommand
                             BuildSetDeviceAssemblyConfigCommand(devId, ref commands, ref cmdCount);
                         }
                         AddDelayCommand(100, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     if (comError == false)
                     {
                         BuildSetDeviceConfigCommand(devId, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     if (comError == false)
                     {
                         BuildAcquisitionSetupCommand(devId, sampleCaptionUD, cmdparam, ref commands, ref cmdCount);
                         AddDelayCommand(100, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     if (comError == false)
                     {
                         BuildAcquisitionStartCommand(devId, ref commands, ref cmdCount);
                         AddDelayCommand(sampleDelayUD, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     if (comError == false)
                     {
                         BuildGetAcquisitionStatusCommand(devId, false, ref commands, ref cmdCount);
                         AddDelayCommand(100, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     if (comError == false)
@@ -4720,7 +4720,7 @@ namespace HUMS.ObcuCommand
 
                         commands[cmdCount - 1].calibrationMode = 1;
 
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
                 }
 
@@ -4739,7 +4739,7 @@ namespace HUMS.ObcuCommand
                     cmd.retryCount = 3;
                     commands.Add(cmdCount++, cmd);
 
-                    comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempDown, ref sensorMfgInfo);
+                    comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempDown, ref sensorMfgInfo);
                     if (comError == false)
                     {
                         if (Math.Abs(tempUp - tempDown) > okTempDiff)
@@ -4763,7 +4763,7 @@ namespace HUMS.ObcuCommand
 
                         // Set time
                         BuildSetTimeCommand(devId, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     if (comError == false)
@@ -4777,13 +4777,13 @@ namespace HUMS.ObcuCommand
                             BuildSetDeviceAssemblyConfigCommand(devId, ref commands, ref cmdCount);
                         }
                         AddDelayCommand(100, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     if (comError == false)
                     {
                         BuildSetDeviceConfigCommand(devId, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     // setting up analog sensor
@@ -4791,7 +4791,7 @@ namespace HUMS.ObcuCommand
                     {
                         BuildAcquisitionSetupCommand(devId, sampleCaptionUD, cmdparam, ref commands, ref cmdCount);
                         AddDelayCommand(100, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     // start analog acquisition
@@ -4799,7 +4799,7 @@ namespace HUMS.ObcuCommand
                     {
                         BuildAcquisitionStartCommand(devId, ref commands, ref cmdCount);
                         AddDelayCommand(sampleDelayUD, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     // confirm acquisition
@@ -4807,7 +4807,7 @@ namespace HUMS.ObcuCommand
                     {
                         BuildGetAcquisitionStatusCommand(devId, false, ref commands, ref cmdCount);
                         AddDelayCommand(100, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     // get analog data
@@ -4824,7 +4824,7 @@ namespace HUMS.ObcuCommand
                         // special command flags to be later recognized for Hssu calibration process
                         commands[cmdCount - 1].calibrationMode = 2;
 
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
                 }
 
@@ -4899,7 +4899,7 @@ namespace HUMS.ObcuCommand
             HUMS.ObcuDeviceDescription.DeviceMfgInfo sensorMfgInfo = new HUMS.ObcuDeviceDescription.DeviceMfgInfo();
             bool comError = false;
             string finalMessage = "";
-            int trylimit = 5;
+            int responseTimeout = 5;
 
             double calcTune = 0;
             float tempUp = 0;
@@ -4916,13 +4916,13 @@ namespace HUMS.ObcuCommand
                 cmdparam.Add(1, param1);
                 ReportProgress(String.Format("Sending Ping Command Dev: {0}", devId));
                 BuildPingCommand(devId, "Ping", cmdparam, ref commands, ref cmdCount);
-                comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
 
                 if (comError == false)
                 {
                     ReportProgress(String.Format("Sending Get Device Identity Command Dev: {0}", devId));
                     BuildGetDeviceIdCommand(devId, ref commands, ref cmdCount);
-                    comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                    comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
 
                     if (sensorMfgInfo.TuningData != 1)
                     {
@@ -4946,7 +4946,7 @@ namespace HUMS.ObcuCommand
                     cmd.retryCount = 3;
                     commands.Add(cmdCount++, cmd);
                     
-                    comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                    comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     if (comError == false)
                     {
                         cmdparam = new CmdProcParameterList();
@@ -4960,7 +4960,7 @@ namespace HUMS.ObcuCommand
                         cmdparam.Add(3, param4);
 
                         BuildSetTimeCommand(devId, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     if (comError == false)
@@ -4974,34 +4974,34 @@ namespace HUMS.ObcuCommand
                             BuildSetDeviceAssemblyConfigCommand(devId, ref commands, ref cmdCount);
                         }
                         AddDelayCommand(100, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     if (comError == false)
                     {
                         BuildSetDeviceConfigCommand(devId, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     if (comError == false)
                     {
                         BuildAcquisitionSetupCommand(devId, sampleCaptionUD, cmdparam, ref commands, ref cmdCount);
                         AddDelayCommand(100, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     if (comError == false)
                     {
                         BuildAcquisitionStartCommand(devId, ref commands, ref cmdCount);
                         AddDelayCommand(sampleDelayUD, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     if (comError == false)
                     {
                         BuildGetAcquisitionStatusCommand(devId, false, ref commands, ref cmdCount);
                         AddDelayCommand(100, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     if (comError == false)
@@ -5017,7 +5017,7 @@ namespace HUMS.ObcuCommand
 
                         commands[cmdCount - 1].calibrationMode = 1;
 
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
                 }
 
@@ -5036,7 +5036,7 @@ namespace HUMS.ObcuCommand
                     cmd.retryCount = 3;
                     commands.Add(cmdCount++, cmd);
 
-                    comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempDown, ref sensorMfgInfo);
+                    comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempDown, ref sensorMfgInfo);
                     if (comError == false)
                     {
                         if (Math.Abs(tempUp - tempDown) > okTempDiff)
@@ -5060,7 +5060,7 @@ namespace HUMS.ObcuCommand
 
                         // Set time
                         BuildSetTimeCommand(devId, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     if (comError == false)
@@ -5074,13 +5074,13 @@ namespace HUMS.ObcuCommand
                             BuildSetDeviceAssemblyConfigCommand(devId, ref commands, ref cmdCount);
                         }
                         AddDelayCommand(100, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     if (comError == false)
                     {
                         BuildSetDeviceConfigCommand(devId, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     // setting up analog sensor
@@ -5088,7 +5088,7 @@ namespace HUMS.ObcuCommand
                     {
                         BuildAcquisitionSetupCommand(devId, sampleCaptionUD, cmdparam, ref commands, ref cmdCount);
                         AddDelayCommand(100, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     // start analog acquisition
@@ -5096,7 +5096,7 @@ namespace HUMS.ObcuCommand
                     {
                         BuildAcquisitionStartCommand(devId, ref commands, ref cmdCount);
                         AddDelayCommand(sampleDelayUD, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     // confirm acquisition
@@ -5104,7 +5104,7 @@ namespace HUMS.ObcuCommand
                     {
                         BuildGetAcquisitionStatusCommand(devId, false, ref commands, ref cmdCount);
                         AddDelayCommand(100, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     // get analog data
@@ -5121,7 +5121,7 @@ namespace HUMS.ObcuCommand
                         // special command flags to be later recognized for Hssu calibration process
                         commands[cmdCount - 1].calibrationMode = 2;
 
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
                 }
 
@@ -5162,7 +5162,7 @@ namespace HUMS.ObcuCommand
                                     AddCommandChannel(devId, ref reprogramCmd);
                                     commands.Add(cmdCount++, reprogramCmd);
                                     AddDelayCommand(100, ref commands, ref cmdCount);
-                                    comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                                    comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                                 }
 
                                 // ping again until we get a response
@@ -5174,10 +5174,10 @@ namespace HUMS.ObcuCommand
                                     pingParams.Add(1, pingCount);
                                     BuildPingCommand(devId, "Ping", pingParams, ref commands, ref cmdCount);
                                     CmdProcCommand pingCmd = commands[cmdCount - 1];
-                                    trylimit = 10;
+                                    responseTimeout = 10;
                                     pingCmd.retryCount = 6;
                                     pingCmd.status = Command.ResponseStatus.Busy;
-                                    comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                                    comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                                 }
 
                                 // Set Device ID with the calculated tuning factor
@@ -5212,7 +5212,7 @@ namespace HUMS.ObcuCommand
                                     AddCommandChannel(devId, ref idCmd);
                                     commands.Add(cmdCount++, idCmd);
                                     AddDelayCommand(100, ref commands, ref cmdCount);
-                                    comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                                    comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                                 }
 
                                 // Re-program end command
@@ -5221,7 +5221,7 @@ namespace HUMS.ObcuCommand
                                     CmdProcCommand endCmd = new CmdProcCommand(devId, HUMS_Command_Code.HUMSCMD_REPROGRAM_END, null);
                                     AddCommandChannel(devId, ref endCmd);
                                     commands.Add(cmdCount++, endCmd);
-                                    SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                                    SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                                 }
 
                                 // add manufacturing serial number
