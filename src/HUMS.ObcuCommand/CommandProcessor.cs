@@ -193,7 +193,7 @@ namespace HUMS.ObcuCommand
                     CmdProcParameterItem param = new CmdProcParameterItem("Ping Count", TypeCode.Int32, 1024);
                     cmdparam[1] = param;
 
-                    for (int i = 0; i < (int)devices.Count; i++ )
+                    for (int i = 0; i < devices.Count; i++ )
                     {
                         if (devices[i] == 0)
                             continue;
@@ -778,14 +778,14 @@ namespace HUMS.ObcuCommand
                 }
 
                 int totalSampleCount = (int)(device.sampleRate * (double)device.sampleSeconds);
-                if (totalSampleCount > 2097152)
+                if (totalSampleCount > Command.MaxAllowedSensorSamples)
                 {
-                    throw (new ApplicationException(log.LogMessage(null, "Sample Count '{0}' is over limit '{1}' for device on CAM ID '{2}'.", totalSampleCount, 2097152, device.deviceId)));
+                    throw (new ApplicationException(log.LogMessage(null, "Sample Count '{0}' is over limit '{1}' for device on CAM ID '{2}'.", totalSampleCount, Command.MaxAllowedSensorSamples, device.deviceId)));
                 }
             }
         }
 
-        public bool RunReporgramScript(ushort devid, string filepath)
+        public bool RunReprogramScript(ushort devid, string filepath)
         {
             bool cmdStatus = true;
             EventWaitHandle commandCompleteSync = new EventWaitHandle(false, EventResetMode.ManualReset);
@@ -1091,7 +1091,7 @@ namespace HUMS.ObcuCommand
             int paramoffset = 0;
             Command.AddParameter(ref param, ref paramoffset, changespeed);
 
-            CmdProcCommand cmd = new CmdProcCommand(0xFFFF, HUMS_Command_Code.HUMSCMD_CHANGE_SPEED, param);
+            CmdProcCommand cmd = new CmdProcCommand(Command.BroadcastAddress, HUMS_Command_Code.HUMSCMD_CHANGE_SPEED, param);
             AddCommandChannel(devid, ref cmd);
             cmd.retryCount = 1;
             cmd.responseTimeout = 0;
@@ -1396,13 +1396,13 @@ namespace HUMS.ObcuCommand
                 // Create paramter list
                 param = new Byte[32];
                 int paramoffset = 0;
-                Command.AddParameter(ref param, ref paramoffset, (uint)controlFlags);
-                Command.AddParameter(ref param, ref paramoffset, (float)(sensorBitParams.filterNet_Tach_Threshold));
-                Command.AddParameter(ref param, ref paramoffset, (float)(sensorBitParams.accelDcOffsetThreshold));
-                Command.AddParameter(ref param, ref paramoffset, (float)(sensorBitParams.accelDcRmsThreshold));
-                Command.AddParameter(ref param, ref paramoffset, (float)(sensitivity));
-                Command.AddParameter(ref param, ref paramoffset, (float)(sensorBitParams.tempThreshold));
-                Command.AddParameter(ref param, ref paramoffset, (float)(sensorBitParams.tachRPM));
+                Command.AddParameter(ref param, ref paramoffset, controlFlags);
+                Command.AddParameter(ref param, ref paramoffset, sensorBitParams.filterNet_Tach_Threshold);
+                Command.AddParameter(ref param, ref paramoffset, sensorBitParams.accelDcOffsetThreshold);
+                Command.AddParameter(ref param, ref paramoffset, sensorBitParams.accelDcRmsThreshold);
+                Command.AddParameter(ref param, ref paramoffset, sensitivity);
+                Command.AddParameter(ref param, ref paramoffset, sensorBitParams.tempThreshold);
+                Command.AddParameter(ref param, ref paramoffset, sensorBitParams.tachRPM);
 
                 CmdProcCommand cmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_DO_BIT, param);
                 AddCommandChannel(devid, ref cmd);
@@ -1585,20 +1585,20 @@ namespace HUMS.ObcuCommand
         {
             Byte[] param = null;
             short writeFormat = 0;
-            bool storeDataonly = false;
+            bool writeFloatData = false;
             CmdProcParameterItem key1 = null;
             ushort regimeFlags = 0;
-            float ftemp = 0;
+            float regimeFlagsValue = 0;
             CmdProcParameterItem key2 = null;
 
             key2 = ValidateIncomingParameter(2, name, ref cmdparam);
-            ftemp = (float)(key2.paramValue);
-            regimeFlags = Convert.ToUInt16(ftemp);
+            regimeFlagsValue = (float)(key2.paramValue);
+            regimeFlags = Convert.ToUInt16(regimeFlagsValue);
 
             key1 = ValidateIncomingParameter(1, name, ref cmdparam);
-            storeDataonly = (bool)(key1.paramValue);
+            writeFloatData = (bool)(key1.paramValue);
 
-            if (storeDataonly == true)
+            if (writeFloatData == true)
             {
                 writeFormat = 1;
             }
@@ -1612,13 +1612,13 @@ namespace HUMS.ObcuCommand
             param = new Byte[2];
             Command.AddParameter(ref param, ref paramoffset, regimeFlags);
 
-            CmdProcCommand funcmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_GET_TACH_METADATA_WITH_FLAGS, param);
-            AddCommandChannel(devid, ref funcmd);
-            funcmd.writeFormat = writeFormat;
-            funcmd.forceTotalFailure = false;
-            funcmd.responseProcessor = tachresp;
+            CmdProcCommand cmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_GET_TACH_METADATA_WITH_FLAGS, param);
+            AddCommandChannel(devid, ref cmd);
+            cmd.writeFormat = writeFormat;
+            cmd.forceTotalFailure = false;
+            cmd.responseProcessor = tachresp;
 
-            commands.Add(cmdCount, funcmd);
+            commands.Add(cmdCount, cmd);
             cmdCount++;
 
             AddDelayCommand(100, ref commands, ref cmdCount);
@@ -1626,16 +1626,16 @@ namespace HUMS.ObcuCommand
             param = new Byte[10];
             paramoffset = 0;
             Command.AddParameter(ref param, ref paramoffset, 0);
-            Command.AddParameter(ref param, ref paramoffset, 1200);
+            Command.AddParameter(ref param, ref paramoffset, Command.MaxTachZCPacketSize);
             Command.AddParameter(ref param, ref paramoffset, (short)regimeFlags);
 
-            funcmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_GET_TACH_ZC_WITH_FLAGS, param);
-            AddCommandChannel(devid, ref funcmd);
-            funcmd.writeFormat = writeFormat;
-            funcmd.forceTotalFailure = false;
-            funcmd.responseProcessor = tachresp;
+            cmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_GET_TACH_ZC_WITH_FLAGS, param);
+            AddCommandChannel(devid, ref cmd);
+            cmd.writeFormat = writeFormat;
+            cmd.forceTotalFailure = false;
+            cmd.responseProcessor = tachresp;
 
-            commands.Add(cmdCount, funcmd);
+            commands.Add(cmdCount, cmd);
             cmdCount++;
         }
 
@@ -1685,7 +1685,7 @@ namespace HUMS.ObcuCommand
 
         private void BuildAcquisitionStartCommand(ushort devid, ref CmdProcCommandList commands, ref int cmdCount)
         {
-            CmdProcCommand cmd = new CmdProcCommand(0xFFFF, HUMS_Command_Code.HUMSCMD_DO_ACQUISITION, null);
+            CmdProcCommand cmd = new CmdProcCommand(Command.BroadcastAddress, HUMS_Command_Code.HUMSCMD_DO_ACQUISITION, null);
             AddCommandChannel(devid, ref cmd);
             cmd.responseTimeout = 0;
             commands.Add(cmdCount, cmd);
@@ -1722,7 +1722,7 @@ namespace HUMS.ObcuCommand
             time[5] = (byte)currentTime.Minute;
             time[6] = (byte)currentTime.Second;
 
-            CmdProcCommand cmd = new CmdProcCommand(0xFFFF, HUMS_Command_Code.HUMSCMD_SET_TIME, time);
+            CmdProcCommand cmd = new CmdProcCommand(Command.BroadcastAddress, HUMS_Command_Code.HUMSCMD_SET_TIME, time);
             AddCommandChannel(devid, ref cmd);
             cmd.responseTimeout = 0;
             commands.Add(cmdCount, cmd);
@@ -1766,11 +1766,11 @@ namespace HUMS.ObcuCommand
 
         private bool BuildGetAnalysisDataCommand(ushort devid, string name, CmdProcParameterList cmdparam, ref CmdProcCommandList commands, ref int cmdCount)
         {
-            bool readonly_ = false;
+            bool continuous = false;
             CmdProcParameterItem key1 = null;
 
             key1 = ValidateIncomingParameter(1, name, ref cmdparam);
-            readonly_ = (bool)(key1.paramValue);
+            continuous = (bool)(key1.paramValue);
 
             CmdProcCommand cmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_GET_ANADATA, null);
             AddCommandChannel(devid, ref cmd);
@@ -1797,12 +1797,12 @@ namespace HUMS.ObcuCommand
             commands.Add(cmdCount, cmd);
             cmdCount++;
 
-            return (readonly_);
+            return (continuous);
         }
 
         private void BuildAnalysisStartCommand(ushort devid, ref CmdProcCommandList commands, ref int cmdCount)
         {
-            CmdProcCommand cmd = new CmdProcCommand(65535, HUMS_Command_Code.HUMSCMD_DO_ANALYSIS, null);
+            CmdProcCommand cmd = new CmdProcCommand(Command.BroadcastAddress, HUMS_Command_Code.HUMSCMD_DO_ANALYSIS, null);
             AddCommandChannel(devid, ref cmd);
             cmd.responseTimeout = 0;
             commands.Add(cmdCount, cmd);
@@ -2005,8 +2005,8 @@ namespace HUMS.ObcuCommand
             Byte[] param = null;
             bool readFormat = true;
             bool writeFormat = false;
-            int chNull = 0;
-            int readSample = 0;
+            int writeFormatCode = 0;
+            int readFormatCode = 0;
             CmdProcParameterItem key1 = null;
             CmdProcParameterItem key2 = null;
 
@@ -2014,26 +2014,26 @@ namespace HUMS.ObcuCommand
             readFormat = (bool)(key1.paramValue);
             if (readFormat == true)
             {
-                readSample = 1;
+                readFormatCode = 1;
             }
 
             key2 = ValidateIncomingParameter(2, name, ref cmdparam);
             writeFormat = (bool)(key2.paramValue);
             if (writeFormat == true)
             {
-                chNull = 1;
+                writeFormatCode = 1;
             }
 
             int paramoffset = 0;
             param = new Byte[10];
-            Command.AddParameter(ref param, ref paramoffset, (short)readSample);
-            Command.AddParameter(ref param, ref paramoffset, (int)0);
-            Command.AddParameter(ref param, ref paramoffset, (int)4092);
+            Command.AddParameter(ref param, ref paramoffset, (short)readFormatCode);
+            Command.AddParameter(ref param, ref paramoffset, 0);
+            Command.AddParameter(ref param, ref paramoffset, Command.MaxRawDataPacketSize);
 
             CmdProcCommand cmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_GET_RAWDATA, param);
             AddCommandChannel(devid, ref cmd);
-            cmd.readFormat = (short)readSample;
-            cmd.writeFormat = (short)chNull;
+            cmd.readFormat = (short)readFormatCode;
+            cmd.writeFormat = (short)writeFormatCode;
             cmd.responseTimeout = 10;
             cmd.retryCount = 10;
             cmd.responseProcessor = new RawDataResult();
@@ -2045,20 +2045,20 @@ namespace HUMS.ObcuCommand
         private void BuildSetRawDataCommand(ushort devid, string name, CmdProcParameterList cmdparam, ref CmdProcCommandList commands, ref int cmdCount)
         {
             Byte[] param = null;
-            float metaTimestamp = 0;
-            string fileName1 = string.Empty;
+            float sampleRate = 0;
+            string fileName = string.Empty;
             int metaDataSize = 0;
             CmdProcParameterItem key1 = null;
             CmdProcParameterItem key2 = null;
 
             key1 = ValidateIncomingParameter(1, name, ref cmdparam);
             key2 = ValidateIncomingParameter(2, name, ref cmdparam);
-            metaTimestamp = (float)(key1.paramValue);
-            fileName1 = (string)(key2.paramValue);
+            sampleRate = (float)(key1.paramValue);
+            fileName = (string)(key2.paramValue);
 
-            FileStream fs1;
-            fs1 = new System.IO.FileStream(fileName1, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.None);
-            StreamReader sr1 = new System.IO.StreamReader(fs1);
+            FileStream fs;
+            fs = new System.IO.FileStream(fileName, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.None);
+            StreamReader sr = new System.IO.StreamReader(fs);
 
             int dataCount = 0;
 
@@ -2066,7 +2066,7 @@ namespace HUMS.ObcuCommand
 
             param = new Byte[4108];
 
-            fs1.Position = 0;
+            fs.Position = 0;
 
             int offset = 12;
             int actualBytes = 0;
@@ -2076,7 +2076,7 @@ namespace HUMS.ObcuCommand
                 try
                 {
                     // read a text based float from each line
-                    string line = sr1.ReadLine();
+                    string line = sr.ReadLine();
                     float rawData = float.Parse(line);
                     Command.AddParameter(ref param, ref offset, rawData);
                     actualBytes = actualBytes + 4;
@@ -2099,17 +2099,17 @@ namespace HUMS.ObcuCommand
             }
 
             offset = 0;
-            Command.AddParameter(ref param, ref offset, metaTimestamp);
-            Command.AddParameter(ref param, ref offset, (int)0);
-            Command.AddParameter(ref param, ref offset, (int)actualBytes);
+            Command.AddParameter(ref param, ref offset, sampleRate);
+            Command.AddParameter(ref param, ref offset, 0);
+            Command.AddParameter(ref param, ref offset, actualBytes);
 
             CmdProcCommand cmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_SET_RAWDATA, param);
             AddCommandChannel(devid, ref cmd);
             cmd.responseProcessor = new SetRawDataResult();
             cmd.responseProcessor.Progress = this.CommandProgress;
-            cmd.filename = fileName1;
-            cmd.datafile = fs1;
-            cmd.inStream = sr1;
+            cmd.filename = fileName;
+            cmd.datafile = fs;
+            cmd.inStream = sr;
             cmd.processedSizeBytes = actualBytes;
             commands.Add(cmdCount, cmd);
             cmdCount++;
@@ -2119,13 +2119,13 @@ namespace HUMS.ObcuCommand
         {
             Byte[] param = null;
             short writeFormat = 0;
-            bool storeDataonly;
+            bool writeFloatData;
             CmdProcParameterItem key1 = null;
 
             key1 = ValidateIncomingParameter(1, name, ref cmdparam);
-            storeDataonly = (bool)(key1.paramValue);
+            writeFloatData = (bool)(key1.paramValue);
 
-            if (storeDataonly == true)
+            if (writeFloatData == true)
             {
                 writeFormat = 1;
             }
@@ -2134,13 +2134,13 @@ namespace HUMS.ObcuCommand
             tachresp.Progress = this.CommandProgress;
             tachresp.StoreData = storeData;
 
-            CmdProcCommand funcmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_GET_TACH_METADATA, null);
-            AddCommandChannel(devid, ref funcmd);
-            funcmd.writeFormat = writeFormat;
-            funcmd.forceTotalFailure = forceTotalFailure;
-            funcmd.responseProcessor = tachresp;
+            CmdProcCommand cmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_GET_TACH_METADATA, null);
+            AddCommandChannel(devid, ref cmd);
+            cmd.writeFormat = writeFormat;
+            cmd.forceTotalFailure = forceTotalFailure;
+            cmd.responseProcessor = tachresp;
 
-            commands.Add(cmdCount, funcmd);
+            commands.Add(cmdCount, cmd);
             cmdCount++;
 
             AddDelayCommand(100, ref commands, ref cmdCount);
@@ -2148,28 +2148,28 @@ namespace HUMS.ObcuCommand
             int paramoffset = 0;
             param = new Byte[8];
             Command.AddParameter(ref param, ref paramoffset, 0);
-            Command.AddParameter(ref param, ref paramoffset, 1200);
+            Command.AddParameter(ref param, ref paramoffset, Command.MaxTachZCPacketSize);
 
-            funcmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_GET_TACH_ZCDATA, param);
-            AddCommandChannel(devid, ref funcmd);
-            funcmd.writeFormat = writeFormat;
-            funcmd.forceTotalFailure = forceTotalFailure;
-            funcmd.responseProcessor = tachresp;
+            cmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_GET_TACH_ZCDATA, param);
+            AddCommandChannel(devid, ref cmd);
+            cmd.writeFormat = writeFormat;
+            cmd.forceTotalFailure = forceTotalFailure;
+            cmd.responseProcessor = tachresp;
 
-            commands.Add(cmdCount, funcmd);
+            commands.Add(cmdCount, cmd);
             cmdCount++;
         }
 
         private void BuildSetTachCommand(ushort devid, string name, CmdProcParameterList cmdparam, ref CmdProcCommandList commands, ref int cmdCount)
         {
             Byte[] param = null;
-            string fileName1 = string.Empty;
+            string fileName = string.Empty;
             CmdProcParameterItem key1 = null;
 
             key1 = ValidateIncomingParameter(1, name, ref cmdparam);
-            fileName1 = (string)(key1.paramValue);
+            fileName = (string)(key1.paramValue);
 
-            FileStream fs = new System.IO.FileStream(fileName1, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.None);
+            FileStream fs = new System.IO.FileStream(fileName, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.None);
             StreamReader sr = new System.IO.StreamReader(fs);
 
             float TachTimestamp = 0;
@@ -2215,7 +2215,7 @@ namespace HUMS.ObcuCommand
             }
             catch (Exception e1)
             {
-                throw (new ApplicationException(log.LogMessage(e1, "Error reading '{0}'.", fileName1)));
+                throw (new ApplicationException(log.LogMessage(e1, "Error reading '{0}'.", fileName)));
             }
 
             sr.Close();
@@ -2235,7 +2235,7 @@ namespace HUMS.ObcuCommand
             Command.AddParameter(ref param, ref paramoffset, TachSampleRate);
             Command.AddParameter(ref param, ref paramoffset, TachZcCount);
 
-            CmdProcCommand cmd = new CmdProcCommand(0xFFFF, HUMS_Command_Code.HUMSCMD_SET_TACH_METADATA, param);
+            CmdProcCommand cmd = new CmdProcCommand(Command.BroadcastAddress, HUMS_Command_Code.HUMSCMD_SET_TACH_METADATA, param);
             AddCommandChannel(devid, ref cmd);
             cmd.responseTimeout = 0;
             commands.Add(cmdCount, cmd);
@@ -2279,7 +2279,7 @@ namespace HUMS.ObcuCommand
                 totalcounts = totalcounts + segmentSize;
                 remainingcounts = remainingcounts - segmentSize;
 
-                cmd = new CmdProcCommand(0xFFFF, HUMS_Command_Code.HUMSCMD_SET_TACH_ZCDATA, param);
+                cmd = new CmdProcCommand(Command.BroadcastAddress, HUMS_Command_Code.HUMSCMD_SET_TACH_ZCDATA, param);
                 AddCommandChannel(devid, ref cmd);
                 cmd.responseTimeout = 0;
                 commands.Add(cmdCount, cmd);
@@ -2308,13 +2308,13 @@ namespace HUMS.ObcuCommand
         private void BuildSetDeviceAssemblyConfigCommandWithFlags(ushort devid, string name, CmdProcParameterList cmdparam, ref CmdProcCommandList commands, ref int cmdCount)
         {
             Byte[] param = null;
-            float ftemp = 0;
+            float regimeFlagsValue = 0;
             ushort regimeFlags = 0;
             CmdProcParameterItem key1 = null;
 
             key1 = ValidateIncomingParameter(3, name, ref cmdparam);
-            ftemp = (float)(key1.paramValue);
-            regimeFlags = Convert.ToUInt16(ftemp);
+            regimeFlagsValue = (float)(key1.paramValue);
+            regimeFlags = Convert.ToUInt16(regimeFlagsValue);
 
             string cfg = ObcuDeviceConfiguration.DeviceAssemblyConfig((uint)devid, regimeFlags);
             param = new Byte[cfg.Length + 2];
@@ -2355,7 +2355,7 @@ namespace HUMS.ObcuCommand
             Command.AddParameter(ref param, ref paramoffset, (short)0);
             Command.AddParameter(ref param, ref paramoffset, cfg);
 
-            CmdProcCommand cmd = new CmdProcCommand(0xFFFF, HUMS_Command_Code.HUMSCMD_SET_CONFIG, param);
+            CmdProcCommand cmd = new CmdProcCommand(Command.BroadcastAddress, HUMS_Command_Code.HUMSCMD_SET_CONFIG, param);
             AddCommandChannel(devid, ref cmd);
             cmd.responseTimeout = 0;
             commands.Add(cmdCount, cmd);
@@ -2416,13 +2416,13 @@ namespace HUMS.ObcuCommand
         {
 
             Byte[] param = null;
-            float ftemp = 0;
+            float regimeFlagsValue = 0;
             ushort regimeFlags = 0;
             CmdProcParameterItem key1 = null;
 
             key1 = ValidateIncomingParameter(3, name, ref cmdparam);
-            ftemp = (float)(key1.paramValue);
-            regimeFlags = Convert.ToUInt16(ftemp);
+            regimeFlagsValue = (float)(key1.paramValue);
+            regimeFlags = Convert.ToUInt16(regimeFlagsValue);
 
             string val = ObcuDeviceConfiguration.DeviceConfig((uint)devid, regimeFlags);
 
@@ -2457,14 +2457,14 @@ namespace HUMS.ObcuCommand
             key2 = ValidateIncomingParameter(2, name, ref cmdparam);
             key3 = ValidateIncomingParameter(3, name, ref cmdparam);
 
-            uint red = (uint)(key1.paramValue);
-            uint green= (uint)(key2.paramValue);
-            uint blue= (uint)(key3.paramValue);
+            uint indicator = (uint)(key1.paramValue);
+            uint state= (uint)(key2.paramValue);
+            uint intensity= (uint)(key3.paramValue);
 
             param = new Byte[3];
-            param[0] = (byte)red;
-            param[1] = (byte)green;
-            param[2] = (byte)blue;
+            param[0] = (byte)indicator;
+            param[1] = (byte)state;
+            param[2] = (byte)intensity;
 
             CmdProcCommand cmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_SET_INDICATOR, param);
             AddCommandChannel(devid, ref cmd);
@@ -2620,12 +2620,12 @@ namespace HUMS.ObcuCommand
             string deviceName = (string)(key1.paramValue);
             DateTime date = DateTime.Now;
             uint iTime = TimeConversion.ConvertToUnixTimestamp(date);
-            uint iTimeTsensor = 0;
-            uint iTuningFactor = 1;
-            byte[] time = BitConverter.GetBytes((float)(key2.paramValue));
-            iTimeTsensor = BitConverter.ToUInt32(time, 0);
-            byte[] blFlag = BitConverter.GetBytes((bool)(key3.paramValue));
-            byte[] wiFlag = BitConverter.GetBytes((bool)(key4.paramValue));
+            uint tuneBits = 0;
+            uint structRevision = 1;
+            byte[] tuneBytes = BitConverter.GetBytes((float)(key2.paramValue));
+            tuneBits = BitConverter.ToUInt32(tuneBytes, 0);
+            byte[] shutdownFlag = BitConverter.GetBytes((bool)(key3.paramValue));
+            byte[] rateFlag = BitConverter.GetBytes((bool)(key4.paramValue));
 
             HWDefinition hwDef = HWConfiguration.HwDefinitionForName(deviceName);
             if (hwDef != null)
@@ -2634,15 +2634,15 @@ namespace HUMS.ObcuCommand
                 param = new Byte[hwDef.fixedSize];
                 int paramoffset = 0;
 
-                byte fr = (byte)((iTuningFactor) & 0xFF);
+                byte fr = (byte)((structRevision) & 0xFF);
                 param[paramoffset++] = fr;
                 Command.AddParameter(ref param, ref paramoffset, hwDef.hwTargetIDNumber);
                 Command.AddParameter(ref param, ref paramoffset, hwDef.hwTargetVersionNumber);
                 Command.AddParameter(ref param, ref paramoffset, (uint)0);
                 Command.AddParameter(ref param, ref paramoffset, iTime);
-                Command.AddParameter(ref param, ref paramoffset, iTimeTsensor);
-                Command.AddParameter(ref param, ref paramoffset, blFlag[0]);
-                Command.AddParameter(ref param, ref paramoffset, wiFlag[0]);
+                Command.AddParameter(ref param, ref paramoffset, tuneBits);
+                Command.AddParameter(ref param, ref paramoffset, shutdownFlag[0]);
+                Command.AddParameter(ref param, ref paramoffset, rateFlag[0]);
 
                 for(int rem = paramoffset; rem < hwDef.fixedSize; rem++)
                 {
@@ -2665,7 +2665,7 @@ namespace HUMS.ObcuCommand
 
             param = new Byte[4];
             int paramoffset = 0;
-            Command.AddParameter(ref param, ref paramoffset, (int)(0));
+            Command.AddParameter(ref param, ref paramoffset, 0);
             CmdProcCommand cmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_GET_DEVICEID, param);
             AddCommandChannel(devid, ref cmd);
             cmd.responseProcessor = id;
@@ -2674,7 +2674,7 @@ namespace HUMS.ObcuCommand
 
             param = new Byte[4];
             paramoffset = 0;
-            Command.AddParameter(ref param, ref paramoffset, (int)(1));
+            Command.AddParameter(ref param, ref paramoffset, 1);
             cmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_GET_DEVICEID, param);
             AddCommandChannel(devid, ref cmd);
             cmd.responseProcessor = id;
@@ -2683,7 +2683,7 @@ namespace HUMS.ObcuCommand
 
             param = new Byte[4];
             paramoffset = 0;
-            Command.AddParameter(ref param, ref paramoffset, (int)(2));
+            Command.AddParameter(ref param, ref paramoffset, 2);
             cmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_GET_DEVICEID, param);
             AddCommandChannel(devid, ref cmd);
             cmd.responseProcessor = id;
@@ -2694,22 +2694,22 @@ namespace HUMS.ObcuCommand
         private void BuildReprogramCommand(ushort devid, string name, CmdProcParameterList cmdparam, ref CmdProcCommandList commands, ref int cmdCount)
         {
             Byte[] param = null;
-            string fileName1 = string.Empty;
+            string fileName = string.Empty;
             CmdProcParameterItem key1 = null;
             key1 = ValidateIncomingParameter(1, name, ref cmdparam);
-            fileName1 = (string)(key1.paramValue);
+            fileName = (string)(key1.paramValue);
 
-            FileStream fs1;
-            fs1 = new System.IO.FileStream(fileName1, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.None);
+            FileStream fs;
+            fs = new System.IO.FileStream(fileName, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.None);
 
             // 4096 bytes max file size
 
             param = new Byte[4108];
 
-            fs1.Position = 0;
+            fs.Position = 0;
 
             int offset = 12;
-            int actualBytes = fs1.Read(param, offset, 4096);
+            int actualBytes = fs.Read(param, offset, 4096);
             int lastPacket = 0;
 
             // now we might need to re-size the param buffer down
@@ -2723,23 +2723,23 @@ namespace HUMS.ObcuCommand
                 lastPacket = 1;
             }
 
-            if (fs1.Length == 4096)
+            if (fs.Length == 4096)
             {
                 lastPacket = 1;
             }
 
             offset = 0;
-            Command.AddParameter(ref param, ref offset, (int)lastPacket);
-            Command.AddParameter(ref param, ref offset, (int)0);
-            Command.AddParameter(ref param, ref offset, (int)actualBytes);
+            Command.AddParameter(ref param, ref offset, lastPacket);
+            Command.AddParameter(ref param, ref offset, 0);
+            Command.AddParameter(ref param, ref offset, actualBytes);
 
             CmdProcCommand cmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_SET_PROGRAM, param);
             cmd.responseTimeout = 20;
             AddCommandChannel(devid, ref cmd);
             cmd.responseProcessor = new SetProgramResult();
             cmd.responseProcessor.Progress = this.CommandProgress;
-            cmd.filename = fileName1;
-            cmd.datafile = fs1;
+            cmd.filename = fileName;
+            cmd.datafile = fs;
             cmd.processedSizeBytes = actualBytes;
             commands.Add(cmdCount, cmd);
             cmdCount++;
@@ -2763,35 +2763,35 @@ namespace HUMS.ObcuCommand
             string deviceName;
             uint iTimestampSensor = 0;
             DateTime date;
-            uint iTimeTsensor = 0;
-            uint iTuningFactor = 1;
-            string fileName1 = string.Empty;
+            uint tuneBits = 0;
+            uint structRevision = 1;
+            string fileName = string.Empty;
             key1 = ValidateIncomingParameter(1, name, ref cmdparam);
             key2 = ValidateIncomingParameter(2, name, ref cmdparam);
             key3 = ValidateIncomingParameter(3, name, ref cmdparam);
             key4 = ValidateIncomingParameter(4, name, ref cmdparam);
             key5 = ValidateIncomingParameter(5, name, ref cmdparam);
             key6 = ValidateIncomingParameter(6, name, ref cmdparam);
-            fileName1 = (string)(key6.paramValue);
+            fileName = (string)(key6.paramValue);
 
-            if (fileName1.Equals(String.Empty) == true)
+            if (fileName.Equals(String.Empty) == true)
             {
                 throw (new ApplicationException(log.LogMessage(null, "Parameter 'Program File Name' for 'Program Sensor' Command not found.")));
             }
 
             deviceName = (string)(key1.paramValue);
-            string[] parameters = fileName1.Split('\\');
+            string[] pathParts = fileName.Split('\\');
 
-            int limit = parameters.GetLength(0) - 1;
-            string currentPar = parameters[limit];
+            int limit = pathParts.GetLength(0) - 1;
+            string programFileName = pathParts[limit];
 
             date = (DateTime)(key2.paramValue);
             iTimestampSensor = TimeConversion.ConvertToUnixTimestamp(date);
 
-            byte[] time = BitConverter.GetBytes((float)(key3.paramValue));
-            iTimeTsensor = BitConverter.ToUInt32(time, 0);
-            byte[] blFlag = BitConverter.GetBytes((bool)(key4.paramValue));
-            byte[] wiFlag = BitConverter.GetBytes((bool)(key5.paramValue));
+            byte[] tuneBytes = BitConverter.GetBytes((float)(key3.paramValue));
+            tuneBits = BitConverter.ToUInt32(tuneBytes, 0);
+            byte[] shutdownFlag = BitConverter.GetBytes((bool)(key4.paramValue));
+            byte[] rateFlag = BitConverter.GetBytes((bool)(key5.paramValue));
 
             HWDefinition hwDef = HWConfiguration.HwDefinitionForName(deviceName);
             if (hwDef != null)
@@ -2828,15 +2828,15 @@ namespace HUMS.ObcuCommand
                 param = new Byte[hwDef.fixedSize];
                 int paramoffset = 0;
 
-                byte fr = (byte)((iTuningFactor) & 0xFF);
+                byte fr = (byte)((structRevision) & 0xFF);
                 param[paramoffset++] = fr;
                 Command.AddParameter(ref param, ref paramoffset, hwDef.hwTargetIDNumber);
                 Command.AddParameter(ref param, ref paramoffset, hwDef.hwTargetVersionNumber);
                 Command.AddParameter(ref param, ref paramoffset, (uint)0);
                 Command.AddParameter(ref param, ref paramoffset, iTimestampSensor);
-                Command.AddParameter(ref param, ref paramoffset, iTimeTsensor);
-                Command.AddParameter(ref param, ref paramoffset, blFlag[0]);
-                Command.AddParameter(ref param, ref paramoffset, wiFlag[0]);
+                Command.AddParameter(ref param, ref paramoffset, tuneBits);
+                Command.AddParameter(ref param, ref paramoffset, shutdownFlag[0]);
+                Command.AddParameter(ref param, ref paramoffset, rateFlag[0]);
 
                 for (int traverse = paramoffset; traverse < hwDef.fixedSize; traverse++)
                 {
@@ -2850,7 +2850,7 @@ namespace HUMS.ObcuCommand
 
                 AddDelayCommand(100, ref commands, ref cmdCount);
 
-                FileStream fs = new System.IO.FileStream(fileName1, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.None);
+                FileStream fs = new System.IO.FileStream(fileName, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.None);
 
                 // 4096 bytes max file size
 
@@ -2877,16 +2877,16 @@ namespace HUMS.ObcuCommand
                 }
 
                 offset = 0;
-                Command.AddParameter(ref param, ref offset, (int)lastPacket);
-                Command.AddParameter(ref param, ref offset, (int)0);
-                Command.AddParameter(ref param, ref offset, (int)actualBytes);
+                Command.AddParameter(ref param, ref offset, lastPacket);
+                Command.AddParameter(ref param, ref offset, 0);
+                Command.AddParameter(ref param, ref offset, actualBytes);
 
                 cmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_SET_PROGRAM, param);
                 cmd.responseTimeout = 20;
                 AddCommandChannel(devid, ref cmd);
                 cmd.responseProcessor = new SetProgramResult();
                 cmd.responseProcessor.Progress = this.CommandProgress;
-                cmd.filename = fileName1;
+                cmd.filename = fileName;
                 cmd.datafile = fs;
                 cmd.processedSizeBytes = actualBytes;
                 commands.Add(cmdCount, cmd);
@@ -2911,31 +2911,31 @@ namespace HUMS.ObcuCommand
         {
             Byte[] param = null;
             CmdProcParameterItem key1 = null;
-            string fileName1 = string.Empty;
+            string fileName = string.Empty;
             int offset = 0;
 
             key1 = ValidateIncomingParameter(1, name, ref cmdparam);
-            fileName1 = (string)(key1.paramValue);
+            fileName = (string)(key1.paramValue);
 
-            if (fileName1.Equals(String.Empty) == true)
+            if (fileName.Equals(String.Empty) == true)
             {
                 throw (new ApplicationException(log.LogMessage(null, "Parameter 'Program File Name' for 'Program Sensor' Command not found.")));
             }
 
-            string[] parameters = fileName1.Split('\\');
+            string[] pathParts = fileName.Split('\\');
 
-            int limit = parameters.GetLength(0) - 1;
-            string currentPar = parameters[limit];
+            int limit = pathParts.GetLength(0) - 1;
+            string programFileName = pathParts[limit];
 
-            if (currentPar.Contains("gps_imu_sensor"))
+            if (programFileName.Contains("gps_imu_sensor"))
             {
                 devid = 0x0064;
             }
-            else if (currentPar.Contains("kestral-control"))
+            else if (programFileName.Contains("kestral-control"))
             {
-                devid = 0xFF00;
+                devid = Command.DefaultObcuAddress;
             }
-            else if (currentPar.Contains("regime_sensor"))
+            else if (programFileName.Contains("regime_sensor"))
             {
                 devid = 0x0065;
             }
@@ -2951,9 +2951,9 @@ namespace HUMS.ObcuCommand
             commands[cmdCount -1].forceTotalFailure = true;
             AddDelayCommand(100, ref commands, ref cmdCount);
 
-            CmdProcCommand cmd1 = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_FORCE_REPROGRAM, null);
-            AddCommandChannel(devid, ref cmd1);
-            commands.Add(cmdCount, cmd1);
+            CmdProcCommand cmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_FORCE_REPROGRAM, null);
+            AddCommandChannel(devid, ref cmd);
+            commands.Add(cmdCount, cmd);
             cmdCount++;
 
             AddDelayCommand(100, ref commands, ref cmdCount);
@@ -2963,12 +2963,12 @@ namespace HUMS.ObcuCommand
             cmdparam1.Add(1, param1);
 
             BuildPingCommand(devid, "Ping", cmdparam1, ref commands, ref cmdCount);
-            cmd1 = commands[cmdCount - 1];
-            cmd1.responseTimeout = 10;
-            cmd1.retryCount = 6;
-            cmd1.status = Command.ResponseStatus.Busy;
+            cmd = commands[cmdCount - 1];
+            cmd.responseTimeout = 10;
+            cmd.retryCount = 6;
+            cmd.status = Command.ResponseStatus.Busy;
 
-            FileStream fs = new System.IO.FileStream(fileName1, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.None);
+            FileStream fs = new System.IO.FileStream(fileName, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.None);
 
             // 4096 bytes max file size
 
@@ -2995,32 +2995,32 @@ namespace HUMS.ObcuCommand
             }
 
             offset = 0;
-            Command.AddParameter(ref param, ref offset, (int)lastPacket);
-            Command.AddParameter(ref param, ref offset, (int)0);
-            Command.AddParameter(ref param, ref offset, (int)actualBytes);
+            Command.AddParameter(ref param, ref offset, lastPacket);
+            Command.AddParameter(ref param, ref offset, 0);
+            Command.AddParameter(ref param, ref offset, actualBytes);
 
-            cmd1 = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_SET_PROGRAM, param);
-            cmd1.responseTimeout = 20;
-            AddCommandChannel(devid, ref cmd1);
-            cmd1.responseProcessor = new SetProgramResult();
-            cmd1.responseProcessor.Progress = this.CommandProgress;
-            cmd1.filename = fileName1;
-            cmd1.datafile = fs;
-            cmd1.processedSizeBytes = actualBytes;
-            commands.Add(cmdCount, cmd1);
+            cmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_SET_PROGRAM, param);
+            cmd.responseTimeout = 20;
+            AddCommandChannel(devid, ref cmd);
+            cmd.responseProcessor = new SetProgramResult();
+            cmd.responseProcessor.Progress = this.CommandProgress;
+            cmd.filename = fileName;
+            cmd.datafile = fs;
+            cmd.processedSizeBytes = actualBytes;
+            commands.Add(cmdCount, cmd);
             cmdCount++;
 
-            cmd1 = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_PROGRAM_FLASH, null);
-            cmd1.responseTimeout = 120;
-            AddCommandChannel(devid, ref cmd1);
-            commands.Add(cmdCount, cmd1);
+            cmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_PROGRAM_FLASH, null);
+            cmd.responseTimeout = 120;
+            AddCommandChannel(devid, ref cmd);
+            commands.Add(cmdCount, cmd);
             cmdCount++;
 
             AddDelayCommand(100, ref commands, ref cmdCount);
 
-            cmd1 = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_REPROGRAM_END, null);
-            AddCommandChannel(devid, ref cmd1);
-            commands.Add(cmdCount, cmd1);
+            cmd = new CmdProcCommand(devid, HUMS_Command_Code.HUMSCMD_REPROGRAM_END, null);
+            AddCommandChannel(devid, ref cmd);
+            commands.Add(cmdCount, cmd);
             cmdCount++;
         }
 
@@ -3162,7 +3162,7 @@ namespace HUMS.ObcuCommand
                             }
 
                             // Don't wait for 0xFFFF commands.  Set the status to success here.
-                            if (cmd.devId == 0xFFFF)
+                            if (cmd.devId == Command.BroadcastAddress)
                             {
                                 cmd.status = Command.ResponseStatus.Success;
                             }
@@ -3296,7 +3296,7 @@ namespace HUMS.ObcuCommand
                                 }
 
                                 // Don't wait for 0xFFFF commands.  Set the status to success here.
-                                if (cmd.devId == 0xFFFF)
+                                if (cmd.devId == Command.BroadcastAddress)
                                 {
                                     cmd.status = Command.ResponseStatus.Success;
                                 }
@@ -3403,7 +3403,7 @@ namespace HUMS.ObcuCommand
                             }
 
                             // Don't wait for 0xFFFF commands.  Set the status to success here.
-                            if (cmd.devId == 0xFFFF)
+                            if (cmd.devId == Command.BroadcastAddress)
                             {
                                 cmd.status = Command.ResponseStatus.Success;
                             }
@@ -3569,7 +3569,7 @@ namespace HUMS.ObcuCommand
             bool comError = false;
             byte[] cmdBuffer = null;
 
-            bool reply = false;
+            bool sendSuccess = false;
             bool keepProbing = true;
 
             try
@@ -3624,8 +3624,8 @@ namespace HUMS.ObcuCommand
                     // Send the message
                     cmd.serialPort.Tag = CmdState;
                     CmdState.commandResponseSync.Reset();
-                    reply = cmd.serialPort.Send(cmdBuffer, cmd.responseTimeout);
-                    if (reply == false)
+                    sendSuccess = cmd.serialPort.Send(cmdBuffer, cmd.responseTimeout);
+                    if (sendSuccess == false)
                     {
                         ReportProgress(log.LogMessage(null, "Error Sending,  Command is being Aborted."));
                         keepProbing = false;
@@ -3690,8 +3690,8 @@ namespace HUMS.ObcuCommand
                         // Send the message
                         cmd.serialPort.Tag = CmdState;
                         CmdState.commandResponseSync.Reset();
-                        reply = cmd.serialPort.Send(cmdBuffer, cmd.responseTimeout);
-                        if (reply == false)
+                        sendSuccess = cmd.serialPort.Send(cmdBuffer, cmd.responseTimeout);
+                        if (sendSuccess == false)
                         {
                             ReportProgress(log.LogMessage(null, "Error Sending,  Command is being Aborted."));
                             cmd.status = Command.ResponseStatus.Fail;
@@ -3798,7 +3798,7 @@ namespace HUMS.ObcuCommand
                     }
 
                     // Don't wait for 0xFFFF commands.  Set the status to success here.
-                    if (cmd.devId == 0xFFFF)
+                    if (cmd.devId == Command.BroadcastAddress)
                     {
                         cmd.status = Command.ResponseStatus.Success;
                         ReportProgress(String.Format("{0} : {1} Command Sent.\n", System.DateTime.Now.ToString(), Command.GetFriendlyName(cmd.command)));
@@ -3820,13 +3820,13 @@ namespace HUMS.ObcuCommand
 
                 if (cmd.status == Command.ResponseStatus.Success)
                 {
-                    DeviceIdResult tempResp;
+                    DeviceIdResult deviceIdResult;
 
                     if (cmd.command == HUMS_Command_Code.HUMSCMD_GET_DEVICEID)
                     {
-                        tempResp = (DeviceIdResult)cmd.responseProcessor;
-                        sensorBL = tempResp.GetCurrentBootloader();
-                        tuningFactor = tempResp.GetCurrentTuningFactor();
+                        deviceIdResult = (DeviceIdResult)cmd.responseProcessor;
+                        sensorBL = deviceIdResult.GetCurrentBootloader();
+                        tuningFactor = deviceIdResult.GetCurrentTuningFactor();
                     }
 
                     ReportProgress(String.Format("{0} : {1} Command Succeeded for device on CAM ID {2}.\n", System.DateTime.Now.ToString(), Command.GetFriendlyName(cmd.command), cmd.devId));
@@ -3864,7 +3864,7 @@ namespace HUMS.ObcuCommand
 
             ushort devId = (ushort)CmdState.devid;
             string deviceName = "";
-            int trylimit = 5;
+            int responseTimeout = 5;
 
             int hwTarget = 0;
             string filepath = null;
@@ -3882,13 +3882,13 @@ namespace HUMS.ObcuCommand
                 cmdparam.Add(1, param1);
                 ReportProgress(String.Format("Sending Ping Command Dev: {0}", devId));
                 BuildPingCommand(devId, "Ping", cmdparam, ref commands, ref cmdCount);
-                comError = SendProgrammingCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref sensorBL, ref tuningFactor);
+                comError = SendProgrammingCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref sensorBL, ref tuningFactor);
 
                 if (comError == false)
                 {
                     ReportProgress(String.Format("Sending Get Device Identity Command Dev: {0}", devId));
                     BuildGetDeviceIdCommand(devId, ref commands, ref cmdCount);
-                    comError = SendProgrammingCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref sensorBL, ref tuningFactor);
+                    comError = SendProgrammingCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref sensorBL, ref tuningFactor);
                 }
 
                 // grabs appropriate firmware
@@ -3919,7 +3919,7 @@ namespace HUMS.ObcuCommand
                     AddCommandChannel(devId, ref cmd);
                     commands.Add(cmdCount++, cmd);
                     AddDelayCommand(100, ref commands, ref cmdCount);
-                    comError = SendProgrammingCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref sensorBL, ref tuningFactor);
+                    comError = SendProgrammingCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref sensorBL, ref tuningFactor);
                 }
 
                 // ping again until we get a response
@@ -3930,11 +3930,11 @@ namespace HUMS.ObcuCommand
                     CmdProcParameterItem param2 = new CmdProcParameterItem("Ping Count", TypeCode.Int32, 32);
                     cmdparam1.Add(1, param2);
                     BuildPingCommand(devId, "Ping", cmdparam1, ref commands, ref cmdCount);
-                    CmdProcCommand tempCmd = commands[cmdCount - 1];
-                    trylimit = 10;
-                    tempCmd.retryCount = 6;
-                    tempCmd.status = Command.ResponseStatus.Busy;
-                    comError = SendProgrammingCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref sensorBL, ref tuningFactor);
+                    CmdProcCommand pingCmd = commands[cmdCount - 1];
+                    responseTimeout = 10;
+                    pingCmd.retryCount = 6;
+                    pingCmd.status = Command.ResponseStatus.Busy;
+                    comError = SendProgrammingCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref sensorBL, ref tuningFactor);
                 }
 
                 //Get Tuning factor if needed
@@ -3953,13 +3953,13 @@ namespace HUMS.ObcuCommand
                     int paramoffset = 0;
 
                     const uint fr = 1;
-                    uint iTimeTsensor = 0;
+                    uint tuneBits = 0;
 
                     DateTime date = DateTime.Now;
                     uint iTime = TimeConversion.ConvertToUnixTimestamp(date);
 
-                    byte[] timeconvert = BitConverter.GetBytes((float)tuningFactor);
-                    iTimeTsensor = BitConverter.ToUInt32(timeconvert, 0);
+                    byte[] tuneBytes = BitConverter.GetBytes(tuningFactor);
+                    tuneBits = BitConverter.ToUInt32(tuneBytes, 0);
                     byte[] shutdownFlag = BitConverter.GetBytes(terminateSensor);
                     byte[] rateFlag = BitConverter.GetBytes(setSlewRateSlow);
 
@@ -3972,7 +3972,7 @@ namespace HUMS.ObcuCommand
                     Command.AddParameter(ref param, ref paramoffset, hwDef.hwTargetVersionNumber);
                     Command.AddParameter(ref param, ref paramoffset, (uint)0);
                     Command.AddParameter(ref param, ref paramoffset, iTime);
-                    Command.AddParameter(ref param, ref paramoffset, iTimeTsensor);
+                    Command.AddParameter(ref param, ref paramoffset, tuneBits);
                     Command.AddParameter(ref param, ref paramoffset, shutdownFlag[0]);
                     Command.AddParameter(ref param, ref paramoffset, rateFlag[0]);
 
@@ -3985,7 +3985,7 @@ namespace HUMS.ObcuCommand
                     AddCommandChannel(devId, ref cmd);
                     commands.Add(cmdCount++, cmd);
                     AddDelayCommand(100, ref commands, ref cmdCount);
-                    comError = SendProgrammingCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref sensorBL, ref tuningFactor);
+                    comError = SendProgrammingCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref sensorBL, ref tuningFactor);
                 }
 
                 // Set up program sensor command
@@ -4021,9 +4021,9 @@ namespace HUMS.ObcuCommand
                     }
 
                     paramoffset = 0;
-                    Command.AddParameter(ref param, ref paramoffset, (int)lastPacket);
-                    Command.AddParameter(ref param, ref paramoffset, (int)0);
-                    Command.AddParameter(ref param, ref paramoffset, (int)actualBytes);
+                    Command.AddParameter(ref param, ref paramoffset, lastPacket);
+                    Command.AddParameter(ref param, ref paramoffset, 0);
+                    Command.AddParameter(ref param, ref paramoffset, actualBytes);
 
                     CmdProcCommand cmd = new CmdProcCommand(devId, HUMS_Command_Code.HUMSCMD_SET_PROGRAM, param);
                     cmd.responseTimeout = 20;
@@ -4044,7 +4044,7 @@ namespace HUMS.ObcuCommand
                     AddCommandChannel(devId, ref cmd);
                     commands.Add(cmdCount++, cmd);
                     AddDelayCommand(100, ref commands, ref cmdCount);
-                    comError = SendProgrammingCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref sensorBL, ref tuningFactor);
+                    comError = SendProgrammingCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref sensorBL, ref tuningFactor);
                 }
 
                 // Re-program end command
@@ -4053,7 +4053,7 @@ namespace HUMS.ObcuCommand
                     CmdProcCommand cmd = new CmdProcCommand(devId, HUMS_Command_Code.HUMSCMD_REPROGRAM_END, null);
                     AddCommandChannel(devId, ref cmd);
                     commands.Add(cmdCount++, cmd);
-                    SendProgrammingCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref sensorBL, ref tuningFactor);
+                    SendProgrammingCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref sensorBL, ref tuningFactor);
                 }
 
                 if (comError == false)
@@ -4259,7 +4259,7 @@ namespace HUMS.ObcuCommand
                 }
 
                 // Don't wait for 0xFFFF commands.  Set the status to success here.
-                if (cmd.devId == 0xFFFF)
+                if (cmd.devId == Command.BroadcastAddress)
                 {
                     cmd.status = Command.ResponseStatus.Success;
                     ReportProgress(String.Format("{0} : {1} Command Sent.\n", System.DateTime.Now.ToString(), Command.GetFriendlyName(cmd.command)));
@@ -4308,8 +4308,8 @@ namespace HUMS.ObcuCommand
             List<string> serialChannels = new List<string>();
             bool comError = false;
             ushort devId = (ushort)CmdState.devid;
-            string Popuppart2 = "";
-            int trylimit = 5;
+            string popupMessage = "";
+            int responseTimeout = 5;
             bool generatorConnected = false;
 
             try
@@ -4320,14 +4320,14 @@ namespace HUMS.ObcuCommand
                 // Reset old CAL data
                 ReportProgress(String.Format("{0} : Sending Reset Calibration Command Dev\n", System.DateTime.Now.ToString()));
                 BuildResetCalDataCommand(devId, ref commands, ref cmdCount);
-                comError = SendAnalogCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount);
+                comError = SendAnalogCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount);
 
                 // Set time
                 if (comError == false)
                 {
                     ReportProgress(String.Format("{0} : Sending Set Time Command Dev\n", System.DateTime.Now.ToString()));
                     BuildSetTimeCommand(devId, ref commands, ref cmdCount);
-                    comError = SendAnalogCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount);
+                    comError = SendAnalogCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount);
                 }
 
                 // config for sensor
@@ -4344,13 +4344,13 @@ namespace HUMS.ObcuCommand
                         BuildSetDeviceAssemblyConfigCommand(devId, ref commands, ref cmdCount);
                     }
                     AddDelayCommand(100, ref commands, ref cmdCount);
-                    comError = SendAnalogCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount);
+                    comError = SendAnalogCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount);
 
                     if (comError == false)
                     {
                         BuildSetDeviceConfigCommand(devId, ref commands, ref cmdCount);
                         AddDelayCommand(100, ref commands, ref cmdCount);
-                        comError = SendAnalogCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount);
+                        comError = SendAnalogCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount);
                     }
                 }
 
@@ -4358,12 +4358,12 @@ namespace HUMS.ObcuCommand
                 if (comError == false)
                 {
                     DisplayPopup("Turn OFF Signal Generator and Put DC Switch in OFF Position\n\nPress OK when done and the next calibration step will send.", "Calibration 0 Collect", MessageBoxIcon.Warning);
-                    trylimit = 60;
+                    responseTimeout = 60;
                     ReportProgress(String.Format("{0} : Sending Collect 0 Data Command on CAM ID: {1}\n", System.DateTime.Now.ToString(), devId));
 
                     AddDelayCommand(3000, ref commands, ref cmdCount);
                     BuildAnaCalStep1Command(devId, ref commands, ref cmdCount);
-                    comError = SendAnalogCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount);
+                    comError = SendAnalogCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount);
                 }
 
                 // Signal generator setup and Collect 100/Triggered
@@ -4398,41 +4398,41 @@ namespace HUMS.ObcuCommand
                         generator.SetChannel1Frequency(channel1Freq);
                         generator.SetChannel2Frequency(channel2Freq);
 
-                        Popuppart2 = "Signal Generator has been Automatically Configured\n\n";
-                        Popuppart2 += "Please Check Generator Screen and Validate Settings are Correct";
+                        popupMessage = "Signal Generator has been Automatically Configured\n\n";
+                        popupMessage += "Please Check Generator Screen and Validate Settings are Correct";
                         generator.Disconnect();
                     }
                     else
                     {
-                        Popuppart2 = "Set up Signal Generator with the following Values\n\n";
+                        popupMessage = "Set up Signal Generator with the following Values\n\n";
                         foreach (AnalogCalibrationChannel ch in ObcuDeviceConfiguration.GetAnalogCalibrationConfig(devId))
                         {
                             if (ch.generatorChannel != 0)
-                                Popuppart2 += string.Format("Signal Generator Channel {0}:\n", ch.generatorChannel);
+                                popupMessage += string.Format("Signal Generator Channel {0}:\n", ch.generatorChannel);
 
-                            Popuppart2 = Popuppart2 + ch.description + "\n\n";
+                            popupMessage = popupMessage + ch.description + "\n\n";
                         }
                     }
 
-                    DisplayPopup(Popuppart2, "Calibration 100 Setup", MessageBoxIcon.Warning);
+                    DisplayPopup(popupMessage, "Calibration 100 Setup", MessageBoxIcon.Warning);
 
-                    Popuppart2 = "Please put the DC switch in the ON position.\n\n";
-                    Popuppart2 += "Press OK when done and the next command will send";
-                    DisplayPopup(Popuppart2, "Calibration 100 Collect", MessageBoxIcon.Warning);
+                    popupMessage = "Please put the DC switch in the ON position.\n\n";
+                    popupMessage += "Press OK when done and the next command will send";
+                    DisplayPopup(popupMessage, "Calibration 100 Collect", MessageBoxIcon.Warning);
 
                     ReportProgress(String.Format("{0} : Sending Collect Triggered (100) Data Command on CAM ID: {1}\n", System.DateTime.Now.ToString(), devId));
                     AddDelayCommand(3000, ref commands, ref cmdCount);
                     BuildAnaCalStep2Command(devId, ref commands, ref cmdCount);
-                    comError = SendAnalogCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount);
+                    comError = SendAnalogCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount);
                 }
 
                 // Get Data
                 if (comError == false)
                 {
-                    trylimit = 5;
+                    responseTimeout = 5;
                     ReportProgress(String.Format("{0} : Sending Get Analog Calibration Values Command on CAM ID: {1}\n", System.DateTime.Now.ToString(), devId));
                     BuildGetCalDataCommand(devId, ref commands, ref cmdCount);
-                    comError = SendAnalogCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount);
+                    comError = SendAnalogCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount);
                     EndCommand("Analog Calibration Process Complete");
                 }
 
@@ -4532,7 +4532,7 @@ namespace HUMS.ObcuCommand
                     }
 
                     // Don't wait for 0xFFFF commands.  Set the status to success here.
-                    if (cmd.devId == 0xFFFF)
+                    if (cmd.devId == Command.BroadcastAddress)
                     {
                         cmd.status = Command.ResponseStatus.Success;
                         ReportProgress(String.Format("{0} : {1} Command Sent.\n", System.DateTime.Now.ToString(), Command.GetFriendlyName(cmd.command)));
@@ -4552,7 +4552,7 @@ namespace HUMS.ObcuCommand
 
                 }
 
-                if (cmd.devId != 0xFFFF)
+                if (cmd.devId != Command.BroadcastAddress)
                 {
                     if (cmd.status == Command.ResponseStatus.Success)
                     {
@@ -4602,7 +4602,7 @@ namespace HUMS.ObcuCommand
             HUMS.ObcuDeviceDescription.DeviceMfgInfo sensorMfgInfo = new HUMS.ObcuDeviceDescription.DeviceMfgInfo();
             bool comError = false;
             string finalMessage = "";
-            int trylimit = 5;
+            int responseTimeout = 5;
 
             double calcTune = 0;
             float tempUp = 0;
@@ -4619,13 +4619,13 @@ namespace HUMS.ObcuCommand
                 cmdparam.Add(1, param1);
                 ReportProgress(String.Format("Sending Ping Command Dev: {0}", devId));
                 BuildPingCommand(devId, "Ping", cmdparam, ref commands, ref cmdCount);
-                comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
 
                 if (comError == false)
                 {
                     ReportProgress(String.Format("Sending Get Device Identity Command Dev: {0}", devId));
                     BuildGetDeviceIdCommand(devId, ref commands, ref cmdCount);
-                    comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                    comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
 
                     if (sensorMfgInfo.TuningData != 1)
                     {
@@ -4649,7 +4649,7 @@ namespace HUMS.ObcuCommand
                     cmd.retryCount = 3;
                     commands.Add(cmdCount++, cmd);
 
-                    comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                    comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     if (comError == false)
                     {
                         cmdparam = new CmdProcParameterList();
@@ -4663,7 +4663,7 @@ namespace HUMS.ObcuCommand
                         cmdparam.Add(3, param4);
 
                         BuildSetTimeCommand(devId, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     if (comError == false)
@@ -4677,50 +4677,50 @@ namespace HUMS.ObcuCommand
                             BuildSetDeviceAssemblyConfigCommand(devId, ref commands, ref cmdCount);
                         }
                         AddDelayCommand(100, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     if (comError == false)
                     {
                         BuildSetDeviceConfigCommand(devId, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     if (comError == false)
                     {
                         BuildAcquisitionSetupCommand(devId, sampleCaptionUD, cmdparam, ref commands, ref cmdCount);
                         AddDelayCommand(100, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     if (comError == false)
                     {
                         BuildAcquisitionStartCommand(devId, ref commands, ref cmdCount);
                         AddDelayCommand(sampleDelayUD, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     if (comError == false)
                     {
                         BuildGetAcquisitionStatusCommand(devId, false, ref commands, ref cmdCount);
                         AddDelayCommand(100, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     if (comError == false)
                     {
                         CmdProcParameterList raw1CmdParam = new CmdProcParameterList();
-                        CmdProcParameterItem key21 = new CmdProcParameterItem("", TypeCode.Boolean, true);
-                        raw1CmdParam.Add(1, key21);
+                        CmdProcParameterItem readFloatParam = new CmdProcParameterItem("", TypeCode.Boolean, true);
+                        raw1CmdParam.Add(1, readFloatParam);
 
-                        CmdProcParameterItem key22 = new CmdProcParameterItem("", TypeCode.Boolean, true);
-                        raw1CmdParam.Add(2, key22);
+                        CmdProcParameterItem writeFloatParam = new CmdProcParameterItem("", TypeCode.Boolean, true);
+                        raw1CmdParam.Add(2, writeFloatParam);
 
                         BuildGetRawDataCommand(devId, sampleCaptionUD, raw1CmdParam, ref commands, ref cmdCount);
 
                         commands[cmdCount - 1].calibrationMode = 1;
 
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
                 }
 
@@ -4739,7 +4739,7 @@ namespace HUMS.ObcuCommand
                     cmd.retryCount = 3;
                     commands.Add(cmdCount++, cmd);
 
-                    comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempDown, ref sensorMfgInfo);
+                    comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempDown, ref sensorMfgInfo);
                     if (comError == false)
                     {
                         if (Math.Abs(tempUp - tempDown) > okTempDiff)
@@ -4763,7 +4763,7 @@ namespace HUMS.ObcuCommand
 
                         // Set time
                         BuildSetTimeCommand(devId, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     if (comError == false)
@@ -4777,13 +4777,13 @@ namespace HUMS.ObcuCommand
                             BuildSetDeviceAssemblyConfigCommand(devId, ref commands, ref cmdCount);
                         }
                         AddDelayCommand(100, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     if (comError == false)
                     {
                         BuildSetDeviceConfigCommand(devId, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     // setting up analog sensor
@@ -4791,7 +4791,7 @@ namespace HUMS.ObcuCommand
                     {
                         BuildAcquisitionSetupCommand(devId, sampleCaptionUD, cmdparam, ref commands, ref cmdCount);
                         AddDelayCommand(100, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     // start analog acquisition
@@ -4799,7 +4799,7 @@ namespace HUMS.ObcuCommand
                     {
                         BuildAcquisitionStartCommand(devId, ref commands, ref cmdCount);
                         AddDelayCommand(sampleDelayUD, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     // confirm acquisition
@@ -4807,24 +4807,24 @@ namespace HUMS.ObcuCommand
                     {
                         BuildGetAcquisitionStatusCommand(devId, false, ref commands, ref cmdCount);
                         AddDelayCommand(100, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     // get analog data
                     if (comError == false)
                     {
                         CmdProcParameterList raw2CmdParam = new CmdProcParameterList();
-                        CmdProcParameterItem key23 = new CmdProcParameterItem("", TypeCode.Boolean, true);
-                        raw2CmdParam.Add(1, key23);
-                        CmdProcParameterItem key24 = new CmdProcParameterItem("", TypeCode.Boolean, true);
-                        raw2CmdParam.Add(2, key24);
+                        CmdProcParameterItem readFloatParam = new CmdProcParameterItem("", TypeCode.Boolean, true);
+                        raw2CmdParam.Add(1, readFloatParam);
+                        CmdProcParameterItem writeFloatParam = new CmdProcParameterItem("", TypeCode.Boolean, true);
+                        raw2CmdParam.Add(2, writeFloatParam);
 
                         BuildGetRawDataCommand(devId, sampleCaptionUD, raw2CmdParam, ref commands, ref cmdCount);
 
                         // special command flags to be later recognized for Hssu calibration process
                         commands[cmdCount - 1].calibrationMode = 2;
 
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
                 }
 
@@ -4899,7 +4899,7 @@ namespace HUMS.ObcuCommand
             HUMS.ObcuDeviceDescription.DeviceMfgInfo sensorMfgInfo = new HUMS.ObcuDeviceDescription.DeviceMfgInfo();
             bool comError = false;
             string finalMessage = "";
-            int trylimit = 5;
+            int responseTimeout = 5;
 
             double calcTune = 0;
             float tempUp = 0;
@@ -4916,13 +4916,13 @@ namespace HUMS.ObcuCommand
                 cmdparam.Add(1, param1);
                 ReportProgress(String.Format("Sending Ping Command Dev: {0}", devId));
                 BuildPingCommand(devId, "Ping", cmdparam, ref commands, ref cmdCount);
-                comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
 
                 if (comError == false)
                 {
                     ReportProgress(String.Format("Sending Get Device Identity Command Dev: {0}", devId));
                     BuildGetDeviceIdCommand(devId, ref commands, ref cmdCount);
-                    comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                    comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
 
                     if (sensorMfgInfo.TuningData != 1)
                     {
@@ -4946,7 +4946,7 @@ namespace HUMS.ObcuCommand
                     cmd.retryCount = 3;
                     commands.Add(cmdCount++, cmd);
                     
-                    comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                    comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     if (comError == false)
                     {
                         cmdparam = new CmdProcParameterList();
@@ -4960,7 +4960,7 @@ namespace HUMS.ObcuCommand
                         cmdparam.Add(3, param4);
 
                         BuildSetTimeCommand(devId, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     if (comError == false)
@@ -4974,50 +4974,50 @@ namespace HUMS.ObcuCommand
                             BuildSetDeviceAssemblyConfigCommand(devId, ref commands, ref cmdCount);
                         }
                         AddDelayCommand(100, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     if (comError == false)
                     {
                         BuildSetDeviceConfigCommand(devId, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     if (comError == false)
                     {
                         BuildAcquisitionSetupCommand(devId, sampleCaptionUD, cmdparam, ref commands, ref cmdCount);
                         AddDelayCommand(100, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     if (comError == false)
                     {
                         BuildAcquisitionStartCommand(devId, ref commands, ref cmdCount);
                         AddDelayCommand(sampleDelayUD, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     if (comError == false)
                     {
                         BuildGetAcquisitionStatusCommand(devId, false, ref commands, ref cmdCount);
                         AddDelayCommand(100, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     if (comError == false)
                     {
                         CmdProcParameterList raw1CmdParam = new CmdProcParameterList();
-                        CmdProcParameterItem key21 = new CmdProcParameterItem("", TypeCode.Boolean, true);
-                        raw1CmdParam.Add(1, key21);
+                        CmdProcParameterItem readFloatParam = new CmdProcParameterItem("", TypeCode.Boolean, true);
+                        raw1CmdParam.Add(1, readFloatParam);
 
-                        CmdProcParameterItem key22 = new CmdProcParameterItem("", TypeCode.Boolean, true);
-                        raw1CmdParam.Add(2, key22);
+                        CmdProcParameterItem writeFloatParam = new CmdProcParameterItem("", TypeCode.Boolean, true);
+                        raw1CmdParam.Add(2, writeFloatParam);
 
                         BuildGetRawDataCommand(devId, sampleCaptionUD, raw1CmdParam, ref commands, ref cmdCount);
 
                         commands[cmdCount - 1].calibrationMode = 1;
 
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
                 }
 
@@ -5036,7 +5036,7 @@ namespace HUMS.ObcuCommand
                     cmd.retryCount = 3;
                     commands.Add(cmdCount++, cmd);
 
-                    comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempDown, ref sensorMfgInfo);
+                    comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempDown, ref sensorMfgInfo);
                     if (comError == false)
                     {
                         if (Math.Abs(tempUp - tempDown) > okTempDiff)
@@ -5060,7 +5060,7 @@ namespace HUMS.ObcuCommand
 
                         // Set time
                         BuildSetTimeCommand(devId, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     if (comError == false)
@@ -5074,13 +5074,13 @@ namespace HUMS.ObcuCommand
                             BuildSetDeviceAssemblyConfigCommand(devId, ref commands, ref cmdCount);
                         }
                         AddDelayCommand(100, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     if (comError == false)
                     {
                         BuildSetDeviceConfigCommand(devId, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     // setting up analog sensor
@@ -5088,7 +5088,7 @@ namespace HUMS.ObcuCommand
                     {
                         BuildAcquisitionSetupCommand(devId, sampleCaptionUD, cmdparam, ref commands, ref cmdCount);
                         AddDelayCommand(100, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     // start analog acquisition
@@ -5096,7 +5096,7 @@ namespace HUMS.ObcuCommand
                     {
                         BuildAcquisitionStartCommand(devId, ref commands, ref cmdCount);
                         AddDelayCommand(sampleDelayUD, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     // confirm acquisition
@@ -5104,24 +5104,24 @@ namespace HUMS.ObcuCommand
                     {
                         BuildGetAcquisitionStatusCommand(devId, false, ref commands, ref cmdCount);
                         AddDelayCommand(100, ref commands, ref cmdCount);
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
 
                     // get analog data
                     if (comError == false)
                     {
                         CmdProcParameterList raw2CmdParam = new CmdProcParameterList();
-                        CmdProcParameterItem key23 = new CmdProcParameterItem("", TypeCode.Boolean, true);
-                        raw2CmdParam.Add(1, key23);
-                        CmdProcParameterItem key24 = new CmdProcParameterItem("", TypeCode.Boolean, true);
-                        raw2CmdParam.Add(2, key24);
+                        CmdProcParameterItem readFloatParam = new CmdProcParameterItem("", TypeCode.Boolean, true);
+                        raw2CmdParam.Add(1, readFloatParam);
+                        CmdProcParameterItem writeFloatParam = new CmdProcParameterItem("", TypeCode.Boolean, true);
+                        raw2CmdParam.Add(2, writeFloatParam);
 
                         BuildGetRawDataCommand(devId, sampleCaptionUD, raw2CmdParam, ref commands, ref cmdCount);
 
                         // special command flags to be later recognized for Hssu calibration process
                         commands[cmdCount - 1].calibrationMode = 2;
 
-                        comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                        comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                     }
                 }
 
@@ -5162,7 +5162,7 @@ namespace HUMS.ObcuCommand
                                     AddCommandChannel(devId, ref reprogramCmd);
                                     commands.Add(cmdCount++, reprogramCmd);
                                     AddDelayCommand(100, ref commands, ref cmdCount);
-                                    comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                                    comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                                 }
 
                                 // ping again until we get a response
@@ -5174,10 +5174,10 @@ namespace HUMS.ObcuCommand
                                     pingParams.Add(1, pingCount);
                                     BuildPingCommand(devId, "Ping", pingParams, ref commands, ref cmdCount);
                                     CmdProcCommand pingCmd = commands[cmdCount - 1];
-                                    trylimit = 10;
+                                    responseTimeout = 10;
                                     pingCmd.retryCount = 6;
                                     pingCmd.status = Command.ResponseStatus.Busy;
-                                    comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                                    comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                                 }
 
                                 // Set Device ID with the calculated tuning factor
@@ -5212,7 +5212,7 @@ namespace HUMS.ObcuCommand
                                     AddCommandChannel(devId, ref idCmd);
                                     commands.Add(cmdCount++, idCmd);
                                     AddDelayCommand(100, ref commands, ref cmdCount);
-                                    comError = SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                                    comError = SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                                 }
 
                                 // Re-program end command
@@ -5221,7 +5221,7 @@ namespace HUMS.ObcuCommand
                                     CmdProcCommand endCmd = new CmdProcCommand(devId, HUMS_Command_Code.HUMSCMD_REPROGRAM_END, null);
                                     AddCommandChannel(devId, ref endCmd);
                                     commands.Add(cmdCount++, endCmd);
-                                    SendHiSpeedCalCommand(trylimit, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
+                                    SendHiSpeedCalCommand(responseTimeout, ref commands, ref CmdContext, ref serialChannels, ref cmdCount, ref tempUp, ref sensorMfgInfo);
                                 }
 
                                 // add manufacturing serial number
@@ -5229,14 +5229,14 @@ namespace HUMS.ObcuCommand
                                 {
                                     // rename raw files
                                     string fileUp = RawDataResult.GetCreatedHSSUpFileName();
-                                    string directoryUp = fileUp.Substring(0, fileUp.Length - 4);
-                                    directoryUp = directoryUp + "_" + acceptGui.SerialNumber + ".xml";
-                                    System.IO.File.Move(fileUp, directoryUp);
+                                    string newFileUp = fileUp.Substring(0, fileUp.Length - 4);
+                                    newFileUp = newFileUp + "_" + acceptGui.SerialNumber + ".xml";
+                                    System.IO.File.Move(fileUp, newFileUp);
 
                                     string fileDown = RawDataResult.GetCreatedHSSDownFileName();
-                                    string directoryDown = fileDown.Substring(0, fileDown.Length - 4);
-                                    directoryDown = directoryDown + "_" + acceptGui.SerialNumber + ".xml";
-                                    System.IO.File.Move(fileDown, directoryDown);
+                                    string newFileDown = fileDown.Substring(0, fileDown.Length - 4);
+                                    newFileDown = newFileDown + "_" + acceptGui.SerialNumber + ".xml";
+                                    System.IO.File.Move(fileDown, newFileDown);
                                 }
 
                                 if (comError == false)
@@ -5347,7 +5347,7 @@ namespace HUMS.ObcuCommand
         {
             CommandProgressEventArgs args = new CommandProgressEventArgs();
 
-            bool BroadcastCmd = (cmd.devId == 0xFFFF);
+            bool BroadcastCmd = (cmd.devId == Command.BroadcastAddress);
             args.LastCommand = lastCmd;
 
             if (cmd.status == Command.ResponseStatus.Success)
