@@ -225,34 +225,34 @@ namespace HUMS.ObcuCommand
             cmd[0] = SyncCode0;
             cmd[1] = SyncCode1;
 
-            byte[] indv = BitConverter.GetBytes(packetSize);
-            cmd[2] = indv[1];
-            cmd[3] = indv[0];
+            byte[] bytes = BitConverter.GetBytes(packetSize);
+            cmd[2] = bytes[1];
+            cmd[3] = bytes[0];
 
             cmd[4] = DataOffset;
             cmd[5] = Version;
 
-            indv = BitConverter.GetBytes(SourceAddress);
-            cmd[6] = indv[1];	// network order
-            cmd[7] = indv[0];
+            bytes = BitConverter.GetBytes(SourceAddress);
+            cmd[6] = bytes[1];	// network order
+            cmd[7] = bytes[0];
 
-            indv = BitConverter.GetBytes(DestinationAddress);
-            cmd[8] = indv[1];	// network order
-            cmd[9] = indv[0];
+            bytes = BitConverter.GetBytes(DestinationAddress);
+            cmd[8] = bytes[1];	// network order
+            cmd[9] = bytes[0];
 
-            indv = BitConverter.GetBytes(CommandCode);
-            cmd[10] = indv[1];	// network order
-            cmd[11] = indv[0];
+            bytes = BitConverter.GetBytes(CommandCode);
+            cmd[10] = bytes[1];	// network order
+            cmd[11] = bytes[0];
 
             if (Data != null)
             {
                 Array.Copy(Data, 0, cmd, HeaderSize, DataLen);
             }
 
-            ushort indvshort = CRC16.Compute16BitCrc(cmd, crcOffset);
-            indv = BitConverter.GetBytes(indvshort);
-            cmd[crcOffset] = indv[1];	// network order
-            cmd[crcOffset + 1] = indv[0];	// network order
+            ushort crc = CRC16.Compute16BitCrc(cmd, crcOffset);
+            bytes = BitConverter.GetBytes(crc);
+            cmd[crcOffset] = bytes[1];	// network order
+            cmd[crcOffset + 1] = bytes[0];	// network order
 
             return cmd;
         }
