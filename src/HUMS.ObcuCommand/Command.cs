@@ -315,13 +315,13 @@ namespace HUMS.ObcuCommand
 
                 if (status == ResponseStatus.Success)
                 {
-                    if (src[10] == 0 && src[11] == 0)
+                    if (src[10] == Success_Code && src[11] == Success_Code)
                         status = ResponseStatus.Success;
-                    else if (src[11] == 1)
+                    else if (src[11] == Busy_Code)
                         status = ResponseStatus.Busy;
-                    else if (src[10] == 255 && src[11] == 254)
+                    else if (src[10] == Fail_Code && src[11] == CRC_Fail_Code)
                         status = ResponseStatus.BadCRC;
-                    else if (src[10] == 255 && src[11] == 255)
+                    else if (src[10] == Fail_Code && src[11] == Fail_Code)
                         status = ResponseStatus.Fail;
                     else
                         status = ResponseStatus.UnknownResponseCode;
