@@ -278,7 +278,7 @@ namespace HUMS.ObcuCommand
 
             packetSize = BitConverter.ToUInt16(src, 2);
             packetSize = (ushort)IPAddress.NetworkToHostOrder((short)packetSize);
-            if (packetSize > MaxDataBufferSize || packetSize < 14)
+            if (packetSize > MaxDataBufferSize || packetSize < HeaderSize + CrcSize)
             {
                 srclen = 0;
                 return ResponseStatus.Fail;
@@ -288,9 +288,9 @@ namespace HUMS.ObcuCommand
                 if (srclen < packetSize)
                     return ResponseStatus.Incomplete;
 
-                uint crcOffset = (uint) (packetSize - 2);
+                uint crcOffset = (uint) (packetSize - CrcSize);
 
-                ushort RcvdCrc = BitConverter.ToUInt16(src, packetSize - 2);
+                ushort RcvdCrc = BitConverter.ToUInt16(src, packetSize - CrcSize);
                 RcvdCrc = (ushort) IPAddress.NetworkToHostOrder((short)RcvdCrc);
                 bool crcok = CRC16.Check(src, crcOffset, RcvdCrc);
                 if (!crcok)
@@ -333,9 +333,9 @@ namespace HUMS.ObcuCommand
                     // We'll just try it.
                     status == ResponseStatus.UnknownResponseCode))
                 {
-                    int dataLen = packetSize-14;
+                    int dataLen = packetSize - HeaderSize - CrcSize;
                     dest = new byte[dataLen];
-                    Array.Copy(src, 12, dest, 0, dataLen);
+                    Array.Copy(src, HeaderSize, dest, 0, dataLen);
                 }
 
                 // wipe out the data from the buffer
