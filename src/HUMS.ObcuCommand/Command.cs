@@ -408,8 +408,7 @@ namespace HUMS.ObcuCommand
             swapper[1] = src[pos + 2];
             swapper[0] = src[pos + 3];
 
-            uint temp = BitConverter.ToUInt32(swapper, 0);
-            return temp;
+            return BitConverter.ToUInt32(swapper, 0);
         }
 
         /// <summary>
@@ -421,8 +420,7 @@ namespace HUMS.ObcuCommand
             swapper[1] = src[pos];
             swapper[0] = src[pos + 1];
 
-            ushort temp = BitConverter.ToUInt16(swapper, 0);
-            return temp;
+            return BitConverter.ToUInt16(swapper, 0);
         }
 
         /// <summary>
