@@ -468,7 +468,7 @@ namespace HUMS.ObcuCommand
                     pos++;		// inc past end of token
 
                     // extract token name...
-                    StringBuilder x1 = new StringBuilder();
+                    StringBuilder token = new StringBuilder();
                     // how many bytes to copy to token string
                     int toklen = (int) (pos - posSave);
                     char[] cbuf = new char[toklen];
@@ -478,8 +478,8 @@ namespace HUMS.ObcuCommand
                         cbuf[cbufindex - posSave] = Convert.ToChar(src[cbufindex]);
                     }
 
-                    x1.Append(cbuf);
-                    ret = x1.ToString();
+                    token.Append(cbuf);
+                    ret = token.ToString();
                 }
             }
             return ret;
