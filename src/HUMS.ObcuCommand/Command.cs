@@ -631,11 +631,11 @@ namespace HUMS.ObcuCommand
 
     public class CmdProcCommand
     {
-        public CmdProcCommand(ushort d, HUMS_Command_Code c, byte[] p)
+        public CmdProcCommand(ushort deviceId, HUMS_Command_Code commandCode, byte[] parameters)
         {
-            devId = d;
-            command = c;
-            cmdParam = p;
+            devId = deviceId;
+            command = commandCode;
+            cmdParam = parameters;
             devIsTach = false;
             bitDevType = OBCU_DeviceType.Unknown;
             retryCount = 3;	// default 3
