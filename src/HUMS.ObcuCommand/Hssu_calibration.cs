@@ -147,8 +147,7 @@ namespace HUMS.ObcuCommand
             // Find the <sr> (Sample Rate) tag
             XmlNode nodeSampleRate = xmlDocument.SelectSingleNode("//humsraw/sr");
             // extract the sample rate
-            double rtnsr = Convert.ToDouble(nodeSampleRate.InnerText);
-            return rtnsr;
+            return Convert.ToDouble(nodeSampleRate.InnerText);
         }
 
         private void CompareSRValue(double SR_UP, double SR_DOWN)
