@@ -165,9 +165,9 @@ namespace HUMS.ObcuCommand
             XmlDocument xmlDocument = new XmlDocument();
             xmlDocument.LoadXml(xml);
             // Find the <data> nodes 
-            XmlNodeList nodelDataFilename = xmlDocument.SelectNodes("//humsraw/data");
+            XmlNodeList dataNodes = xmlDocument.SelectNodes("//humsraw/data");
 
-            string DataStr = nodelDataFilename[0].InnerText;
+            string DataStr = dataNodes[0].InnerText;
             string[] DataSplit = DataStr.Trim().Split(new Char[] { '\n' });
             double[] DataValues = Array.ConvertAll(DataSplit, new Converter<string, double>(double.Parse));
 
