@@ -225,34 +225,34 @@ namespace HUMS.ObcuCommand
             cmd[0] = SyncCode0;
             cmd[1] = SyncCode1;
 
-            byte[] indv = BitConverter.GetBytes(packetSize);
-            cmd[2] = indv[1];
-            cmd[3] = indv[0];
+            byte[] bytes = BitConverter.GetBytes(packetSize);
+            cmd[2] = bytes[1];
+            cmd[3] = bytes[0];
 
             cmd[4] = DataOffset;
             cmd[5] = Version;
 
-            indv = BitConverter.GetBytes(SourceAddress);
-            cmd[6] = indv[1];	// network order
-            cmd[7] = indv[0];
+            bytes = BitConverter.GetBytes(SourceAddress);
+            cmd[6] = bytes[1];	// network order
+            cmd[7] = bytes[0];
 
-            indv = BitConverter.GetBytes(DestinationAddress);
-            cmd[8] = indv[1];	// network order
-            cmd[9] = indv[0];
+            bytes = BitConverter.GetBytes(DestinationAddress);
+            cmd[8] = bytes[1];	// network order
+            cmd[9] = bytes[0];
 
-            indv = BitConverter.GetBytes(CommandCode);
-            cmd[10] = indv[1];	// network order
-            cmd[11] = indv[0];
+            bytes = BitConverter.GetBytes(CommandCode);
+            cmd[10] = bytes[1];	// network order
+            cmd[11] = bytes[0];
 
             if (Data != null)
             {
                 Array.Copy(Data, 0, cmd, HeaderSize, DataLen);
             }
 
-            ushort indvshort = CRC16.Compute16BitCrc(cmd, crcOffset);
-            indv = BitConverter.GetBytes(indvshort);
-            cmd[crcOffset] = indv[1];	// network order
-            cmd[crcOffset + 1] = indv[0];	// network order
+            ushort crc = CRC16.Compute16BitCrc(cmd, crcOffset);
+            bytes = BitConverter.GetBytes(crc);
+            cmd[crcOffset] = bytes[1];	// network order
+            cmd[crcOffset + 1] = bytes[0];	// network order
 
             return cmd;
         }
@@ -278,7 +278,7 @@ namespace HUMS.ObcuCommand
 
             packetSize = BitConverter.ToUInt16(src, 2);
             packetSize = (ushort)IPAddress.NetworkToHostOrder((short)packetSize);
-            if (packetSize > MaxDataBufferSize || packetSize < 14)
+            if (packetSize > MaxDataBufferSize || packetSize < HeaderSize + CrcSize)
             {
                 srclen = 0;
                 return ResponseStatus.Fail;
@@ -288,9 +288,9 @@ namespace HUMS.ObcuCommand
                 if (srclen < packetSize)
                     return ResponseStatus.Incomplete;
 
-                uint crcOffset = (uint) (packetSize - 2);
+                uint crcOffset = (uint) (packetSize - CrcSize);
 
-                ushort RcvdCrc = BitConverter.ToUInt16(src, packetSize - 2);
+                ushort RcvdCrc = BitConverter.ToUInt16(src, packetSize - CrcSize);
                 RcvdCrc = (ushort) IPAddress.NetworkToHostOrder((short)RcvdCrc);
                 bool crcok = CRC16.Check(src, crcOffset, RcvdCrc);
                 if (!crcok)
@@ -315,13 +315,13 @@ namespace HUMS.ObcuCommand
 
                 if (status == ResponseStatus.Success)
                 {
-                    if (src[10] == 0 && src[11] == 0)
+                    if (src[10] == Success_Code && src[11] == Success_Code)
                         status = ResponseStatus.Success;
-                    else if (src[11] == 1)
+                    else if (src[11] == Busy_Code)
                         status = ResponseStatus.Busy;
-                    else if (src[10] == 255 && src[11] == 254)
+                    else if (src[10] == Fail_Code && src[11] == CRC_Fail_Code)
                         status = ResponseStatus.BadCRC;
-                    else if (src[10] == 255 && src[11] == 255)
+                    else if (src[10] == Fail_Code && src[11] == Fail_Code)
                         status = ResponseStatus.Fail;
                     else
                         status = ResponseStatus.UnknownResponseCode;
@@ -333,9 +333,9 @@ namespace HUMS.ObcuCommand
                     // We'll just try it.
                     status == ResponseStatus.UnknownResponseCode))
                 {
-                    int dataLen = packetSize-14;
+                    int dataLen = packetSize - HeaderSize - CrcSize;
                     dest = new byte[dataLen];
-                    Array.Copy(src, 12, dest, 0, dataLen);
+                    Array.Copy(src, HeaderSize, dest, 0, dataLen);
                 }
 
                 // wipe out the data from the buffer
@@ -408,8 +408,7 @@ namespace HUMS.ObcuCommand
             swapper[1] = src[pos + 2];
             swapper[0] = src[pos + 3];
 
-            uint temp = BitConverter.ToUInt32(swapper, 0);
-            return temp;
+            return BitConverter.ToUInt32(swapper, 0);
         }
 
         /// <summary>
@@ -421,8 +420,7 @@ namespace HUMS.ObcuCommand
             swapper[1] = src[pos];
             swapper[0] = src[pos + 1];
 
-            ushort temp = BitConverter.ToUInt16(swapper, 0);
-            return temp;
+            return BitConverter.ToUInt16(swapper, 0);
         }
 
         /// <summary>
@@ -470,7 +468,7 @@ namespace HUMS.ObcuCommand
                     pos++;		// inc past end of token
 
                     // extract token name...
-                    StringBuilder x1 = new StringBuilder();
+                    StringBuilder token = new StringBuilder();
                     // how many bytes to copy to token string
                     int toklen = (int) (pos - posSave);
                     char[] cbuf = new char[toklen];
@@ -480,8 +478,8 @@ namespace HUMS.ObcuCommand
                         cbuf[cbufindex - posSave] = Convert.ToChar(src[cbufindex]);
                     }
 
-                    x1.Append(cbuf);
-                    ret = x1.ToString();
+                    token.Append(cbuf);
+                    ret = token.ToString();
                 }
             }
             return ret;
@@ -633,11 +631,11 @@ namespace HUMS.ObcuCommand
 
     public class CmdProcCommand
     {
-        public CmdProcCommand(ushort d, HUMS_Command_Code c, byte[] p)
+        public CmdProcCommand(ushort deviceId, HUMS_Command_Code commandCode, byte[] parameters)
         {
-            devId = d;
-            command = c;
-            cmdParam = p;
+            devId = deviceId;
+            command = commandCode;
+            cmdParam = parameters;
             devIsTach = false;
             bitDevType = OBCU_DeviceType.Unknown;
             retryCount = 3;	// default 3
