@@ -103,65 +103,71 @@ namespace HUMS.ObcuCommand
             textFile = new StreamWriter(
                           File.Open(outputFile, FileMode.OpenOrCreate, FileAccess.Write) );
 
-            string headerLine = "Platform: " + ObcuDeviceConfiguration.AssemblyName + "\n";
-            headerLine += "Configuration Revision: " + ObcuDeviceConfiguration.AssemblyVersion + "\n\n";
-            ReportProgress(headerLine);
-            textFile.Write(headerLine);
-
-            string camIdLine = String.Format("CAM ID Programmed: {0}\n\n", cmd.devId);
-            textFile.Write(camIdLine);
-
-            /* First Byte tells us how many channels we have coming in */
-            byte numChannels = cmd.response[currentPos];
-
-            // We make sure we didn't get an old analog type object from the Calibration Get Data Protocol Command. If we did, we will throw a message and disregard the Cal Data.
-            if (numChannels > 9)
-	        { 
-                numChannels = 0;
-                MessageBox.Show("Error: Old Analog Detected. Please use the other Get Calibration Command (1.1.15 or earlier)", "Use Other Command",
-                          MessageBoxButtons.OK,
-                          MessageBoxIcon.Warning,
-                          MessageBoxDefaultButton.Button1,
-                          MessageBoxOptions.DefaultDesktopOnly);
-	        }
-
-            /* Now we know, we want to point at the next byte following the number of channel */
-            currentPos++;
-
-            /* Now loop through the remaining bytes */
-            for (uint i = 0; i < numChannels; ++i)
+            try
             {
-                // Get scale
-                Single Conditioning = Command.ExtractSingle(cmd.response, currentPos);
+                string headerLine = "Platform: " + ObcuDeviceConfiguration.AssemblyName + "\n";
+                headerLine += "Configuration Revision: " + ObcuDeviceConfiguration.AssemblyVersion + "\n\n";
+                ReportProgress(headerLine);
+                textFile.Write(headerLine);
 
-                valueString = string.Format("Channel {0} Scale:    {1}\n", i + 1, Conditioning);
+                string camIdLine = String.Format("CAM ID Programmed: {0}\n\n", cmd.devId);
+                textFile.Write(camIdLine);
 
-                if (Conditioning > 1.1 || Conditioning < 0.9)
+                /* First Byte tells us how many channels we have coming in */
+                byte numChannels = cmd.response[currentPos];
+
+                // We make sure we didn't get an old analog type object from the Calibration Get Data Protocol Command. If we did, we will throw a message and disregard the Cal Data.
+                if (numChannels > 9)
+    	        { 
+                    numChannels = 0;
+                    MessageBox.Show("Error: Old Analog Detected. Please use the other Get Calibration Command (1.1.15 or earlier)", "Use Other Command",
+                              MessageBoxButtons.OK,
+                              MessageBoxIcon.Warning,
+                              MessageBoxDefaultButton.Button1,
+                              MessageBoxOptions.DefaultDesktopOnly);
+    	        }
+
+                /* Now we know, we want to point at the next byte following the number of channel */
+                currentPos++;
+
+                /* Now loop through the remaining bytes */
+                for (uint i = 0; i < numChannels; ++i)
                 {
-                    valueString = string.Format("Channel {0} Scale:    {1}   [WARNING] : Scale value exceeds normal range of 0.9 - 1.1]\n", i + 1, Conditioning);
-                    errorMessages += valueString;
+                    // Get scale
+                    Single Conditioning = Command.ExtractSingle(cmd.response, currentPos);
+
+                    valueString = string.Format("Channel {0} Scale:    {1}\n", i + 1, Conditioning);
+
+                    if (Conditioning > 1.1 || Conditioning < 0.9)
+                    {
+                        valueString = string.Format("Channel {0} Scale:    {1}   [WARNING] : Scale value exceeds normal range of 0.9 - 1.1]\n", i + 1, Conditioning);
+                        errorMessages += valueString;
+                    }
+                    ReportProgress(valueString);
+                    textFile.Write(valueString);
+                    currentPos += sizeof(Single);
+
+                    // Get Offset
+                    Conditioning = Command.ExtractSingle(cmd.response, currentPos);
+
+                    offsetString = string.Format("                Offset:    {0}\n", Conditioning);
+
+                    if (Conditioning > 2 || Conditioning < -2)
+                    {
+                        offsetString = string.Format("                Offset:   {0}   [WARNING : Offset value exceeds normal range of -2 to 2]\n", Conditioning);
+                        errorMessages += offsetString;
+                    }
+                    ReportProgress(offsetString);
+                    textFile.Write(offsetString);
+                    currentPos += sizeof(Single);
                 }
-                ReportProgress(valueString);
-                textFile.Write(valueString);
-                currentPos += sizeof(Single);
 
-                // Get Offset
-                Conditioning = Command.ExtractSingle(cmd.response, currentPos);
-
-                offsetString = string.Format("                Offset:    {0}\n", Conditioning);
-
-                if (Conditioning > 2 || Conditioning < -2)
-                {
-                    offsetString = string.Format("                Offset:   {0}   [WARNING : Offset value exceeds normal range of -2 to 2]\n", Conditioning);
-                    errorMessages += offsetString;
-                }
-                ReportProgress(offsetString);
-                textFile.Write(offsetString);
-                currentPos += sizeof(Single);
+                ReportErrors();
             }
-
-            ReportErrors();
-            textFile.Close();
+            finally
+            {
+                textFile.Close();
+            }
         }
 
         public override void Cleanup(ref CommandThreadState cts, ref CmdProcCommand cmd)

@@ -80,42 +80,47 @@ namespace HUMS.ObcuCommand
             textFile = new StreamWriter(
                           File.Open(outputFile, FileMode.OpenOrCreate, FileAccess.Write));
 
-            int currentPos = 0;
-
-            for (uint i = 0; i < 8; ++i)
+            try
             {
-                if (i == 0)
+                int currentPos = 0;
+
+                for (uint i = 0; i < 8; ++i)
                 {
-                    outputString = string.Format("\n");
-                    ReportProgress(outputString);
-                }
+                    if (i == 0)
+                    {
+                        outputString = string.Format("\n");
+                        ReportProgress(outputString);
+                    }
 
-                Single Conditioning = Command.ExtractSingle(cmd.response, currentPos);
+                    Single Conditioning = Command.ExtractSingle(cmd.response, currentPos);
 
-                valueString = string.Format("Channel {0} Scale  , {1}\n", i+1, Conditioning);
+                    valueString = string.Format("Channel {0} Scale  , {1}\n", i+1, Conditioning);
 
-                if (Conditioning > 1.1 || Conditioning < 0.9)
-                {
-                    valueString = string.Format("Channel {0} Scale  , {1}   [Note : Scale value exceeds 10%]\n", i+1, Conditioning);
-                }
-                ReportProgress(valueString);
-                textFile.Write(valueString);
-                currentPos += sizeof(Single);
+                    if (Conditioning > 1.1 || Conditioning < 0.9)
+                    {
+                        valueString = string.Format("Channel {0} Scale  , {1}   [Note : Scale value exceeds 10%]\n", i+1, Conditioning);
+                    }
+                    ReportProgress(valueString);
+                    textFile.Write(valueString);
+                    currentPos += sizeof(Single);
    
-                Conditioning = Command.ExtractSingle(cmd.response, currentPos);
+                    Conditioning = Command.ExtractSingle(cmd.response, currentPos);
 
-                offsetString = string.Format("                 Offset , {0}\n", Conditioning);
+                    offsetString = string.Format("                 Offset , {0}\n", Conditioning);
 
-                if (Conditioning > 2 || Conditioning < -2)
-                {
-                    offsetString = string.Format("                 Offset , {0}   [Note : Offset value exceeds normal range ]\n", Conditioning);
+                    if (Conditioning > 2 || Conditioning < -2)
+                    {
+                        offsetString = string.Format("                 Offset , {0}   [Note : Offset value exceeds normal range ]\n", Conditioning);
+                    }
+                    ReportProgress(offsetString);
+                    textFile.Write(offsetString);
+                    currentPos += sizeof(Single);
                 }
-                ReportProgress(offsetString);
-                textFile.Write(offsetString);
-                currentPos += sizeof(Single);
             }
-
-            textFile.Close();
+            finally
+            {
+                textFile.Close();
+            }
         }
 
         public override void Cleanup(ref CommandThreadState cts, ref CmdProcCommand cmd)

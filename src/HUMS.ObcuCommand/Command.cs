@@ -535,7 +535,7 @@ namespace HUMS.ObcuCommand
             // as the parameter...
             short shortParam = param;
             byte[] temp = BitConverter.GetBytes(shortParam);
-            if ((pos + temp.Length) > databuf.Length)
+            if ((pos + sizeof(byte)) > databuf.Length)
                 throw new ApplicationException();
 
             databuf[pos++] = temp[0];
@@ -586,7 +586,7 @@ namespace HUMS.ObcuCommand
             // convert a typed parameter into a series of bytes to send
             // as the parameter...
             char[] ca = param.ToCharArray();
-            if ((pos + ca.Length) > databuf.Length)
+            if ((pos + fixedLen) > databuf.Length)
                 throw new ApplicationException();
 
             for (int i = 0; i < ca.Length && i < fixedLen; i++)

@@ -496,7 +496,7 @@ namespace HUMS.ObcuCommand
             }
 
             BuildAcquisitionStartCommand(masterDev, ref commands, ref cmdCount);
-            AddDelayCommand((ushort)((maxTimeSeconds + 1) * 1000), ref commands, ref cmdCount);
+            AddDelayCommand((maxTimeSeconds + 1) * 1000, ref commands, ref cmdCount);
 
             // check tach status first, it starts first, takes more time
             if (requireTach)
@@ -1045,9 +1045,15 @@ namespace HUMS.ObcuCommand
             cmd.serialPort = serialPort;
         }
 
-        private void AddDelayCommand(ushort delayMs, ref CmdProcCommandList commands, ref int cmdCount)
+        private void AddDelayCommand(int delayMs, ref CmdProcCommandList commands, ref int cmdCount)
         {
-            commands.Add(cmdCount, new CmdProcCommand(delayMs, HUMS_Command_Code.HUMSCMD_DELAY, null));
+            // a delay command holds at most ushort.MaxValue ms; longer delays take several
+            for (; delayMs > ushort.MaxValue; delayMs -= ushort.MaxValue)
+            {
+                commands.Add(cmdCount, new CmdProcCommand(ushort.MaxValue, HUMS_Command_Code.HUMSCMD_DELAY, null));
+                cmdCount++;
+            }
+            commands.Add(cmdCount, new CmdProcCommand((ushort)delayMs, HUMS_Command_Code.HUMSCMD_DELAY, null));
             cmdCount++;
         }
 
@@ -1437,7 +1443,7 @@ namespace HUMS.ObcuCommand
 
             key1 = ValidateIncomingParameter(2, name, ref cmdparam);
             float SampleTimeSeconds = (float)(key1.paramValue);
-            ushort delayMs = (ushort)((SampleTimeSeconds + 1) * (1000));
+            int delayMs = (int)((SampleTimeSeconds + 1) * (1000));
 
             BuildSetTimeCommand(devid, ref commands, ref cmdCount);
 
@@ -1472,7 +1478,7 @@ namespace HUMS.ObcuCommand
 
             key1 = ValidateIncomingParameter(2, name, ref cmdparam);
             float SampleTimeSeconds = (float)(key1.paramValue);
-            ushort delayMs = (ushort)((SampleTimeSeconds + 1) * (1000));
+            int delayMs = (int)((SampleTimeSeconds + 1) * (1000));
 
             BuildSetTimeCommand(devid, ref commands, ref cmdCount);
 
@@ -1522,7 +1528,7 @@ namespace HUMS.ObcuCommand
 
             key1 = ValidateIncomingParameter(2, name, ref cmdparam);
             float SampleTimeSeconds = (float)(key1.paramValue);
-            ushort delayMs = (ushort)((SampleTimeSeconds + 1) * (1000));
+            int delayMs = (int)((SampleTimeSeconds + 1) * (1000));
 
             BuildSetTimeCommand(devid, ref commands, ref cmdCount);
 
@@ -1833,7 +1839,7 @@ namespace HUMS.ObcuCommand
 
             key1 = ValidateIncomingParameter(2, name, ref cmdparam);
             float SampleTimeSeconds = (float)(key1.paramValue);
-            ushort delayMs = (ushort)((SampleTimeSeconds + 1) * (1000));
+            int delayMs = (int)((SampleTimeSeconds + 1) * (1000));
 
             BuildSetTimeCommand(devid, ref commands, ref cmdCount);
 
@@ -1879,7 +1885,7 @@ namespace HUMS.ObcuCommand
 
             key1 = ValidateIncomingParameter(2, name, ref cmdparam);
             float SampleTimeSeconds = (float)(key1.paramValue);
-            ushort delayMs = (ushort)((SampleTimeSeconds + 1) * (1000));
+            int delayMs = (int)((SampleTimeSeconds + 1) * (1000));
 
             BuildSetTimeCommand(devid, ref commands, ref cmdCount);
 
@@ -2077,13 +2083,18 @@ namespace HUMS.ObcuCommand
                 {
                     // read a text based float from each line
                     string line = sr.ReadLine();
+                    if (line == null)
+                    {
+                        break;
+                    }
                     float rawData = float.Parse(line);
                     Command.AddParameter(ref param, ref offset, rawData);
                     actualBytes = actualBytes + 4;
                 }
-                catch
+                catch (Exception e1)
                 {
-                    break;
+                    sr.Close();
+                    throw (new ApplicationException(log.LogMessage(e1, "Error reading '{0}'.", fileName)));
                 }
                 dataCount++;
             }
@@ -2215,6 +2226,7 @@ namespace HUMS.ObcuCommand
             }
             catch (Exception e1)
             {
+                sr.Close();
                 throw (new ApplicationException(log.LogMessage(e1, "Error reading '{0}'.", fileName)));
             }
 
@@ -3571,6 +3583,7 @@ namespace HUMS.ObcuCommand
 
             bool sendSuccess = false;
             bool keepProbing = true;
+            bool sensorFound = false;
 
             try
             {
@@ -3640,6 +3653,7 @@ namespace HUMS.ObcuCommand
                     if (cmd.status == Command.ResponseStatus.Success)
                     {
                         keepProbing = false;
+                        sensorFound = true;
                         ReportCommandResult(cmd, !resetToZero, false);
                         respAddr = cmd.devId;
                     }
@@ -3659,7 +3673,7 @@ namespace HUMS.ObcuCommand
                 }
 
                 // Reset the found address to zero
-                if ((resetToZero == true) && (keepProbing == false))
+                if ((resetToZero == true) && (sensorFound == true))
                 {
                     CmdProcCommandList commands = new CmdProcCommandList();
                     int cmdCount = 0;
@@ -4100,107 +4114,107 @@ namespace HUMS.ObcuCommand
             if (hwTarget == 19)
             {
                 string[] entries = Directory.GetFiles(directory, "*analog-sensor-v*");
-                selectedfirmware = entries[0];
+                selectedfirmware = entries.Length > 0 ? entries[0] : null;
             }
             else if (hwTarget == 7)
             {
                 string[] entries = Directory.GetFiles(directory, "*arinc-sensor-v*");
-                selectedfirmware = entries[0];
+                selectedfirmware = entries.Length > 0 ? entries[0] : null;
             }
             else if (hwTarget == 24)
             {
                 string[] entries = Directory.GetFiles(directory, "*flutter-sensor-v*");
-                selectedfirmware = entries[0];
+                selectedfirmware = entries.Length > 0 ? entries[0] : null;
             }
             else if (hwTarget == 2)
             {
                 string[] entries = Directory.GetFiles(directory, "*hi-speed-sensor-v*");
-                selectedfirmware = entries[0];
+                selectedfirmware = entries.Length > 0 ? entries[0] : null;
             }
             else if (hwTarget == 4)
             {
                 string[] entries = Directory.GetFiles(directory, "*tach-sensor-v*");
-                selectedfirmware = entries[0];
+                selectedfirmware = entries.Length > 0 ? entries[0] : null;
             }
             else if (hwTarget == 18)
             {
                 string[] entries = Directory.GetFiles(directory, "*tracker-if-sensor-v*");
-                selectedfirmware = entries[0];
+                selectedfirmware = entries.Length > 0 ? entries[0] : null;
             }
             else if (hwTarget == 23)
             {
                 string[] entries = Directory.GetFiles(directory, "*triax2-sensor-v*");
-                selectedfirmware = entries[0];
+                selectedfirmware = entries.Length > 0 ? entries[0] : null;
             }
             else if (hwTarget == 31)
             {
                 string[] entries = Directory.GetFiles(directory, "*flutter-sensor-rx66n*");
-                selectedfirmware = entries[0];
+                selectedfirmware = entries.Length > 0 ? entries[0] : null;
             }
             else if (hwTarget == 28)
             {
                 string[] entries = Directory.GetFiles(directory, "*hi-speed-sensor-rx66n*");
-                selectedfirmware = entries[0];
+                selectedfirmware = entries.Length > 0 ? entries[0] : null;
             }
             else if (hwTarget == 30)
             {
                 string[] entries = Directory.GetFiles(directory, "*tach-sensor-rx66n*");
-                selectedfirmware = entries[0];
+                selectedfirmware = entries.Length > 0 ? entries[0] : null;
             }
             else if (hwTarget == 34)
             {
                 string[] entries = Directory.GetFiles(directory, "*tracker-if-sensor-rx66n*");
-                selectedfirmware = entries[0];
+                selectedfirmware = entries.Length > 0 ? entries[0] : null;
             }
             else if (hwTarget == 32)
             {
                 string[] entries = Directory.GetFiles(directory, "*triax2-sensor-rx66n*");
-                selectedfirmware = entries[0];
+                selectedfirmware = entries.Length > 0 ? entries[0] : null;
             }
             else if (hwTarget == 39)
             {
                 string[] entries = Directory.GetFiles(directory, "*tach-dual-sensor-rx66n*");
-                selectedfirmware = entries[0];
+                selectedfirmware = entries.Length > 0 ? entries[0] : null;
             }
             else if (hwTarget == 21)
             {
                 string[] entries = Directory.GetFiles(directory, "*kestral-control-rx71m*");
-                selectedfirmware = entries[0];
+                selectedfirmware = entries.Length > 0 ? entries[0] : null;
             }
             else if (hwTarget == 5)
             {
                 string[] entries = Directory.GetFiles(directory, "*gps_imu_sensor*");
-                selectedfirmware = entries[0];
+                selectedfirmware = entries.Length > 0 ? entries[0] : null;
             }
             else if (hwTarget == 14)
             {
                 string[] entries = Directory.GetFiles(directory, "*regime_sensor*");
-                selectedfirmware = entries[0];
+                selectedfirmware = entries.Length > 0 ? entries[0] : null;
             }
             else if (hwTarget == 42)
             {
                 string[] entries = Directory.GetFiles(directory, "*kestral-secure-control-rx71m*");
-                selectedfirmware = entries[0];
+                selectedfirmware = entries.Length > 0 ? entries[0] : null;
             }
             else if (hwTarget == 36)
             {
                 string[] entries = Directory.GetFiles(directory, "*kestral-control-g3-rx71m*");
-                selectedfirmware = entries[0];
+                selectedfirmware = entries.Length > 0 ? entries[0] : null;
             }
             else if (hwTarget == 38)
             {
                 string[] entries = Directory.GetFiles(directory, "*state-sensor-g3*");
-                selectedfirmware = entries[0];
+                selectedfirmware = entries.Length > 0 ? entries[0] : null;
             }
             else if (hwTarget == 37)
             {
                 string[] entries = Directory.GetFiles(directory, "*regime-sensor-g3*");
-                selectedfirmware = entries[0];
+                selectedfirmware = entries.Length > 0 ? entries[0] : null;
             }
             else if (hwTarget == 43)
             {
                 string[] entries = Directory.GetFiles(directory, "*kestral-secure-control-g3-rx71m*");
-                selectedfirmware = entries[0];
+                selectedfirmware = entries.Length > 0 ? entries[0] : null;
             }
 
             return selectedfirmware;

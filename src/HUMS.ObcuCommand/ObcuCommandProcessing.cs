@@ -143,8 +143,17 @@ namespace HUMS.ObcuCommand
         private void DoForceRunScriptsContinuous(CmdProcParameterList cmdparam)
         {
 
-            CmdProcParameterItem scriptsRunning = ValidateIncomingParameter(1, string.Empty, ref cmdparam);
-            uint runScripts = (uint)scriptsRunning.paramValue;
+            uint runScripts = 0;
+            try
+            {
+                CmdProcParameterItem scriptsRunning = ValidateIncomingParameter(1, string.Empty, ref cmdparam);
+                runScripts = (uint)scriptsRunning.paramValue;
+            }
+            catch (Exception ex)
+            {
+                ReportResult("Run Command Scripts", false, ex);
+                return;
+            }
 
             if (runScripts == 1)
             {
@@ -199,8 +208,17 @@ namespace HUMS.ObcuCommand
 
         private void DoForceRunScriptsContinuousTimed(CmdProcParameterList cmdparam)
         {
-            CmdProcParameterItem scriptsRunning = ValidateIncomingParameter(1, string.Empty, ref cmdparam);
-            uint runScripts = (uint)scriptsRunning.paramValue;
+            uint runScripts = 0;
+            try
+            {
+                CmdProcParameterItem scriptsRunning = ValidateIncomingParameter(1, string.Empty, ref cmdparam);
+                runScripts = (uint)scriptsRunning.paramValue;
+            }
+            catch (Exception ex)
+            {
+                ReportResult("Run Command Scripts", false, ex);
+                return;
+            }
 
             if (runScripts == 1)
             {

@@ -120,7 +120,7 @@ namespace HUMS.ObcuCommand
 
                 if (writeHeader)
                 {
-                    WriteParameterHeaderLine(cmd.response);
+                    WriteParameterHeaderLine(cmd.response, cmd.devId);
                 }
 
                 short numPids = (short)Command.ExtractUInt16Integer(cmd.response, p);
@@ -202,7 +202,7 @@ namespace HUMS.ObcuCommand
             }
         }
 
-        private void WriteParameterHeaderLine(byte[] response)
+        private void WriteParameterHeaderLine(byte[] response, ushort devId)
         {
             int p = 0,
                 valueStart = 0;
@@ -235,7 +235,9 @@ namespace HUMS.ObcuCommand
                         Array.Copy(response, valueStart, tempPidName, 0, name_length);
                         tempPidS = System.Text.Encoding.ASCII.GetString(tempPidName, 0, name_length);
 
-                        p += 8;
+                        // skip the '>', the value (single or double) and the raw value
+                        OBCU_DeviceType obcuDeviceType = ObcuDeviceConfiguration.DeviceType(devId);
+                        p += (obcuDeviceType == OBCU_DeviceType.SPU || obcuDeviceType == OBCU_DeviceType.NCU) ? 1 + 4 + 4 : 1 + 8 + 4;
 
                         pid = ParameterNameForId(tempPidS, out paramName);
 

@@ -67,7 +67,8 @@ namespace HUMS.ObcuCommand
 					if (numBytesRead == 0)
 					{
 						cmd.status = Command.ResponseStatus.Success;
-						cmd.inStream.Close();
+						cmd.datafile.Close();
+						cmd.datafile = null;
 					}
 					else
 					{

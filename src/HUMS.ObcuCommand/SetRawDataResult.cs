@@ -71,6 +71,10 @@ namespace HUMS.ObcuCommand
 						try
 						{
 							string dataStr = cmd.inStream.ReadLine(); 
+							if (dataStr == null)
+							{
+								break;
+							}
 							float dataFloat = Single.Parse(dataStr);
 
 							Command.AddParameter(ref newParams, ref loc, dataFloat);
@@ -78,7 +82,10 @@ namespace HUMS.ObcuCommand
 						}
 						catch	
 						{
-							break;
+							cmd.retryCount = 0;
+							cmd.status = Command.ResponseStatus.Fail;
+							cmd.inStream.Close();
+							return;
 						}
 					}
 

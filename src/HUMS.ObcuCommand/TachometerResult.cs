@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using HUMS.Common;
@@ -272,7 +273,7 @@ namespace HUMS.ObcuCommand
 		{
 			if (_store == true)
 			{
-				tachStreamWriter.WriteLine(string.Format("<meta flags='{0}' rpm='{1}' rpmstd='{2}' ppr='{3}' zcount='{4}'/><zc>",
+				tachStreamWriter.WriteLine(string.Format(CultureInfo.InvariantCulture, "<meta flags='{0}' rpm='{1}' rpmstd='{2}' ppr='{3}' zcount='{4}'/><zc>",
 						flags, rpm, rpmStdev, ppr, zcCount));
 			}
 		}
@@ -284,7 +285,7 @@ namespace HUMS.ObcuCommand
 		{
 			if (_store == true)
 			{
-				tachStreamWriter.WriteLine(string.Format("{0}",
+				tachStreamWriter.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0}",
 						zcValue));
 			}
 		}
