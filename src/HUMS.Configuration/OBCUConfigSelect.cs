@@ -29,7 +29,7 @@ namespace HUMS.Configuration
         /// Configuration Listing of Display Names
         /// associated with file names
         /// </summary>
-        private SortedList<string, string> configMap;
+        private SortedList<string, string> configMap = new SortedList<string, string>();
 
         /// <summary>
         /// Path to the desired OBCU Configuration Map.

@@ -556,7 +556,7 @@ namespace HUMS.Configuration
         {
             UInt32 period = 0;
 
-            string s = periodStr.Substring(0, periodStr.Length - 1);
+            string s = Char.IsLetter(periodStr[periodStr.Length - 1]) ? periodStr.Substring(0, periodStr.Length - 1) : periodStr;
 
             if (UInt32.TryParse(s, out period))
             {
@@ -936,7 +936,10 @@ namespace HUMS.Configuration
             {
                 if (thisObcu.scriptTuning.ContainsKey(name))
                 {
-                    bool.TryParse(thisObcu.scriptTuning[name], out b);
+                    if (!bool.TryParse(thisObcu.scriptTuning[name], out b))
+                    {
+                        b = defaultValue;
+                    }
                 }
             }
 

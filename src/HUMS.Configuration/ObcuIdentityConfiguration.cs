@@ -112,11 +112,13 @@ namespace HUMS.Configuration
         {
             try
             {
-                var fsOut = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None);
-                TextWriter writer = new StreamWriter(fsOut);
-                XmlSerializer ser = new XmlSerializer(typeof(ObcuIdentity));
-                ser.Serialize(writer, ident);
-                writer.Close();
+                using (var fsOut = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None))
+                {
+                    TextWriter writer = new StreamWriter(fsOut);
+                    XmlSerializer ser = new XmlSerializer(typeof(ObcuIdentity));
+                    ser.Serialize(writer, ident);
+                    writer.Close();
+                }
             }
             catch (Exception xx)
             {
@@ -128,10 +130,12 @@ namespace HUMS.Configuration
         {
             try
             {
-                var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                XmlSerializer ser = new XmlSerializer(typeof(ObcuIdentity));
-                ident = (ObcuIdentity)ser.Deserialize(fs);
-                fs.Close();
+                using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                {
+                    XmlSerializer ser = new XmlSerializer(typeof(ObcuIdentity));
+                    ident = (ObcuIdentity)ser.Deserialize(fs);
+                    fs.Close();
+                }
             }
             catch (Exception xx)
             {

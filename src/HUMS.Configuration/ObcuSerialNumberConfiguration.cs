@@ -83,11 +83,13 @@ namespace HUMS.Configuration
         {
             try
             {
-                var fsOut = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None);
-                TextWriter writer = new StreamWriter(fsOut);
-                XmlSerializer ser = new XmlSerializer(typeof(ObcuSerialNumber));
-                ser.Serialize(writer, sn);
-                writer.Close();
+                using (var fsOut = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None))
+                {
+                    TextWriter writer = new StreamWriter(fsOut);
+                    XmlSerializer ser = new XmlSerializer(typeof(ObcuSerialNumber));
+                    ser.Serialize(writer, sn);
+                    writer.Close();
+                }
             }
             catch (Exception xx)
             {
@@ -99,10 +101,12 @@ namespace HUMS.Configuration
         {
             try
             {
-                var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                XmlSerializer ser = new XmlSerializer(typeof(ObcuSerialNumber));
-                sn = (ObcuSerialNumber)ser.Deserialize(fs);
-                fs.Close();
+                using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                {
+                    XmlSerializer ser = new XmlSerializer(typeof(ObcuSerialNumber));
+                    sn = (ObcuSerialNumber)ser.Deserialize(fs);
+                    fs.Close();
+                }
             }
             catch (Exception xx)
             {
