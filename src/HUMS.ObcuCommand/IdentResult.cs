@@ -11,11 +11,11 @@ namespace HUMS.ObcuCommand
             resultString.AppendLine("<ident>");
 
             resultString.Append("<fleet>");
-            resultString.Append(ObcuIdentityConfiguration.SiteName);
+            resultString.Append(System.Security.SecurityElement.Escape(ObcuIdentityConfiguration.SiteName));
             resultString.AppendLine("</fleet>");
 
             resultString.Append("<asset>");
-            resultString.Append(ObcuIdentityConfiguration.LocationName);
+            resultString.Append(System.Security.SecurityElement.Escape(ObcuIdentityConfiguration.LocationName));
             resultString.AppendLine("</asset>");
 
             resultString.Append("<assembly>");
