@@ -134,7 +134,7 @@ public class XML_Utility {
 		try {
 			val = node.Attributes[name].Value;
 			if (val.CompareTo(String.Empty) != 0) {
-				retVal = double.Parse(val);
+				retVal = double.Parse(val, System.Globalization.CultureInfo.InvariantCulture);
 			}
 		}
 		catch (Exception) {
@@ -172,7 +172,7 @@ public class XML_Utility {
 		try {
 			val = node.InnerText;
 			if (val.CompareTo(String.Empty) != 0) {
-				retVal = double.Parse(val);
+				retVal = double.Parse(val, System.Globalization.CultureInfo.InvariantCulture);
 			}
 		}
 		catch (Exception) {
