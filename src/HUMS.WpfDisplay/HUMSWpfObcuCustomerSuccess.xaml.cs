@@ -92,7 +92,7 @@ namespace HUMS.WpfDisplay
             AddCommands();
         }
 
-        bool isProcessing = false;
+        volatile bool isProcessing = false;
         bool deviceConnected = false;
 
         private void LoadDevices()
@@ -678,7 +678,14 @@ namespace HUMS.WpfDisplay
             {
                 cmdDef.AbortCommand();
             }
-            catch { };
+            catch (Exception ex)
+            {
+                TextRange tr = new TextRange(cmdResponseBox.Document.ContentEnd, cmdResponseBox.Document.ContentEnd);
+
+                tr.Text = log.LogMessage(ex, "Error aborting command: Exception") + Environment.NewLine;
+                tr.ApplyPropertyValue(System.Windows.Documents.TextElement.ForegroundProperty, System.Windows.Media.Brushes.Red);
+                return;
+            };
 
             Send_Button.IsEnabled = true;
             Abort_Button.Visibility = Visibility.Hidden;
@@ -693,39 +700,49 @@ namespace HUMS.WpfDisplay
             {
                 Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
                 {
-                    // Search for FTDI serial adapters with PID_6001
-                    ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_PnPEntity WHERE DeviceID LIKE 'FTDIBUS%PID_6001%'");
-
-                    if ((searcher.Get().Count > 0) && !deviceConnected)
+                    try
                     {
-                        foreach (ManagementObject p in searcher.Get())
+                        // Search for FTDI serial adapters with PID_6001
+                        using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_PnPEntity WHERE DeviceID LIKE 'FTDIBUS%PID_6001%'"))
+                        using (ManagementObjectCollection ports = searcher.Get())
                         {
-                            //get the COM port number
-                            var comportNumber = p["Caption"].ToString().Substring(17).Trim(')');
-                            //update the commsHandler.comPort with the correct number
-                            cmdDef.SetComPort(comportNumber);
-                        }
+                            if ((ports.Count > 0) && !deviceConnected)
+                            {
+                                foreach (ManagementObject p in ports)
+                                {
+                                    //get the COM port number
+                                    var comportNumber = p["Caption"].ToString().Substring(17).Trim(')');
+                                    //update the commsHandler.comPort with the correct number
+                                    cmdDef.SetComPort(comportNumber);
+                                }
 
-                        COM_Checkmark.Visibility = System.Windows.Visibility.Visible;
-                        COM_Status_Text.Content = "Device Connected";
-                        COM_Status_Text.Foreground = (SolidColorBrush)(Application.Current.Resources["HumsHighlightTextBrush"]);
-                        Send_Button.IsEnabled = true;
-                        deviceConnected = true;
+                                COM_Checkmark.Visibility = System.Windows.Visibility.Visible;
+                                COM_Status_Text.Content = "Device Connected";
+                                COM_Status_Text.Foreground = (SolidColorBrush)(Application.Current.Resources["HumsHighlightTextBrush"]);
+                                Send_Button.IsEnabled = true;
+                                deviceConnected = true;
+                            }
+                            else if (ports.Count == 0)
+                            {
+                                cmdDef.SetComPort("0");
+                                COM_Checkmark.Visibility = System.Windows.Visibility.Hidden;
+                                COM_Status_Text.Content = "Searching for Device...";
+                                COM_Status_Text.Foreground = (SolidColorBrush)(Application.Current.Resources["HumsTextBrush"]);
+                                Send_Button.IsEnabled = false;
+                                deviceConnected = false;
+                            }
+                        }
                     }
-                    else if (searcher.Get().Count == 0)
+                    finally
                     {
-                        cmdDef.SetComPort("0");
-                        COM_Checkmark.Visibility = System.Windows.Visibility.Hidden;
-                        COM_Status_Text.Content = "Searching for Device...";
-                        COM_Status_Text.Foreground = (SolidColorBrush)(Application.Current.Resources["HumsTextBrush"]);
-                        Send_Button.IsEnabled = false;
-                        deviceConnected = false;
+                        isProcessing = false; // Allow future ticks
                     }
                 }));
             }
-            finally
+            catch
             {
                 isProcessing = false; // Allow future ticks
+                throw;
             }
             
         }
