@@ -39,23 +39,31 @@ namespace HUMS.SignalGeneratorConnect
         {
             bool connected = false;
             //use pnp to get device port
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_PnPEntity WHERE DeviceID LIKE '%PID_7523%'");
-            foreach (ManagementObject queryObj in searcher.Get().Cast<ManagementObject>())
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_PnPEntity WHERE DeviceID LIKE '%PID_7523%'"))
+            using (ManagementObjectCollection found = searcher.Get())
             {
-                String portName = "null";
-
-                if (queryObj["Caption"].ToString().Length > 18)
+                foreach (ManagementObject queryObj in found.Cast<ManagementObject>())
                 {
-                    portName = queryObj["Caption"].ToString().Substring(18).Trim(new char[] { ')' });
-                    try
+                    String portName = "null";
+
+                    if (queryObj["Caption"].ToString().Length > 18)
                     {
-                        dev1CommLink = new SerialCommLink(portName, baudRate);
-                        dev1CommLink.ReceiveCompleted += ReceiveComplete;
-                        connected = true;
-                    }
-                    catch (Exception)
-                    {
-                        connected = false;
+                        portName = queryObj["Caption"].ToString().Substring(18).Trim(new char[] { ')' });
+                        try
+                        {
+                            if (dev1CommLink != null)
+                            {
+                                dev1CommLink.ReceiveCompleted -= ReceiveComplete;
+                                dev1CommLink.Close();
+                            }
+                            dev1CommLink = new SerialCommLink(portName, baudRate);
+                            dev1CommLink.ReceiveCompleted += ReceiveComplete;
+                            connected = true;
+                        }
+                        catch (Exception)
+                        {
+                            connected = false;
+                        }
                     }
                 }
             }
@@ -98,6 +106,7 @@ namespace HUMS.SignalGeneratorConnect
 
         private void SendCommand(String cmd)
         { 
+            gotOK = false;
             receiveEnd = false;
             dev1CommLink.Send(Encoding.ASCII.GetBytes(cmd), 5);
             while (receiveEnd == false)
@@ -105,6 +114,11 @@ namespace HUMS.SignalGeneratorConnect
                 Thread.Sleep(10);
             }
             Thread.Sleep(250);
+
+            if (gotOK == false)
+            {
+                throw new ApplicationException(String.Format("Signal Generator did not acknowledge '{0}'.", cmd.Trim()));
+            }
         }
 
         static void ReceiveComplete(object sender, ReceiveCompleteEventArgs e)
