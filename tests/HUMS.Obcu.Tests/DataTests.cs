@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -20,14 +21,19 @@ namespace HUMS.Obcu.Tests
             job.Dispose();
         }
 
-        string WriteRaw()
+        CommandDisplayItem RawWrite(int badLine = -1)
         {
             string file = Path.GetFullPath("raw-in.txt");
-            File.WriteAllLines(file, values.Select(v => v.ToString("R")));
+            File.WriteAllLines(file, values.Select((v, i) => i == badLine ? "n/a" : v.ToString("R")));
             CommandDisplayItem write = job.Item((c, l) => c.SetRawDataCommand(ref l));
             write.parameterList[1].ParameterValue = 2000f;
             write.parameterList[2].ParameterValue = file;
-            return job.Run(1, write);
+            return write;
+        }
+
+        string WriteRaw()
+        {
+            return job.Run(1, RawWrite());
         }
 
         [Fact]
@@ -37,6 +43,11 @@ namespace HUMS.Obcu.Tests
             Assert.Equal(2, job.StandIn.RequestsWithCode(SimDevice.SET_RAWDATA).Count);
             Assert.Equal(values, job.StandIn.Device(1).Samples);
             Assert.Equal(2000f, job.StandIn.Device(1).SampleRate);
+
+            // a line that is no number fails the upload, in the first chunk or a later one, and sends no short chunk
+            Assert.Contains("Error reading", Assert.Throws<ApplicationException>(() => job.CmdDef.SendCommand(1, RawWrite(700))).Message);
+            Assert.Contains("Set Raw Data Command Failed for device on CAM ID 1.", job.Run(1, RawWrite(1200)));
+            Assert.Equal(3, job.StandIn.RequestsWithCode(SimDevice.SET_RAWDATA).Count);
         }
 
         [Fact]
@@ -109,7 +120,15 @@ namespace HUMS.Obcu.Tests
             Assert.Equal(zc, job.StandIn.Device(2).Crossings);
 
             Thread.Sleep(1000);     // result files are named by the second
-            m = job.Run(2, read);
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");     // written the same on a comma-decimal machine
+            try
+            {
+                m = job.Run(2, read);
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = null;
+            }
             Assert.Contains("Get Tach Zero-Crossing Data Command Succeeded for device on CAM ID 2.", m);
             XElement data = XDocument.Load(AcquisitionTests.ResultFile(m, "_TACH_dev2-")).Root.Element("data");
             Assert.Equal(1200, double.Parse((string)data.Element("meta").Attribute("rpm")), 0);

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Xml.Linq;
 using HUMS.AppConfiguration;
 using HUMS.Configuration;
 using HUMS.ObcuCommand;
@@ -44,6 +45,11 @@ namespace HUMS.Obcu.Tests
                 Assert.Contains("Set OBCU Identity Command Completed for device on CAM ID OBCU.", job.Run(0xFF00, item));
                 Assert.Contains("site=\"Fleet A\" location=\"Tail 7\"", File.ReadAllText(ObcuIdentityConfiguration.FileName));
                 Assert.Contains("Result file: 'data/fleeta_tail7_RAW_dev1-", job.Run(1, job.Item((c, l) => c.GetRawDataCommand(ref l))));
+
+                item.parameterList[1].ParameterValue = "Fleet & Co";
+                job.Run(0xFF00, item);
+                string m = job.Run(1, job.Item((c, l) => c.GetRawDataCommand(ref l)));
+                Assert.Equal("Fleet & Co", (string)XDocument.Load(AcquisitionTests.ResultFile(m, "_RAW_dev1-")).Root.Element("ident").Element("fleet"));
 
                 item.parameterList[2].ParameterValue = null;
                 Assert.Contains("Set OBCU Identity Command Failed for device on CAM ID OBCU.", job.Run(0xFF00, item));
@@ -154,6 +160,17 @@ namespace HUMS.Obcu.Tests
             Assert.Equal(2 * acquisitions, RunScriptsUntilStopped((c, l) => c.ForceRunOBCUScriptsContCommand(ref l), "Continuous Mode"));
             Thread.Sleep(6000);
             Assert.Equal(2 * acquisitions, job.StandIn.RequestsWithCode(SimDevice.DO_ACQUISITION).Count);
+        }
+
+        [Fact]
+        public void AContinuousScriptCommandWithoutItsRunFlagFails()
+        {
+            foreach (Action<CommandDefinition, CommandDisplayList> builder in new Action<CommandDefinition, CommandDisplayList>[] { (c, l) => c.ForceRunOBCUScriptsContCommand(ref l), (c, l) => c.ForceRunOBCUScriptsTimedCommand(ref l) })
+            {
+                CommandDisplayItem item = job.Item(builder);
+                item.parameterList[1].ParameterValue = null;
+                Assert.Contains("Run Command Scripts Command Failed for device on CAM ID OBCU.", job.Run(0xFF00, item));
+            }
         }
 
         [Fact]

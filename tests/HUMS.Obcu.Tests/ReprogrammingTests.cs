@@ -154,6 +154,16 @@ namespace HUMS.Obcu.Tests
                 messages = job.WaitForEnd(start);
                 Assert.Contains("Load Firmware Program Command Failed for device on CAM ID 1.", messages);
                 Assert.Contains("Write Firmware Program to Flash Command Succeeded for device on CAM ID 1.", messages);
+
+                // no firmware of the sensor's type in the folder: said so, nothing is reprogrammed
+                File.Delete(file);
+                int reprograms = job.StandIn.RequestsWithCode(SimDevice.FORCE_REPROGRAM).Count;
+                start = job.Events.Count;
+                job.CmdDef.SendCommand(1, item);
+                Person.Click("Programming Error");
+                Person.Click("FAIL");
+                Assert.Contains("Sensor Programming Process Complete", job.WaitForEnd(start));
+                Assert.Equal(reprograms, job.StandIn.RequestsWithCode(SimDevice.FORCE_REPROGRAM).Count);
             }
             finally
             {
